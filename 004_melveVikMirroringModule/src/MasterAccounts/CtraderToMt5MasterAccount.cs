@@ -1,0 +1,9 @@
+/*
+ * Concrete cTrader master account that adds only a settable ProfileName.
+ */
+namespace melveVik.MirroringModule.MasterAccounts;
+
+public class CtraderToMt5MasterAccount : CtraderMasterAccount
+{
+    public override string ProfileName { get; set; }
+}
