@@ -79,6 +79,11 @@ namespace melveVik.Services.Data.LiteDb
             return Task.Run(() => _liteDatabase.GetCollection<T>().FindById(new BsonValue(id)));
         }
 
+        public Task<IEnumerable<T>> GetAll<T>()
+        {
+            return Task.Run(() => _liteDatabase.GetCollection<T>().FindAll());
+        }
+
         public Task<IEnumerable<T>> GetAllWithChildren<T>()
         {
             return Task.Run(() => GetIncludedCollection<T>().FindAll());

@@ -14,6 +14,10 @@ using System.Text;
 
 namespace melveVik.MirroringModule.Helpers;
 
+/*
+ * Declares the callbacks a MetaTraderAccountClient raises when the server disconnects or sends
+ * text.
+ */
 public delegate void ServerMessageReceivedEventHandler(MetaTraderAccountClient client, string message);
 
 public delegate void ServerDisconnectedEventHandler(MetaTraderAccountClient client);

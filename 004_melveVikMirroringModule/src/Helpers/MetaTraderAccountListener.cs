@@ -18,6 +18,13 @@ using CsvHelper;
 
 namespace melveVik.MirroringModule.Helpers;
 
+/*
+ * Declares the callbacks a MetaTraderAccountListener raises on an exception or when it reports a
+ * batch of orders.
+ */
+public delegate void ExceptionEventHandler(MetaTraderAccountListener sender, Exception e);
+public delegate void OrdersChangedHandler(MetaTraderAccountListener sender, MetaTraderOrderModel[] orders);
+
 public class MetaTraderAccountListener : IDisposable
 {
 	private readonly MetaTraderAccountClient _client;

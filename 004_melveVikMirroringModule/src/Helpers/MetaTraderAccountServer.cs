@@ -15,6 +15,13 @@ using System.Threading.Tasks;
 
 namespace melveVik.MirroringModule.Helpers;
 
+/*
+ * Declares the callbacks a MetaTraderAccountServer raises when a TCP client sends text or
+ * disconnects.
+ */
+public delegate void ClientMessageReceivedEventHandler(MetaTraderAccountServer server, TcpClient client, string message);
+public delegate void ClientDisconnectedEventHandler(MetaTraderAccountServer server, TcpClient client);
+
 public class MetaTraderAccountServer
 {
 	private readonly TcpListener _listener;

@@ -1,8 +1,0 @@
-/*
- * Declares the callbacks a MetaTraderAccountClient raises when the server disconnects or sends
- * text.
- */
-namespace melveVik.MirroringModule.Helpers;
-
-public delegate void ServerDisconnectedEventHandler(MetaTraderAccountClient client);
-public delegate void ServerMessageReceivedEventHandler(MetaTraderAccountClient client, string message);
