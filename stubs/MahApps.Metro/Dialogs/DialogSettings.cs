@@ -1,0 +1,39 @@
+// Stand-in for MahApps.Metro.Controls.Dialogs' message styles, results and dialog settings.
+namespace MahApps.Metro.Controls.Dialogs
+{
+    public enum MessageDialogStyle
+    {
+        Affirmative = 0,
+        AffirmativeAndNegative = 1,
+        AffirmativeAndNegativeAndSingleAuxiliary = 2,
+        AffirmativeAndNegativeAndDoubleAuxiliary = 3
+    }
+
+    public enum MessageDialogResult
+    {
+        Canceled = -1,
+        Negative = 0,
+        Affirmative = 1,
+        FirstAuxiliary = 2,
+        SecondAuxiliary = 3
+    }
+
+    public class MetroDialogSettings
+    {
+        public string AffirmativeButtonText { get; set; } = "OK";
+
+        public string NegativeButtonText { get; set; } = "Cancel";
+
+        public string FirstAuxiliaryButtonText { get; set; } = "Cancel";
+
+        public string SecondAuxiliaryButtonText { get; set; } = "Cancel";
+
+        /// <summary>Initial text of an input dialog.</summary>
+        public string DefaultText { get; set; } = "";
+
+        /// <summary>Kept for callers; the stand-in's dialogs do not animate.</summary>
+        public bool AnimateShow { get; set; } = true;
+
+        public bool AnimateHide { get; set; } = true;
+    }
+}
