@@ -109,6 +109,7 @@ namespace melveVik.Shell
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            _serviceManager.RegisterService(Container.Resolve<melveVik.Shell.Services.ExceptionHandlingService>());
 
             Container.Resolve<IEventAggregator>().GetEvent<ThemeChangedEvent>()
                         .Subscribe(ThemeChangedEvent_Handler);
@@ -117,6 +118,34 @@ namespace melveVik.Shell
             // already shown.
             await _scheduledTaskManager.ExecuteTasks<IOnStartScheduledTask>();
             await _serviceManager.StartServices();
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterInstance(_dataConnection);
+            containerRegistry.RegisterInstance(_logger);
+            containerRegistry.RegisterInstance(_appData);
+            containerRegistry.RegisterInstance(_appInfo);
+            containerRegistry.RegisterInstance(_serviceManager);
+            containerRegistry.RegisterInstance(_scheduledTaskManager);
+            containerRegistry.RegisterInstance(new ReportEmailModel
+            {
+                Address = melveVik.Shell.Properties.Settings.Default.ReportEmail,
+                Host = melveVik.Shell.Properties.Settings.Default.ReportEmailHost,
+                Port = melveVik.Shell.Properties.Settings.Default.ReportEmailHostPort,
+                Password = melveVik.Shell.Properties.Settings.Default.ReportEmailPassword
+            });
+            // The launcher collections go first, because GetMenuItemsCollection resolves them.
+            containerRegistry.RegisterInstance(GetHomeLauncherItemsCollection());
+            containerRegistry.RegisterInstance(GetSettingsLauncherItemsCollection());
+            containerRegistry.RegisterInstance(GetMenuItemsCollection());
+            RegisterTelegramNotificationService(containerRegistry);
+            var openApiService = new OpenAPI.OpenApiService();
+            containerRegistry.RegisterInstance<OpenAPI.IOpenApiService>(openApiService);
+            containerRegistry.RegisterInstance<OpenAPI.ITradingAccountsService>(new OpenAPI.TradingAccountsService(openApiService));
+            containerRegistry.RegisterSingleton<CustomDialogCoordinator>();
+            containerRegistry.RegisterDialogWindow<DialogWindow>();
+            ReigsterViews(containerRegistry);
         }
 
         protected override void ConfigureModuleCatalog(IModuleCatalog moduleCatalog)

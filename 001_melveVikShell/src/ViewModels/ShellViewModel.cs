@@ -227,7 +227,7 @@ public class ShellViewModel : ViewModelBase
 
             var subject = $"Logs Report";
             var body = $"The user logs folder content is zipped and attached to this email.";
-            await EmailSender.Send(subject, body, userEmail, _reportEmail.Address, _reportEmail, _infoModel, archiveFilePath);
+            await EmailSender.Send(subject, body, userEmail, _reportEmail.Address, _reportEmail, _infoModel, new[] { archiveFilePath });
 
             if (File.Exists(archiveFilePath))
             {
