@@ -123,7 +123,7 @@ public class Module : IModule
                 {
                     new EntityReference<AccountModel>(nameof(AccountModel.ProfileModel),
                         account => account.ProfileModel),
-                    new EntityReference<AccountModel>(nameof(AccountModel.CategoryModel),
+                    new EntityReference<AccountModel>(nameof(CategoryModel),
                         account => account.Categories)
                 }
             };

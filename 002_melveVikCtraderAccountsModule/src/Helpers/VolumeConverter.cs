@@ -28,7 +28,7 @@ namespace melveVik.CtraderAccountsModule.Helpers
             return SharedModule.Helpers.DecimalNormalizer.Normalize(Convert.ToDecimal(MonetaryConverter.FromMonetary(volumeInUnitsMonetary)) / lotsInUnits);
         }
 
-        public static long LotsToUnitsMonetary(decimal volumeInLots, long lotsInUnitsMonetary)
+        public static long LotsToUnitsMonetary(this decimal volumeInLots, long lotsInUnitsMonetary)
         {
             // A zero lot volume returns 0 before any conversion. Otherwise the decimal product is
             // cast to double to reach ToMonetary.

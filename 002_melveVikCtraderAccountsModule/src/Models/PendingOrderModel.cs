@@ -95,6 +95,35 @@ namespace melveVik.CtraderAccountsModule.Models
         private DateTimeOffset _lastUpdateTime;
         public DateTimeOffset LastUpdateTime { set => SetProperty(ref _lastUpdateTime, value); get => _lastUpdateTime; }
 
+        /// <summary>
+        /// Copies every value but Id from a refreshed copy, so the bound instance stays in place.
+        /// </summary>
+        public void Update(PendingOrderModel other)
+        {
+            Symbol = other.Symbol;
+            ExecutedVolume = other.ExecutedVolume;
+            ExecutionPrice = other.ExecutionPrice;
+            VolumeInLots = other.VolumeInLots;
+            ExpirationTime = other.ExpirationTime;
+            IsStopOut = other.IsStopOut;
+            LimitPrice = other.LimitPrice;
+            Status = other.Status;
+            Type = other.Type;
+            PositionId = other.PositionId;
+            RelativeStopLoss = other.RelativeStopLoss;
+            RelativeTakeProfit = other.RelativeTakeProfit;
+            SlippageInPoints = other.SlippageInPoints;
+            StopPrice = other.StopPrice;
+            Price = other.Price;
+            StopLoss = other.StopLoss;
+            TakeProfit = other.TakeProfit;
+            StopTriggerMethod = other.StopTriggerMethod;
+            TimeInForce = other.TimeInForce;
+            TradeData = other.TradeData;
+            TrailingStopLoss = other.TrailingStopLoss;
+            LastUpdateTime = other.LastUpdateTime;
+        }
+
         public override bool Equals(object obj)
         {
             // The as cast yields null for other types and for null, which the typed overload turns

@@ -321,7 +321,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
         // completes.
         await _apiService.CancelOrder(order.Id, _account.Id, _account.IsLive);
         currentProgress += progressStep;
-        dialogController.SetProgress(currentProgress);
+        dialogController.SetProgress(Math.Min(currentProgress, 1));
       }
 
       if (dialogController.IsOpen)

@@ -85,7 +85,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       this.SelectedAccounts.CollectionChanged += (NotifyCollectionChangedEventHandler)((sender, args) =>
       {
         this.RaisePropertyChanged(nameof(SelectedAccounts));
-        this._eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Publish((IEnumerable<AccountModel>)this.SelectedAccounts.ToList<AccountModel>());
+        this._eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Publish(this.SelectedAccounts.ToList<AccountModel>());
       });
       this.RemoveAccountCommand = new DelegateCommand<AccountModel>((Action<AccountModel>)(account => this.RemoveSelectedAccounts(account)));
       // Passes an array snapshot, so later selection changes do not alter the set being removed.

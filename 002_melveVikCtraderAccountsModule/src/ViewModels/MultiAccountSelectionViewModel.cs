@@ -155,7 +155,7 @@ public class MultiAccountSelectionViewModel : ViewModelBase
         if (settingsType == typeof(AccountColumnsSettings))
         {
             ColumnsSettings.Reload();
-            RaisePropertyChanged("ColumnSettings");
+            RaisePropertyChanged("ColumnsSettings");
         }
     }
     /// <summary>

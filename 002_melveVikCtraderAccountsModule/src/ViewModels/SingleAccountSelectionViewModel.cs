@@ -130,7 +130,7 @@ public class SingleAccountSelectionViewModel : ViewModelBase
 		if (settingsType == typeof(AccountColumnsSettings))
 		{
 			ColumnsSettings.Reload();
-			RaisePropertyChanged("ColumnSettings");
+			RaisePropertyChanged("ColumnsSettings");
 		}
 	}
     /// <summary>
