@@ -77,7 +77,9 @@ public class Module : IModule {
             ChildViews = new[] {
                 nameof(CtraderToCtraderProfileCreatorView),
                 nameof(CtraderToMt4ProfileCreatorView),
-                nameof(Mt4ToCtraderProfileCreatorView)
+                nameof(Mt4ToCtraderProfileCreatorView),
+                nameof(CtraderToMt5ProfileCreatorView),
+                nameof(Mt5ToCtraderProfileCreatorView)
             }
         });
         

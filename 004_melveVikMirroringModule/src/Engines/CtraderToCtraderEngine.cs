@@ -797,7 +797,7 @@ namespace melveVik.MirroringModule.Engines
                     if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit &&
                         mirrorOrderModel.SlaveOrder.Volume <= 0)
                     {
-                        slaveAccount.MirrorOrders.TryRemove(executionEvent.GetId(), out _);
+                        slaveAccount.MirrorOrders.TryRemove(orderLabelModel.Id, out _);
                     }
                     break;
 
@@ -1178,10 +1178,9 @@ namespace melveVik.MirroringModule.Engines
                         continue;
                     }
 
-                    // The remaining difference is passed through GetVolumeInUnits again and placed
-                    // as an additional order on the same position below.
-                    volumeInUnits = await slaveAccount.GetVolumeInUnits(volumeInUnits.Value - mirrorOrder.SlaveOrder.Volume, _masterAccount,
-                                                                        copySymbol.Model, slaveSymbol, _accountsService);
+                    // The remaining difference, already in slave units, is placed as an additional
+                    // order on the same position below.
+                    volumeInUnits = volumeInUnits.Value - mirrorOrder.SlaveOrder.Volume;
 
                     if (!volumeInUnits.HasValue)
                     {
@@ -1396,6 +1395,7 @@ namespace melveVik.MirroringModule.Engines
             {
                 foreach ((long id, var slaveAccount) in _slaveAccounts)
                 {
+                    if (slaveAccount.MinEquity > 0) await slaveAccount.UpdateBalanceAndEquity(_accountsService);
                     if (slaveAccount.MinEquity == 0 || slaveAccount.Equity > slaveAccount.MinEquity)
                     {
                         continue;

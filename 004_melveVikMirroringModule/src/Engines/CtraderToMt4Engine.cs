@@ -136,7 +136,7 @@ namespace melveVik.MirroringModule.Engines
             if (server != _server || string.IsNullOrEmpty(message)) return;
 
             var messageSplit = message.Split(',');
-            if (messageSplit[1].Equals("error", StringComparison.OrdinalIgnoreCase))
+            if (messageSplit.Length > 1 && messageSplit[1].Equals("error", StringComparison.OrdinalIgnoreCase))
             {
                 OnError?.Invoke(this, $"Received an error message from MetaTrader 4 Slave EA:\n {message}");
                 return;
@@ -563,7 +563,7 @@ namespace melveVik.MirroringModule.Engines
                 {
                     commad += $",{order.Price}";
                     if (order.ExpiryTime != null)
-                        commad += $",{order.ExpiryTime.Value:yyyy.MM.dd HH:mm}"; 
+                        commad += $",{order.ExpiryTime.Value.ToLocalTime():yyyy.MM.dd HH:mm}"; 
                 }
 
                 await SendMessage(client, commad, slaveAccount);

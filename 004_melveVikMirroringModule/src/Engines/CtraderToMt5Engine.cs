@@ -6,7 +6,6 @@ using melveVik.MirroringModule.Helpers;
 using melveVik.MirroringModule.MasterAccounts;
 using melveVik.MirroringModule.Models;
 using melveVik.MirroringModule.Profiles;
-using melveVik.MirroringModule.Properties;
 using melveVik.MirroringModule.SlaveAccounts;
 using melveVik.MirroringModule.SymbolMappings;
 using melveVik.MirroringModule.Symbols;
@@ -1331,6 +1330,7 @@ namespace melveVik.MirroringModule.Engines
                     ProtoOAOrderType.Market => "market",
                     ProtoOAOrderType.MarketRange => "market",
                     ProtoOAOrderType.Stop => "stop",
+                    ProtoOAOrderType.StopLimit => "stoplimit",
                     _ => string.Empty,
                 };
                 if (string.IsNullOrEmpty(orderType))
@@ -1431,7 +1431,7 @@ namespace melveVik.MirroringModule.Engines
                     continue; // Go to next itteration
 
                 // Get master account symbol's name
-                var masterSymbolName = slaveAccount.GetSymbol(order.Symbol, reverseSearch: false);
+                var masterSymbolName = slaveAccount.GetSymbol(order.Symbol, slave: false);
                 if (string.IsNullOrEmpty(masterSymbolName))
                     continue; // Go to next itteration
 

@@ -334,14 +334,14 @@ namespace melveVik.MirroringModule.Engines
 
                 switch (order.Type)
                 {
-                    case MetaTraderOrderType.OP_BUY:
-                    case MetaTraderOrderType.OP_SELL:
+                    case MetaTraderOrderType.BuyMarket:
+                    case MetaTraderOrderType.SellMarket:
                         await CloseOrderOnSlaveAccounts(order);
                         break;
-                    case MetaTraderOrderType.OP_BUYLIMIT:
-                    case MetaTraderOrderType.OP_SELLLIMIT:
-                    case MetaTraderOrderType.OP_BUYSTOP:
-                    case MetaTraderOrderType.OP_SELLSTOP:
+                    case MetaTraderOrderType.BuyLimit:
+                    case MetaTraderOrderType.SellLimit:
+                    case MetaTraderOrderType.BuyStop:
+                    case MetaTraderOrderType.SellStop:
                         await CancelOrderOnSlaveAccounts(order);
                         break;
                 }
@@ -434,7 +434,7 @@ namespace melveVik.MirroringModule.Engines
                     return;
 
                 (bool ModifyStopLoss, bool ModifyTakeProfit) modifyStopAndTargetSettings
-                    = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
+                    = slaveAccount.GetStopAndTargetSettings(copySymbol.Name).ToValueTuple();
 
                 // Stop loss and take profit are taken from the master only when the per-symbol
                 // settings allow it. A null value leaves that field out of the amend request.
@@ -451,8 +451,8 @@ namespace melveVik.MirroringModule.Engines
 
                 switch (order.Type)
                 {
-                    case MetaTraderOrderType.OP_BUY:
-                    case MetaTraderOrderType.OP_SELL:
+                    case MetaTraderOrderType.BuyMarket:
+                    case MetaTraderOrderType.SellMarket:
 
                         // A zero PositionId means the slave position is not known yet, so nothing
                         // can be amended.
@@ -506,10 +506,10 @@ namespace melveVik.MirroringModule.Engines
                         await ClosePosition(slaveAccount, slaveVolume, mirrorOrder.SlaveOrder);
 
                         break;
-                    case MetaTraderOrderType.OP_BUYLIMIT:
-                    case MetaTraderOrderType.OP_SELLLIMIT:
-                    case MetaTraderOrderType.OP_BUYSTOP:
-                    case MetaTraderOrderType.OP_SELLSTOP:
+                    case MetaTraderOrderType.BuyLimit:
+                    case MetaTraderOrderType.SellLimit:
+                    case MetaTraderOrderType.BuyStop:
+                    case MetaTraderOrderType.SellStop:
 
                         // A zero OrderId means the slave pending order is not known yet.
                         if (mirrorOrder.SlaveOrder.OrderId == 0)
@@ -972,7 +972,7 @@ namespace melveVik.MirroringModule.Engines
                     // for stop-loss/take-profit order events, which leave the mirror in place.
                     if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit
                         && mirrorOrder.SlaveOrder.Volume <= 0)
-                        slaveAccount.MirrorOrders.TryRemove(executionEvent.GetId(), out _);
+                        slaveAccount.MirrorOrders.TryRemove(slaveAccount.MirrorOrders.FirstOrDefault(iEntry => iEntry.Value == mirrorOrder));
 
                     break;
                 case ProtoOAExecutionType.OrderCancelled:
@@ -1160,6 +1160,8 @@ namespace melveVik.MirroringModule.Engines
                     // A MinEquity of zero turns the check off for that slave.
                     if (slaveAccount.MinEquity == decimal.Zero)
                         continue;
+
+                    await slaveAccount.UpdateBalanceAndEquity(_accountsService);
 
                     // Equal equity counts as reached. For example, with MinEquity 1000, equity
                     // 1000.00 triggers the close.

@@ -164,7 +164,7 @@ namespace melveVik.MirroringModule.Engines
                         // or below after the update is removed from the map.
                         if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit && ctraderOrder.SlaveOrder.Volume <= 0)
                         {
-                            slaveAccount.MirrorOrders.TryRemove(executionEvent.GetId(), out ctraderOrder);
+                            slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out ctraderOrder);
                         }
                     }
                     break;
@@ -466,8 +466,8 @@ namespace melveVik.MirroringModule.Engines
 
                 switch (order.Type)
                 {
-                    case Enums.MetaTraderOrderType.Buy:
-                    case Enums.MetaTraderOrderType.Sell:
+                    case Enums.MetaTraderOrderType.BuyMarket:
+                    case Enums.MetaTraderOrderType.SellMarket:
 
                         await CloseOrderOnSlaveAccounts(order);
                         break;
@@ -582,8 +582,8 @@ namespace melveVik.MirroringModule.Engines
 
                     switch (order.Type)
                     {
-                        case Enums.MetaTraderOrderType.Buy:
-                        case Enums.MetaTraderOrderType.Sell:
+                        case Enums.MetaTraderOrderType.BuyMarket:
+                        case Enums.MetaTraderOrderType.SellMarket:
 
                             // A position id of zero means the slave fill hasn't been reported yet,
                             // so there is no position to amend or reduce.
@@ -1253,6 +1253,7 @@ namespace melveVik.MirroringModule.Engines
                 foreach (var (_, slaveAccount) in _slaveAccounts)
                 {
                     // A MinEquity of zero turns the check off for that account.
+                    if (slaveAccount.MinEquity > 0) await slaveAccount.UpdateBalanceAndEquity(_accountsService);
                     if (slaveAccount.MinEquity == 0 || slaveAccount.Equity > slaveAccount.MinEquity)
                     {
                         continue;

@@ -10,7 +10,6 @@
  */
 using melveVik.CtraderAccountsModule.Extensions;
 using melveVik.MirroringModule.Enums;
-using melveVik.MirroringModule.Exceptions;
 using melveVik.MirroringModule.Factories;
 using melveVik.MirroringModule.Models;
 using melveVik.MirroringModule.Profiles;
@@ -63,7 +62,7 @@ public static class ProfileExtensions
 
                 if (message.OrderType == ProtoOAOrderType.StopLimit)
                 {
-                    message.SlippageInPoints = (int)(Math.Round(order.StopLimitPrice, symbol.Digits) * 100000);
+                    message.SlippageInPoints = (int)(Math.Round(Math.Abs(order.StopLimitPrice - order.Price), symbol.Digits) * 100000);
                 }
             }
 
@@ -205,7 +204,7 @@ public static class ProfileExtensions
                 // A Limit, Stop or StopLimit order that has already filled is copied as a Market
                 // order, because the follower must open the position now. Otherwise
                 // GetPendingOrderType picks the pending type, reversed when asked.
-                message.OrderType = executionEvent.Order.OrderStatus == ProtoOAOrderStatus.Filled
+                message.OrderType = executionEvent.Order.OrderStatus == ProtoOAOrderStatus.OrderStatusFilled
                     ? ProtoOAOrderType.Market
                     : executionEvent.Order.GetPendingOrderType(reverse);
                 // Market copies of filled orders skip prices, trigger method and expiry entirely.
@@ -304,7 +303,7 @@ public static class ProfileExtensions
             case ProtoOAOrderType.Limit:
             case ProtoOAOrderType.Stop:
             case ProtoOAOrderType.StopLimit:
-                message.OrderType = order.Status == ProtoOAOrderStatus.Filled
+                message.OrderType = order.Status == ProtoOAOrderStatus.OrderStatusFilled
                     ? ProtoOAOrderType.Market
                     : order.GetPendingOrderType(reverse);
                 if (message.OrderType != ProtoOAOrderType.Market)

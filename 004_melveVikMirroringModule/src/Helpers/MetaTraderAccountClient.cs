@@ -8,6 +8,7 @@
  * shared token that both the read loop and waiting writes observe.
  */
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -113,6 +114,9 @@ public class MetaTraderAccountClient : IDisposable
                 // Empty results, such as an "eof" line arriving first, raise no event. Handlers
                 // run inside this loop, so a slow handler delays the next read.
                 if (!string.IsNullOrEmpty(message)) OnMessageReceivedEvent?.Invoke(this, message);
+
+                // Null means the master closed the connection; the finally block reports it.
+                if (line == null) break;
             }
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException)

@@ -449,10 +449,10 @@ namespace melveVik.MirroringModule.Services
                     restartEngine = true;
                 }
                 
-                // Only these engine types have their slaves cast to CtraderSlaveAccount; the Cast
-                // throws on any other slave type. ToList snapshots the slaves before any
-                // RemoveSlaveAccount call runs.
-                if (engine is CtraderToCtraderEngine or Mt4ToCtraderEngine)
+                // Only the engines with Open API slaves have their slaves cast to
+                // CtraderSlaveAccount; the Cast throws on any other slave type. ToList snapshots
+                // the slaves before any RemoveSlaveAccount call runs.
+                if (engine is CtraderToCtraderEngine or Mt4ToCtraderEngine or Mt5ToCtraderEngine)
                 {
                     foreach (CtraderSlaveAccount account in engine.Profile.SlaveAccounts.Cast<CtraderSlaveAccount>()
                                  .ToList())

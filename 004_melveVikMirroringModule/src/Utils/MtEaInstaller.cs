@@ -110,6 +110,8 @@ namespace melveVik.MirroringModule.Utils
                     if (!File.Exists(destinationFileName)
                     || !resourceStream!.GetMd5Hash().Equals(MD5HashCalculator.GetHash(destinationFileName), StringComparison.OrdinalIgnoreCase))
                     {
+                        // The hash above read the stream to its end; rewind so the whole resource is written.
+                        resourceStream!.Position = 0;
                         await resourceStream!.Copy(destinationFileName);
                     }
                 }

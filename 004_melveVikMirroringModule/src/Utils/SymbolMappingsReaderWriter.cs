@@ -29,7 +29,7 @@ namespace melveVik.MirroringModule.Utils
         {
             foreach (var slaveAccount in accounts)
             {
-                if (slaveAccount.SymbolMappingType != SymbolMappingType.Automatic)
+                if (slaveAccount.SymbolMappingType != SymbolMappingType.Auto)
                 {
                     if (slaveAccount is CtraderSlaveAccount)
                     {

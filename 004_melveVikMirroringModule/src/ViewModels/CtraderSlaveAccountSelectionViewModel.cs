@@ -234,7 +234,7 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
         IEnumerable<CtraderSlaveAccount> accounts = await _accountsRepository.GetAll().ContinueWith(task =>
         {
             return task.Result.Where(iAccount => iAccount.IsActive && accountIdsToRemove.Contains(iAccount.Id) is false)
-                              .Select(iAccount =>
+                              .Select<AccountModel, CtraderSlaveAccount>(iAccount =>
                               {
                                   return _profile!.Type switch
                                   {

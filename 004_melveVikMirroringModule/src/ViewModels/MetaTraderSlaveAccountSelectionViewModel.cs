@@ -106,9 +106,9 @@ namespace melveVik.MirroringModule.ViewModels
             EventAggregator.GetEvent<ColumnColorSettingsChangedEvent>().Subscribe(ColumnColorSettingsChangedEvent_Handler);
             EventAggregator.GetEvent<SlaveAccountSearchEvent>().Subscribe(SlaveAccountSearchEvent_Handler);
 
-            // Default, BuyOnly and SellOnly apply to both account types; Hedge is added only in
+            // Market, Limit and Stop apply to both account types; StopLimit is added only in
             // the Mt5 branch below.
-            OrderTypes.AddRange(new[] {OrderType.Default, OrderType.BuyOnly, OrderType.SellOnly});
+            OrderTypes.AddRange(new[] {OrderType.Market, OrderType.Limit, OrderType.Stop});
 
             // The passed type decides which concrete class NewAccount gets. Existing accounts are
             // loaded only when the ProfileSlaveAccounts parameter is a sequence of that same type;
@@ -129,9 +129,9 @@ namespace melveVik.MirroringModule.ViewModels
                     if (NavigationContext.Parameters["ProfileSlaveAccounts"] is IEnumerable<CtraderToMt5SlaveAccount> slaveAccounts)
                     {
                         SlaveAccounts.AddRange(slaveAccounts);
-                        // Hedge is offered only when the Mt5 account list parameter is also
+                        // StopLimit is offered only when the Mt5 account list parameter is also
                         // present.
-                        OrderTypes.Add(OrderType.Hedge);
+                        OrderTypes.Add(OrderType.StopLimit);
                     }
 
                     NewAccount = new CtraderToMt5SlaveAccount();
@@ -204,11 +204,11 @@ namespace melveVik.MirroringModule.ViewModels
 
         /// <summary>
         /// Publishes once for each selected account, because every RemoveAccount call publishes on
-        /// its own.
+        /// its own. A snapshot is walked, since removing a row also drops it from the bound selection.
         /// </summary>
         private void RemoveSelectedAccounts()
         {
-            foreach (var account in SelectedAccounts)
+            foreach (var account in SelectedAccounts.ToArray())
             {
                 RemoveAccount(account);
             }

@@ -78,11 +78,11 @@ namespace melveVik.MirroringModule.ViewModels
             RegionManager.RequestNavigate("MirroringModule.Mt4ToCtraderProfileCreatorView.SymbolSelectionViewRegion",
                 "SymbolSelectionView", parameters1);
             // The follower view receives the relational slave accounts, the three order types
-            // without Hedge, and the profile.
+            // without StopLimit (MT4 has none), and the profile.
             var parameters2 = new NavigationParameters
             {
                 {"ProfileSlaveAccounts", _profile.RelationalSlaveAccounts},
-                {"OrderTypes", new[] {OrderType.Default, OrderType.BuyOnly, OrderType.SellOnly}},
+                {"OrderTypes", new[] {OrderType.Market, OrderType.Limit, OrderType.Stop}},
                 {"Profile", Profile}
             };
             RegionManager.RequestNavigate("MirroringModule.Mt4ToCtraderProfileCreatorView.SlaveAccountSelectionViewRegion",

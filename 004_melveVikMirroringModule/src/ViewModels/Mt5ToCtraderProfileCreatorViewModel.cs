@@ -67,5 +67,20 @@ namespace melveVik.MirroringModule.ViewModels
 
             return true;
         }
+
+        private void NavigateViews()
+        {
+            var parameters1 = new NavigationParameters {{"Symbols", Symbols}};
+            RegionManager.RequestNavigate("MirroringModule.Mt5ToCtraderProfileCreatorView.SymbolSelectionViewRegion",
+                "SymbolSelectionView", parameters1);
+            // No "OrderTypes" parameter: an MT5 master offers every order type, the receiver's default.
+            var parameters2 = new NavigationParameters
+            {
+                {"ProfileSlaveAccounts", _profile.RelationalSlaveAccounts},
+                {"Profile", Profile}
+            };
+            RegionManager.RequestNavigate("MirroringModule.Mt5ToCtraderProfileCreatorView.SlaveAccountSelectionViewRegion",
+                "CtraderSlaveAccountSelectionView", parameters2);
+        }
     }
 }

@@ -326,7 +326,7 @@ namespace melveVik.MirroringModule.ViewModels
         /// </summary>
         private async Task<IProfile> GetProfileByName(string profileName, ProfileType type)
 		{
-			IProfile[] profiles = await this.MirroringProfilesRepository.GetAll();
+			IEnumerable<IProfile> profiles = await this.MirroringProfilesRepository.GetAll();
 			return profiles.FirstOrDefault(profile => profile.Name.Equals(profileName, StringComparison.OrdinalIgnoreCase) && profile.Type == type);
 		}
 	}

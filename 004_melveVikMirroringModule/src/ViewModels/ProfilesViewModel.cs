@@ -19,6 +19,7 @@ using melveVik.MirroringModule.Views;
 using melveVik.Services.Data.Core;
 using melveVik.SharedModule;
 using melveVik.SharedModule.Adapters;
+using melveVik.SharedModule.Events;
 using melveVik.SharedModule.Events.Args;
 using melveVik.SharedModule.Extensions;
 using melveVik.SharedModule.Helpers;
@@ -37,6 +38,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
+using System.Windows.Data;
 using MahApps.Metro.Controls.Dialogs;
 using Prism.Ioc;
 
@@ -62,6 +64,45 @@ namespace melveVik.MirroringModule.ViewModels
         /// </summary>
         private ProfileType? _selectedCreateProfileType;
         private string _searchText;
+
+        public ProfilesViewModel(IEntityRepository<IProfile> mirroringProfilesRepository, IEntityRepository<AccountModel> accountsRepository,
+            IEntityRepository<ProfileModel> profilesRepository, MirroringService profilesService, CustomDialogCoordinator dialogCoordinator,
+            IRegionManager regionManager, IDialogService dialogService, IEventAggregator eventAggregator, ProfileColumnsSettings columnsSettings)
+        {
+            _mirroringProfilesRepository = mirroringProfilesRepository;
+            _accountsRepository = accountsRepository;
+            _profilesRepository = profilesRepository;
+            _profilesService = profilesService;
+            _dialogCoordinator = dialogCoordinator;
+            _regionManager = regionManager;
+            _dialogService = dialogService;
+            ColumnsSettings = columnsSettings;
+            Profiles = new ObservableCollection<IProfile>();
+            _profilesCollectionView = CollectionViewSource.GetDefaultView(Profiles);
+            _profilesCollectionView.Filter = FilterProfiles;
+            SelectedProfiles = new ObservableCollection<IProfile>();
+            SelectedProfiles.CollectionChanged += SelectedProfiles_CollectionChanged;
+
+            CreateProfileSelectionChangedCommand = new DelegateCommand(CreateProfileSelectionChanged);
+            RemoveProfileCommand = new DelegateCommand<IProfile>(async profile => await RemoveProfiles(profile));
+            RemoveSelectedProfilesCommand = new DelegateCommand(RemoveSelectedProfiles, CanRemoveSelectedProfile).ObservesProperty(() => SelectedProfiles);
+            SelectAllProfilesCommand = new DelegateCommand(SelectAllProfiles);
+            ClearProfileSelectionCommand = new DelegateCommand(ClearProfileSelection);
+            ModifyProfileCommand = new DelegateCommand<IProfile>(ModifyProfile);
+            ShowColumnsColorSettingsCommand = new DelegateCommand(ShowColumnsColorSettings);
+            StartProfileCommand = new DelegateCommand<IProfile>(StartProfileCommand_Execute);
+            StopProfileCommand = new DelegateCommand<IProfile>(StopProfileCommand_Execute);
+            StartSelectedProfilesCommand = new DelegateCommand(StartSelectedProfiles, IsAnyStoppedProfileSelected).ObservesProperty(() => SelectedProfiles);
+            StopSelectedProfilesCommand = new DelegateCommand(StopSelectedProfiles, IsAnyRunningProfileSelected).ObservesProperty(() => SelectedProfiles);
+            InstallMetaTraderEaCommand = new DelegateCommand(InstallMetaTraderEa);
+            DuplicateSelectedProfilesCommand = new DelegateCommand(DuplicateSelectedProfiles);
+
+            // Collection changes are marshalled to the UI thread; status changes only set a property.
+            eventAggregator.GetEvent<ProfileStatusChangedEvent>().Subscribe(ProfileStatusChangedEvent_Handler);
+            eventAggregator.GetEvent<ColumnColorSettingsChangedEvent>().Subscribe(ColumnColorSettingsChangedEvent_Handler);
+            eventAggregator.GetEvent<AccountsUpdatedEvent>().Subscribe(AccountsService_AccountsUpdatedEvent, ThreadOption.UIThread);
+            eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsProfilesExplorerService_NotificationAccountsChangedEvent, ThreadOption.UIThread);
+        }
 
         /// <summary>
         /// async void because the base hook returns void, so an exception from loading is not

@@ -39,9 +39,11 @@ public class EntityRepositoryTests : IDisposable
         File.Delete(_path);
     }
 
-    // Writes go through the connection's queue, so reads poll until they see them.
+    // Writes go through the connection's queue, so reads poll until they see them. The first read
+    // waits a moment: LiteDB 5.0.21 can fail a read of a collection that a queued insert is creating.
     private static async Task<T[]> ReadUntil<T>(Func<Task<IEnumerable<T>>> read, Func<T[], bool> done)
     {
+        await Task.Delay(200);
         var result = Array.Empty<T>();
         for (var i = 0; i < 100 && !done(result = (await read()).ToArray()); i++)
             await Task.Delay(50);

@@ -14,7 +14,8 @@ using Xunit;
 namespace melveVik.Tests.Mirroring;
 
 // The creators run as navigation would run them; valid profiles reach no dialog, so no window is needed.
-public class ProfileCreatorTests
+[Collection(nameof(ProfileStore))]
+public class ProfileCreatorTests(ProfileStore store)
 {
     private static NavigationContext Navigation(string view, NavigationParameters parameters) =>
         new(new Region("Main.ContentRegion", new PrismContainer(), _ => { }).NavigationService, new Uri(view, UriKind.Relative), parameters);
@@ -52,7 +53,6 @@ public class ProfileCreatorTests
     [Fact]
     public async Task The_ctrader_to_mt4_creator_saves_the_chosen_master_slaves_and_symbols()
     {
-        using var store = new ProfileStore();
         var events = new EventAggregator();
         var creator = new CtraderToMt4Creator(store.Profiles, events);
         creator.Open(new NavigationParameters());
@@ -69,7 +69,7 @@ public class ProfileCreatorTests
         profile.Port = 9050;
         creator.SaveCommand.Execute();
 
-        var saved = (CtraderToMt4Profile)Assert.Single(await store.ReadUntil(profiles => profiles.Length == 1));
+        var saved = Assert.IsType<CtraderToMt4Profile>(await store.ReadUntil("Gold", stored => stored != null));
         Assert.Equal(("Gold", 9050, 1007L), (saved.Name, saved.Port, saved.RelationalMasterAccount!.AccountNumber));
         Assert.Equal(5001, ((CtraderToMt4SlaveAccount)Assert.Single(saved.SlaveAccounts!)).AccountNumber);
         Assert.Equal("XAUUSD", Assert.Single(saved.Symbols!, symbol => symbol.IsSelected).Name);
@@ -78,19 +78,18 @@ public class ProfileCreatorTests
     [Fact]
     public async Task The_mt5_to_ctrader_creator_replaces_a_modified_profile()
     {
-        using var store = new ProfileStore();
         var stored = new Mt5ToCtraderProfile { Name = "Oslo" };
         stored.Symbols!.Add(new Mt5ToCtraderSymbol { Name = "EURUSD", IsSelected = true });
         await store.Profiles.Add(stored);
-        var listed = Assert.Single(await store.ReadUntil(profiles => profiles.Length == 1));
+        var listed = await store.ReadUntil("Oslo", profile => profile != null);
 
         var creator = new Mt5ToCtraderCreator(store.Profiles);
         creator.Open(new NavigationParameters { { "Profile", listed } });
         ((Mt5ToCtraderProfile)creator.Profile).RelationalMasterAccount!.Port = 12345;
         creator.SaveCommand.Execute();
 
-        var saved = await store.ReadUntil(profiles => profiles.Length == 1 && ((Mt5ToCtraderProfile)profiles[0]).RelationalMasterAccount!.Port == 12345);
-        Assert.Equal(12345, ((Mt5ToCtraderProfile)Assert.Single(saved)).RelationalMasterAccount!.Port);
-        Assert.Equal("EURUSD", Assert.Single(saved[0].Symbols).Name);
+        var saved = Assert.IsType<Mt5ToCtraderProfile>(await store.ReadUntil("Oslo", profile => profile is Mt5ToCtraderProfile { RelationalMasterAccount.Port: 12345 }));
+        Assert.Equal(12345, saved.RelationalMasterAccount!.Port);
+        Assert.Equal("EURUSD", Assert.Single(saved.Symbols!).Name);
     }
 }

@@ -5,8 +5,17 @@ using melveVik.SharedModule.ObservableCollections;
 using Prism.Ioc;
 using ScheduledTasks;
 using Services;
+using Xunit;
 
 namespace melveVik.Tests.Mirroring;
+
+// The module's RegisterTypes tells LiteDB's global mapper to ignore members, which works once per process,
+// and that mapper is not safe while other tests build mappings of the same types: the tests of this
+// collection share one store and run alone.
+[CollectionDefinition(nameof(ProfileStore), DisableParallelization = true)]
+public class ProfileStoreCollection : ICollectionFixture<ProfileStore>
+{
+}
 
 /// <summary>
 /// The profile repositories as the mirroring module registers them, over a LiteDB file in the temp folder.
@@ -27,13 +36,14 @@ public sealed class ProfileStore : IDisposable
 
     public IEntityRepository<IProfile> Profiles { get; }
 
-    // Writes go through the connection's queue, so reads poll until they see them.
-    public async Task<IProfile[]> ReadUntil(Func<IProfile[], bool> done)
+    // Writes go through the connection's queue (and a read may see an older snapshot), so reads poll until
+    // the named profile is as expected.
+    public async Task<IProfile?> ReadUntil(string name, Func<IProfile?, bool> done)
     {
-        var profiles = Array.Empty<IProfile>();
-        for (var i = 0; i < 100 && !done(profiles = (await Profiles.GetAll()).ToArray()); i++)
+        IProfile? profile = null;
+        for (var i = 0; i < 100 && !done(profile = (await Profiles.GetAll()).SingleOrDefault(iProfile => iProfile.Name == name)); i++)
             await Task.Delay(50);
-        return profiles;
+        return profile;
     }
 
     public void Dispose()

@@ -3,13 +3,13 @@ using Xunit;
 
 namespace melveVik.Tests.Mirroring;
 
-public class ProfilesTests
+[Collection(nameof(ProfileStore))]
+public class ProfilesTests(ProfileStore store)
 {
     // The list's duplicate and remove commands: Clone, rename, add, and remove through the module's profile repository.
     [Fact]
     public async Task Duplicated_and_removed_profiles_are_kept_by_the_profile_repository()
     {
-        using var store = new ProfileStore();
         var original = new Mt4ToCtraderProfile { Name = "London" };
         original.RelationalMasterAccount!.Port = 10050;
         await store.Profiles.Add(original);
@@ -18,11 +18,12 @@ public class ProfilesTests
         duplicate.Name = original.Name + " Duplicate";
         await store.Profiles.Add(duplicate);
 
-        var profiles = await store.ReadUntil(profiles => profiles.Length == 2);
-        Assert.Equal(new[] { "London", "London Duplicate" }, profiles.Select(profile => profile.Name).OrderBy(name => name));
-        Assert.All(profiles, profile => Assert.Equal(10050, ((Mt4ToCtraderProfile)profile).RelationalMasterAccount!.Port));
+        var stored = (Mt4ToCtraderProfile?)await store.ReadUntil("London Duplicate", profile => profile != null);
+        Assert.Equal(10050, stored!.RelationalMasterAccount!.Port);
+        Assert.NotNull(await store.ReadUntil("London", profile => profile != null));
 
         await store.Profiles.Remove(original);
-        Assert.Equal("London Duplicate", Assert.Single(await store.ReadUntil(profiles => profiles.Length == 1)).Name);
+        Assert.Null(await store.ReadUntil("London", profile => profile == null));
+        Assert.NotNull(await store.ReadUntil("London Duplicate", profile => profile != null));
     }
 }

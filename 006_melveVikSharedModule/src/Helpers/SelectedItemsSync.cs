@@ -2,7 +2,7 @@
  * Attached property that keeps a list or grid's selected rows and a view model's selection
  * collection the same: SelectedItemsSync.Target="{Binding SelectedAccounts}" on a ListBox or
  * DataGrid. User selection changes are copied into the collection, and the view model's own Add,
- * Remove and Clear on it are copied back into the control's selection.
+ * Remove and Clear on it, and what it holds when bound, are copied back into the control's selection.
  */
 using System.Collections;
 using System.Collections.Specialized;
@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
-namespace melveVik.CtraderAccountsModule.Helpers
+namespace melveVik.SharedModule.Helpers
 {
     public static class SelectedItemsSync
     {
@@ -43,6 +43,7 @@ namespace melveVik.CtraderAccountsModule.Helpers
                 NotifyCollectionChangedEventHandler handler = (_, _) => CopyToControl(selector);
                 selector.SetValue(HandlerProperty, handler);
                 newCollection.CollectionChanged += handler;
+                CopyToControl(selector);
             }
         }
 

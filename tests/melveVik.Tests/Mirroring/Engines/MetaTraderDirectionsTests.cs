@@ -1,0 +1,154 @@
+using System.Net;
+using System.Net.Sockets;
+using melveVik.CtraderAccountsModule.Models;
+using melveVik.MirroringModule.MasterAccounts;
+using melveVik.MirroringModule.Enums;
+using melveVik.MirroringModule.Extensions;
+using melveVik.MirroringModule.Helpers;
+using melveVik.MirroringModule.Models;
+using melveVik.MirroringModule.Profiles;
+using melveVik.MirroringModule.SlaveAccounts;
+using melveVik.MirroringModule.Symbols;
+using MetaTraderTerminal;
+using OpenAPI.Net;
+using Xunit;
+using static melveVik.Tests.Mirroring.Engines.MirroringHarness;
+
+namespace melveVik.Tests.Mirroring.Engines;
+
+// The four MetaTrader directions cannot run end to end on Linux: the app's MetaTrader read loops join
+// lines with Environment.NewLine ("\n" here) and then look for "<keyword>\r\n". These tests run the
+// steps the engines take once a message is understood, through the same classes.
+[Collection(nameof(MirroringHarness))]
+public class MetaTraderDirectionsTests
+{
+    // What Mt4/Mt5ToCtraderEngine.ExecuteOrderOnSlaveAccount does with an order of the master's "orders" reply.
+    [Fact]
+    public async Task A_MetaTrader_master_order_is_placed_on_the_slave_as_the_engines_build_it()
+    {
+        using var harness = await MirroringHarness.Start();
+        var profile = new Mt5ToCtraderProfile { Name = "Mt5" };
+        var slave = new Mt5ToCtraderSlaveAccount { AccountId = SlaveA, Model = harness.Account(SlaveA), VolumeAmount = 2 };
+        var symbol = slave.Model.Symbols.First(item => item.Name == "EURUSD");
+
+        async Task Copy(MetaTraderOrderModel order, bool reverse)
+        {
+            var volume = await slave.GetVolumeInUnits(order.Volume, order.Symbol, symbol, harness.TradingAccounts, null);
+            var request = profile.GetCreateOrderMessage(order, SlaveA, symbol, volume!.Value, reverse);
+            await harness.Api.SendMessage(request, request.PayloadType, false);
+        }
+
+        await Copy(new MetaTraderOrderModel { Ticket = 11, Type = MetaTraderOrderType.BuyStopLimit, Symbol = "EURUSD", Volume = 0.5m, Price = 1.09, StopLimitPrice = 1.0895 }, false);
+        Assert.True(await Until(() => harness.Orders(SlaveA).Length == 1), harness.Server.Describe(SlaveA));
+        var stopLimit = harness.Orders(SlaveA)[0];
+        Assert.Equal((ProtoOAOrderType.StopLimit, ProtoOATradeSide.Buy, 1.09, 50L, 1d, "Mt5|11"),
+            (stopLimit.OrderType, stopLimit.TradeData.TradeSide, stopLimit.StopPrice, stopLimit.SlippageInPoints, Lots(stopLimit.TradeData.Volume), stopLimit.TradeData.Label));
+
+        // Reversed, the master's take profit distance becomes the stop loss and the other way round.
+        await Copy(new MetaTraderOrderModel { Ticket = 12, Type = MetaTraderOrderType.BuyMarket, Symbol = "EURUSD", Volume = 0.5m, Price = 1.085, StopLoss = 1.08, TakeProfit = 1.095 }, true);
+        Assert.True(await Until(() => harness.Positions(SlaveA).Length == 1), harness.Server.Describe(SlaveA));
+        var position = harness.Positions(SlaveA)[0];
+        Assert.Equal((ProtoOATradeSide.Sell, 1.095, 1.08, "Mt5|12"), (position.TradeData.TradeSide, position.StopLoss, position.TakeProfit, position.TradeData.Label));
+    }
+
+    // Mt4ToCtraderEngine / Mt5ToCtraderEngine: the app polls the master EA with "orders" and stops the
+    // profile when the EA closes the connection.
+    [Theory]
+    [InlineData("mt4")]
+    [InlineData("mt5")]
+    public async Task A_MetaTrader_master_profile_stops_itself_when_the_master_EA_goes_away(string platform)
+    {
+        using var harness = await MirroringHarness.Start();
+        using var master = new Terminal(new TerminalSeed { Platform = platform, Role = "master", Port = 0 });
+        master.Start();
+        IProfile profile = platform == "mt4"
+            ? new Mt4ToCtraderProfile
+            {
+                Name = "Mt4 master", RelationalMasterAccount = new Mt4ToCtraderMasterAccount { Port = master.Port },
+                RelationalSlaveAccounts = new() { new Mt4ToCtraderSlaveAccount { AccountId = SlaveA, AccountNumber = harness.Account(SlaveA).Number } }
+            }
+            : new Mt5ToCtraderProfile
+            {
+                Name = "Mt5 master", RelationalMasterAccount = new Mt5ToCtraderMasterAccount { Port = master.Port },
+                RelationalSlaveAccounts = new() { new Mt5ToCtraderSlaveAccount { AccountId = SlaveA, AccountNumber = harness.Account(SlaveA).Number } }
+            };
+
+        Assert.True(await harness.Mirroring.TryStartProfile(profile));
+        await master.WaitForCommandAsync(command => command == "orders", TimeSpan.FromSeconds(5));
+
+        master.Stop();
+        Assert.True(await Until(() => harness.Statuses.Count == 2));
+        Assert.Equal(new[] { ProfileStatus.Running, ProfileStatus.Stopped }, harness.Statuses);
+        Assert.Contains(harness.NotificationMessages, message => message.Contains("Lost the connection with the Master EA"));
+    }
+
+    // CtraderToMt4Engine / CtraderToMt5Engine: a slave EA's hello is answered with the profile name and
+    // a symbols request; a message that is neither is reported and the profile keeps running.
+    [Theory]
+    [InlineData("mt4")]
+    [InlineData("mt5")]
+    public async Task A_slave_EA_is_greeted_and_an_unknown_message_is_reported(string platform)
+    {
+        using var harness = await MirroringHarness.Start();
+        var port = FreePort();
+        var master = harness.Account(Master).Number;
+        IProfile profile = platform == "mt4"
+            ? new CtraderToMt4Profile
+            {
+                Name = "Mt4 slave", Port = port, RelationalMasterAccount = new CtraderToMt4MasterAccount { AccountId = Master, AccountNumber = master },
+                RelationalSlaveAccounts = new() { new CtraderToMt4SlaveAccount { AccountNumber = 777 } },
+                RelationalSymbols = new() { new CtraderToMt4Symbol { Name = "EURUSD", SymbolId = 1, IsSelected = true } }
+            }
+            : new CtraderToMt5Profile
+            {
+                Name = "Mt5 slave", Port = port, RelationalMasterAccount = new CtraderToMt5MasterAccount { AccountId = Master, AccountNumber = master },
+                RelationalSlaveAccounts = new() { new CtraderToMt5SlaveAccount { AccountNumber = 777 } },
+                RelationalSymbols = new() { new CtraderToMt5Symbol { Name = "EURUSD", SymbolId = 1, IsSelected = true } }
+            };
+        Assert.True(await harness.Mirroring.TryStartProfile(profile));
+
+        using var slave = new Terminal(new TerminalSeed { AccountNumber = 777, Platform = platform, Port = port, Symbols = { new SymbolSeed() } });
+        slave.Start();
+        await slave.WaitForCommandAsync(command => command == "0,symbols", TimeSpan.FromSeconds(5));
+        Assert.Equal(profile.Name, slave.ProfileName);
+
+        using (var stranger = new TcpClient())
+        {
+            await stranger.ConnectAsync(IPAddress.Loopback, port);
+            var writer = new StreamWriter(stranger.GetStream());
+            await writer.WriteAsync("hello\r\neof\r\n");
+            await writer.FlushAsync();
+            Assert.True(await Until(() => harness.NotificationMessages.Any(message => message.Contains("invalid message"))));
+        }
+
+        Assert.Equal(ProfileStatus.Running, harness.Mirroring.GetProfileStatus(profile));
+        Assert.True(await harness.Mirroring.TryStopProfile(profile));
+        Assert.True(await Until(() => !slave.IsConnected));
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    // A MetaTrader slave of an Open API master (CtraderToMt4/Mt5Engine) is sized in the lots of the
+    // symbol its EA reported: step 0.1, 0.1 to 5 lots. The master trades 1 lot.
+    [Theory]
+    [InlineData(VolumeType.Multiplier, 0.37, 0.4)]
+    [InlineData(VolumeType.FixedLots, 9, 5)]
+    [InlineData(VolumeType.FixedLots, 0.01, 0.1)]
+    public async Task A_MetaTrader_slave_is_sized_in_the_lots_of_its_symbol(VolumeType volumeType, decimal amount, decimal lots)
+    {
+        var masterSymbol = new SymbolModel { Name = "EURUSD", LotSizeInCents = 10_000_000 };
+        var slaveSymbol = new Mt4ToCtraderSymbol { Name = "EURUSD", MinLot = 0.1m, MaxLot = 5, LotsStep = 0.1m };
+        var slave = new CtraderToMt4SlaveAccount { VolumeType = volumeType, VolumeAmount = amount };
+        using var client = new TcpClient();
+
+        Assert.Equal(lots, await slave.GetVolumeInLots(10_000_000, null, masterSymbol, slaveSymbol, new OpenAPI.TradingAccountsService(null),
+            new MetaTraderAccountServer(0), client));
+    }
+}
