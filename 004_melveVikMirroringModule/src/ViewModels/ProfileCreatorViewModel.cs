@@ -184,7 +184,7 @@ namespace melveVik.MirroringModule.ViewModels
 			}
 
 			// A slave account using manual mapping must have a non-empty mapping file path.
-			if (this.Profile.SlaveAccounts.Any(iSlave => iSlave.SymbolMappingType == SymbolMappingType.Manual && string.IsNullOrEmpty(iSlave.SymbolMappingFilePath)))
+			if (this.SlaveAccounts.Any(iSlave => iSlave.SymbolMappingType == SymbolMappingType.Manual && string.IsNullOrEmpty(iSlave.SymbolMappingFilePath)))
 			{
 				await DialogCoordinator.ShowMessageAsync(this, "Error", "Some slave account(s) with manual symbol mapping has invalid symbol mapping file", MessageDialogStyle.Affirmative);
 				return;

@@ -491,7 +491,7 @@ namespace melveVik.MirroringModule.ViewModels
         {
             // Notifies a change only when the dialog closes with OK, so bindings re-read the
             // colours then and not on cancel.
-            _dialogService.ShowColumnColorSettingsDialog(ColumnsSettings, "Accounts", dialogResult => 
+            _dialogService.ShowColumnColorSettingsDialog(ColumnsSettings, "Profiles", dialogResult => 
             {
                 if (dialogResult.Result == ButtonResult.OK)
                 {
