@@ -11,7 +11,6 @@ namespace ControlzEx.Theming
         {
             Name = baseColorScheme + "." + colorScheme;
             BaseColorScheme = baseColorScheme;
-            ColorScheme = colorScheme;
             bool dark = baseColorScheme == ThemeManager.BaseColorDark;
             ShowcaseBrush = Freeze(new SolidColorBrush(accent));
             Resources = new ResourceDictionary
@@ -28,8 +27,6 @@ namespace ControlzEx.Theming
 
         public string BaseColorScheme { get; }
 
-        public string ColorScheme { get; }
-
         public Brush ShowcaseBrush { get; }
 
         public ResourceDictionary Resources { get; }
@@ -43,8 +40,8 @@ namespace ControlzEx.Theming
 
     public class ThemeManager
     {
-        public const string BaseColorLight = "Light";
-        public const string BaseColorDark = "Dark";
+        internal const string BaseColorLight = "Light";
+        internal const string BaseColorDark = "Dark";
 
         private static readonly (string Name, Color Color)[] Accents =
         {

@@ -34,9 +34,9 @@ public class Terminal : IDisposable
         Equity = seed.Equity ?? seed.Balance;
     }
 
-    public TerminalSeed Seed { get; }
+    private TerminalSeed Seed { get; }
 
-    public bool IsMt5 => Seed.Platform.Equals("mt5", StringComparison.OrdinalIgnoreCase);
+    private bool IsMt5 => Seed.Platform.Equals("mt5", StringComparison.OrdinalIgnoreCase);
 
     public bool IsMaster => Seed.Role.Equals("master", StringComparison.OrdinalIgnoreCase);
 
@@ -60,13 +60,13 @@ public class Terminal : IDisposable
     }
 
     /// <summary>Every line received from the app, in order (recorded after it was handled and answered).</summary>
-    public IReadOnlyList<string> ReceivedCommands
+    private IReadOnlyList<string> ReceivedCommands
     {
         get { lock (_lock) return _received.ToArray(); }
     }
 
     /// <summary>Raised with each line received from the app, after it was handled and answered.</summary>
-    public event Action<string> CommandReceived;
+    private event Action<string> CommandReceived;
 
     public event Action<string> Log;
 
@@ -101,11 +101,10 @@ public class Terminal : IDisposable
     public void Dispose() => Stop();
 
     /// <summary>
-    /// Waits for a received line that matches, looking also at lines received earlier from index
-    /// fromIndex on (pass ReceivedCommands.Count taken before the action to see only newer ones).
+    /// Waits for a received line that matches, looking also at the lines received earlier.
     /// Throws TimeoutException.
     /// </summary>
-    public async Task<string> WaitForCommandAsync(Func<string, bool> match, TimeSpan timeout, int fromIndex = 0)
+    public async Task<string> WaitForCommandAsync(Func<string, bool> match, TimeSpan timeout)
     {
         var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         void Handler(string command)
@@ -116,7 +115,7 @@ public class Terminal : IDisposable
         CommandReceived += Handler;
         try
         {
-            var earlier = ReceivedCommands.Skip(fromIndex).FirstOrDefault(match);
+            var earlier = ReceivedCommands.FirstOrDefault(match);
             return earlier ?? await completion.Task.WaitAsync(timeout);
         }
         finally

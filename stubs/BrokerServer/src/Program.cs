@@ -28,9 +28,8 @@
  *   amend <account> <orderId> <price> [lots|-] [sl|-] [tp|-]           change a pending order ("-" keeps the value)
  *   cancel <account> <orderId>                                         cancel a pending order
  *   close <account> <positionId> [lots]                                close fully or partially
- *   price <symbol> <bid> <ask>                                         move a price (triggers orders, stops, spots)
+ *   price <symbol> <bid> <ask>                                         move a price (triggers orders and stops)
  *   list [account]                                                     balances, positions, orders, prices
- *   verbose                                                            toggle printing of every message
  *   help | quit
  */
 using System.Globalization;
@@ -51,7 +50,6 @@ var host = args.Length > 3 ? args[3] : OpenApiSettings.Host;
 using var server = Server.Start(Seed.Load(args[0]), host, livePort, demoPort);
 Console.WriteLine($"Open API stand-in listening on {host}: live {server.LivePort}, demo {server.DemoPort}. Type 'help'.");
 
-var verbose = false;
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -93,16 +91,11 @@ while ((line = Console.ReadLine()) != null)
             case "list":
                 Console.Write(server.Describe(words.Length > 1 ? Long(1) : null));
                 break;
-            case "verbose":
-                verbose = !verbose;
-                server.Log = verbose ? Console.WriteLine : null;
-                Console.WriteLine($"verbose {(verbose ? "on" : "off")}");
-                break;
             case "help":
                 Console.WriteLine("open <account> <symbol> <buy|sell> <lots> [label] | sltp <account> <positionId> <sl|-> <tp|-> |\n" +
                                   "pending <account> <symbol> <limit|stop|stoplimit> <buy|sell> <lots> <price> [sl|-] [tp|-] [label] |\n" +
                                   "amend <account> <orderId> <price> [lots|-] [sl|-] [tp|-] | cancel <account> <orderId> |\n" +
-                                  "close <account> <positionId> [lots] | price <symbol> <bid> <ask> | list [account] | verbose | quit");
+                                  "close <account> <positionId> [lots] | price <symbol> <bid> <ask> | list [account] | quit");
                 break;
             case "quit":
             case "exit":

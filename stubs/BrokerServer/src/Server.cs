@@ -1,7 +1,7 @@
 /*
  * Stand-in for the broker platform's Open API server: listens on a live and a demo loopback port,
  * speaks the length-prefixed ProtoMessage protocol of stubs/OpenAPI.Net, answers the requests of
- * the OpenAPI service stand-in and pushes execution, spot and error events to the connections on
+ * the OpenAPI service stand-in and pushes execution and error events to the connections on
  * which an account is authorized. Trading itself is in Trading.cs.
  */
 using System.Net;
@@ -27,7 +27,7 @@ namespace BrokerServer
         private readonly List<TcpListener> _listeners = new();
         private long _lastId = 100_000;
 
-        public Server(Seed seed)
+        private Server(Seed seed)
         {
             _assets = seed.Assets.Select(asset => new ProtoOAAsset
             {
@@ -81,9 +81,6 @@ namespace BrokerServer
             }
         }
 
-        /// <summary>Receives one line per request handled and per event sent; null for silence.</summary>
-        public Action<string> Log { get; set; }
-
         public int LivePort { get; private set; }
 
         public int DemoPort { get; private set; }
@@ -97,7 +94,7 @@ namespace BrokerServer
             return server;
         }
 
-        public void Stop()
+        public void Dispose()
         {
             _stop.Cancel();
             _listeners.ForEach(listener => listener.Stop());
@@ -107,8 +104,6 @@ namespace BrokerServer
                 _sessions.Clear();
             }
         }
-
-        public void Dispose() => Stop();
 
         private long NextId() => ++_lastId;
 
@@ -173,8 +168,6 @@ namespace BrokerServer
 
         private IMessage Handle(Session session, IMessage message)
         {
-            Log?.Invoke($"<- {(session.IsLive ? "live" : "demo")} {message.Descriptor.Name} {message}");
-
             switch (message)
             {
                 case ProtoOAApplicationAuthReq request:
@@ -255,16 +248,11 @@ namespace BrokerServer
                     reconcile.Order.AddRange(account.Orders.Values);
                     return reconcile;
 
-                case ProtoOASubscribeSpotsReq request:
-                    foreach (var symbol in request.SymbolId.Select(account.FindSymbol).Where(symbol => symbol != null))
-                    {
-                        session.Spots.Add((account.Id, symbol.Id));
-                        session.Send(new ProtoOASpotEvent { CtidTraderAccountId = account.Id, SymbolId = symbol.Id, Bid = symbol.Bid, Ask = symbol.Ask });
-                    }
+                // Spot events are not sent: nothing in the app reads them.
+                case ProtoOASubscribeSpotsReq:
                     return new ProtoOASubscribeSpotsRes { CtidTraderAccountId = account.Id };
 
-                case ProtoOAUnsubscribeSpotsReq request:
-                    foreach (var symbolId in request.SymbolId) session.Spots.Remove((account.Id, symbolId));
+                case ProtoOAUnsubscribeSpotsReq:
                     return new ProtoOAUnsubscribeSpotsRes { CtidTraderAccountId = account.Id };
 
                 case ProtoOADealListReq request:
@@ -328,7 +316,7 @@ namespace BrokerServer
 
             return new ProtoOARefreshTokenRes
             {
-                AccessToken = user.AccessToken, RefreshToken = user.RefreshToken, TokenType = "bearer", ExpiresIn = TokenLifetimeSeconds
+                AccessToken = user.AccessToken, RefreshToken = user.RefreshToken, ExpiresIn = TokenLifetimeSeconds
             };
         }
 
@@ -373,7 +361,6 @@ namespace BrokerServer
         /// <summary>Sends to every connection on which the account is authorized.</summary>
         private void Push(AccountState account, IMessage message)
         {
-            Log?.Invoke($"-> {account.Id} {message.Descriptor.Name} {message}");
             foreach (var session in _sessions.Where(session => session.Accounts.Contains(account.Id))) session.Send(message);
         }
 
@@ -398,8 +385,6 @@ namespace BrokerServer
             public bool IsApplicationAuthorized { get; set; }
 
             public HashSet<long> Accounts { get; } = new();
-
-            public HashSet<(long AccountId, long SymbolId)> Spots { get; } = new();
 
             /// <summary>Serializes at once, so later changes of the message are not sent.</summary>
             public void Send(IMessage message, string clientMsgId = null) =>

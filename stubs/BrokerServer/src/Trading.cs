@@ -110,7 +110,7 @@ namespace BrokerServer
             }
         }
 
-        /// <summary>Sets a symbol's price on every account, then triggers pending orders and stops and sends spots.</summary>
+        /// <summary>Sets a symbol's price on every account, then triggers pending orders and stops.</summary>
         public void SetPrice(string symbolName, double bid, double ask)
         {
             lock (_lock)
@@ -128,10 +128,6 @@ namespace BrokerServer
                     foreach (var position in account.Positions.Values.Where(position => position.TradeData.SymbolId == symbol.Id).ToList())
                         TryStops(account, symbol, position);
                 }
-
-                foreach (var session in _sessions)
-                foreach (var (accountId, _) in session.Spots.Where(spot => spot.SymbolId == symbol.Id))
-                    session.Send(new ProtoOASpotEvent { CtidTraderAccountId = accountId, SymbolId = symbol.Id, Bid = bid, Ask = ask });
             }
         }
 
@@ -532,10 +528,8 @@ namespace BrokerServer
             account.Balance += profit;
             return new ProtoOAClosePositionDetail
             {
-                EntryPrice = position.Price,
                 GrossProfit = profit,
                 Swap = 0,
-                Commission = 0,
                 Balance = account.Balance,
                 QuoteToDepositConversionRate = QuoteToDeposit(account, symbol),
                 ClosedVolume = volume

@@ -11,7 +11,7 @@ namespace MahApps.Metro.Controls.Dialogs
     {
         /// <summary>
         /// Completes with the result of the button pressed (Affirmative, Negative, FirstAuxiliary,
-        /// SecondAuxiliary, as the style offers), or Canceled when the window is closed without one.
+        /// as the style offers), or Canceled when the window is closed without one.
         /// A null owner means Application.Current.MainWindow.
         /// </summary>
         public static Task<MessageDialogResult> ShowMessageAsync(this Window owner, string title, string message,
@@ -24,14 +24,9 @@ namespace MahApps.Metro.Controls.Dialogs
                 buttons.Add((settings.NegativeButtonText, MessageDialogResult.Negative));
             }
 
-            if (style >= MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary)
+            if (style == MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary)
             {
                 buttons.Add((settings.FirstAuxiliaryButtonText, MessageDialogResult.FirstAuxiliary));
-            }
-
-            if (style == MessageDialogStyle.AffirmativeAndNegativeAndDoubleAuxiliary)
-            {
-                buttons.Add((settings.SecondAuxiliaryButtonText, MessageDialogResult.SecondAuxiliary));
             }
 
             var completion = new TaskCompletionSource<MessageDialogResult>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -54,7 +49,7 @@ namespace MahApps.Metro.Controls.Dialogs
             var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             ShowOnDispatcher(owner, title, message, completion, (window, text) =>
             {
-                var input = new TextBox { Text = settings.DefaultText, MinWidth = 300, Margin = new Thickness(0, 0, 0, 12) };
+                var input = new TextBox { MinWidth = 300, Margin = new Thickness(0, 0, 0, 12) };
                 window.Loaded += (_, _) => input.Focus();
                 window.Closed += (_, _) => completion.TrySetResult(null);
                 Button ok = CreateButton(settings.AffirmativeButtonText, () =>

@@ -5,8 +5,7 @@ namespace MahApps.Metro.Controls.Dialogs
     {
         Affirmative = 0,
         AffirmativeAndNegative = 1,
-        AffirmativeAndNegativeAndSingleAuxiliary = 2,
-        AffirmativeAndNegativeAndDoubleAuxiliary = 3
+        AffirmativeAndNegativeAndSingleAuxiliary = 2
     }
 
     public enum MessageDialogResult
@@ -14,8 +13,7 @@ namespace MahApps.Metro.Controls.Dialogs
         Canceled = -1,
         Negative = 0,
         Affirmative = 1,
-        FirstAuxiliary = 2,
-        SecondAuxiliary = 3
+        FirstAuxiliary = 2
     }
 
     public class MetroDialogSettings
@@ -25,11 +23,6 @@ namespace MahApps.Metro.Controls.Dialogs
         public string NegativeButtonText { get; set; } = "Cancel";
 
         public string FirstAuxiliaryButtonText { get; set; } = "Cancel";
-
-        public string SecondAuxiliaryButtonText { get; set; } = "Cancel";
-
-        /// <summary>Initial text of an input dialog.</summary>
-        public string DefaultText { get; set; } = "";
 
         /// <summary>Kept for callers; the stand-in's dialogs do not animate.</summary>
         public bool AnimateShow { get; set; } = true;

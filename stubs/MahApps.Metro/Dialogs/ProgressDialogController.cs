@@ -56,11 +56,7 @@ namespace MahApps.Metro.Controls.Dialogs
             });
         }
 
-        public void SetIndeterminate() => _dispatcher.Invoke(() => _progressBar.IsIndeterminate = true);
-
         public void SetMessage(string message) => _dispatcher.Invoke(() => _message.Text = message);
-
-        public void SetTitle(string title) => _dispatcher.Invoke(() => _window.Title = title);
 
         public void SetCancelable(bool value) =>
             _dispatcher.Invoke(() => _cancelButton.Visibility = value ? Visibility.Visible : Visibility.Collapsed);

@@ -51,14 +51,12 @@ namespace MahApps.Metro.IconPacks
 
     public enum PackIconOcticonsKind
     {
-        None,
         Home,
         Tools
     }
 
     public enum PackIconMaterialKind
     {
-        None,
         Developer,
         MessageText,
         Robot,
@@ -67,19 +65,16 @@ namespace MahApps.Metro.IconPacks
 
     public enum PackIconForkAwesomeKind
     {
-        None,
         Telegram
     }
 
     public enum PackIconEntypoKind
     {
-        None,
         User
     }
 
     public enum PackIconFontAwesomeKind
     {
-        None = 0,
         Copy = 343
     }
 

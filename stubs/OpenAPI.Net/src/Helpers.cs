@@ -19,8 +19,6 @@ namespace OpenAPI.Net.Helpers
     {
         public static double FromMonetary(long value) => value / 100d;
 
-        public static double FromMonetary(double value) => value / 100d;
-
         public static long ToMonetary(double value) => (long)Math.Round(value * 100, MidpointRounding.AwayFromZero);
     }
 

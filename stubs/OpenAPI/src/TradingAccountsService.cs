@@ -91,7 +91,6 @@ namespace OpenAPI
             foreach (var account in _accounts.Values.Where(account => account.IsAuthorized && !account.IsSubscribedToSpots))
             {
                 var request = new ProtoOASubscribeSpotsReq { CtidTraderAccountId = account.Id };
-                request.SymbolId.AddRange(account.Symbols.Select(symbol => symbol.Data.SymbolId));
                 result &= await TrySpotRequest<ProtoOASubscribeSpotsRes>(account, request, true);
             }
 
@@ -114,7 +113,6 @@ namespace OpenAPI
             if (!_accounts.TryGetValue(accountId, out var account) || !account.IsSubscribedToSpots) return true;
 
             var request = new ProtoOAUnsubscribeSpotsReq { CtidTraderAccountId = account.Id };
-            request.SymbolId.AddRange(account.Symbols.Select(symbol => symbol.Data.SymbolId));
             return await TrySpotRequest<ProtoOAUnsubscribeSpotsRes>(account, request, false);
         }
 

@@ -70,7 +70,7 @@ namespace Prism.Commands
     public class DelegateCommand : DelegateCommandBase
     {
         private readonly Action _executeMethod;
-        private Func<bool> _canExecuteMethod;
+        private readonly Func<bool> _canExecuteMethod;
 
         public DelegateCommand(Action executeMethod)
             : this(executeMethod, () => true)
@@ -90,13 +90,6 @@ namespace Prism.Commands
         public DelegateCommand ObservesProperty<T>(Expression<Func<T>> propertyExpression)
         {
             ObservesPropertyInternal(propertyExpression);
-            return this;
-        }
-
-        public DelegateCommand ObservesCanExecute(Expression<Func<bool>> canExecuteExpression)
-        {
-            _canExecuteMethod = canExecuteExpression.Compile();
-            ObservesPropertyInternal(canExecuteExpression);
             return this;
         }
 
@@ -124,12 +117,6 @@ namespace Prism.Commands
         public void Execute(T parameter) => _executeMethod(parameter);
 
         public bool CanExecute(T parameter) => _canExecuteMethod(parameter);
-
-        public DelegateCommand<T> ObservesProperty<TType>(Expression<Func<TType>> propertyExpression)
-        {
-            ObservesPropertyInternal(propertyExpression);
-            return this;
-        }
 
         public DelegateCommand<T> ObservesCanExecute(Expression<Func<bool>> canExecuteExpression)
         {

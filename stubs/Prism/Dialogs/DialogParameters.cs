@@ -8,18 +8,11 @@ namespace Prism.Services.Dialogs
     {
         None = 0,
         OK = 1,
-        Cancel = 2,
-        Abort = 3,
-        Retry = 4,
-        Ignore = 5,
-        Yes = 6,
-        No = 7
+        Cancel = 2
     }
 
     public interface IDialogService
     {
-        void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback);
-
         void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback);
     }
 
@@ -40,11 +33,7 @@ namespace Prism.Services.Dialogs
     {
         void Add(string key, object value);
 
-        bool ContainsKey(string key);
-
         T GetValue<T>(string key);
-
-        bool TryGetValue<T>(string key, out T value);
     }
 
     public class DialogParameters : IDialogParameters
@@ -53,12 +42,10 @@ namespace Prism.Services.Dialogs
 
         public void Add(string key, object value) => _entries.Add(new KeyValuePair<string, object>(key, value));
 
-        public bool ContainsKey(string key) => _entries.Any(entry => entry.Key == key);
-
         /// <summary>The first value under the key, or default(T) when there is none.</summary>
         public T GetValue<T>(string key) => TryGetValue(key, out T value) ? value : default;
 
-        public bool TryGetValue<T>(string key, out T value)
+        private bool TryGetValue<T>(string key, out T value)
         {
             foreach (KeyValuePair<string, object> entry in _entries)
             {
@@ -81,8 +68,6 @@ namespace Prism.Services.Dialogs
     public interface IDialogResult
     {
         ButtonResult Result { get; }
-
-        IDialogParameters Parameters { get; }
     }
 
     public class DialogResult : IDialogResult
@@ -93,18 +78,10 @@ namespace Prism.Services.Dialogs
         }
 
         public DialogResult(ButtonResult result)
-            : this(result, new DialogParameters())
-        {
-        }
-
-        public DialogResult(ButtonResult result, IDialogParameters parameters)
         {
             Result = result;
-            Parameters = parameters;
         }
 
         public ButtonResult Result { get; }
-
-        public IDialogParameters Parameters { get; }
     }
 }

@@ -34,7 +34,7 @@ namespace Prism.Services.Dialogs
         bool? ShowDialog();
     }
 
-    public class DialogService : IDialogService
+    internal class DialogService : IDialogService
     {
         private readonly IContainerProvider _container;
 
@@ -43,18 +43,12 @@ namespace Prism.Services.Dialogs
             _container = container;
         }
 
-        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) =>
-            ShowDialogInternal(name, parameters, callback, false);
-
-        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback) =>
-            ShowDialogInternal(name, parameters, callback, true);
-
         /// <summary>
         /// Resolves the view registered under the name and the IDialogWindow, wires the view's
         /// IDialogAware view model (registered by RegisterDialog or by naming convention), opens it
-        /// with the parameters and hands the window's result (None when closed without one) to the callback.
+        /// with the parameters, shows it modally and hands the window's result (None when closed without one) to the callback.
         /// </summary>
-        private void ShowDialogInternal(string name, IDialogParameters parameters, Action<IDialogResult> callback, bool modal)
+        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback)
         {
             var window = _container.Resolve<IDialogWindow>();
             object content = _container.Resolve(typeof(object), name);
@@ -98,14 +92,7 @@ namespace Prism.Services.Dialogs
                 window.Content = null;
             };
 
-            if (modal)
-            {
-                window.ShowDialog();
-            }
-            else
-            {
-                window.Show();
-            }
+            window.ShowDialog();
         }
     }
 }

@@ -36,33 +36,19 @@ namespace Prism.Events
         }
     }
 
-    public sealed class SubscriptionToken
-    {
-    }
-
     public abstract class EventBase
     {
         private sealed class Subscription
         {
             public Delegate Action;
             public ThreadOption ThreadOption;
-            public Func<object, bool> Filter;
-            public SubscriptionToken Token;
         }
 
         private readonly List<Subscription> _subscriptions = new();
 
-        public SynchronizationContext SynchronizationContext { get; set; }
+        internal SynchronizationContext SynchronizationContext { get; set; }
 
-        public void Unsubscribe(SubscriptionToken token)
-        {
-            lock (_subscriptions)
-            {
-                _subscriptions.RemoveAll(subscription => subscription.Token == token);
-            }
-        }
-
-        protected SubscriptionToken InternalSubscribe(Delegate action, ThreadOption threadOption, Func<object, bool> filter)
+        protected void InternalSubscribe(Delegate action, ThreadOption threadOption)
         {
             if (threadOption == ThreadOption.UIThread && SynchronizationContext == null)
             {
@@ -70,13 +56,10 @@ namespace Prism.Events
                     "To use the UIThread option, the EventAggregator must be created on the UI thread.");
             }
 
-            var subscription = new Subscription { Action = action, ThreadOption = threadOption, Filter = filter, Token = new SubscriptionToken() };
             lock (_subscriptions)
             {
-                _subscriptions.Add(subscription);
+                _subscriptions.Add(new Subscription { Action = action, ThreadOption = threadOption });
             }
-
-            return subscription.Token;
         }
 
         /// <summary>Removes the first subscription whose delegate equals the given one (same target and method).</summary>
@@ -102,11 +85,6 @@ namespace Prism.Events
 
             foreach (Subscription subscription in subscriptions)
             {
-                if (subscription.Filter != null && !subscription.Filter(payload))
-                {
-                    continue;
-                }
-
                 Delegate action = subscription.Action;
                 switch (subscription.ThreadOption)
                 {
@@ -126,15 +104,8 @@ namespace Prism.Events
 
     public class PubSubEvent : EventBase
     {
-        public SubscriptionToken Subscribe(Action action) => Subscribe(action, ThreadOption.PublisherThread);
-
-        public SubscriptionToken Subscribe(Action action, ThreadOption threadOption) => Subscribe(action, threadOption, false);
-
-        public SubscriptionToken Subscribe(Action action, ThreadOption threadOption, bool keepSubscriberReferenceAlive) =>
-            Subscribe(action, threadOption, keepSubscriberReferenceAlive, null);
-
-        public SubscriptionToken Subscribe(Action action, ThreadOption threadOption, bool keepSubscriberReferenceAlive, Func<bool> filter) =>
-            InternalSubscribe(action, threadOption, filter == null ? null : _ => filter());
+        public void Subscribe(Action action, ThreadOption threadOption = ThreadOption.PublisherThread) =>
+            InternalSubscribe(action, threadOption);
 
         public void Unsubscribe(Action subscriber) => InternalUnsubscribe(subscriber);
 
@@ -143,16 +114,8 @@ namespace Prism.Events
 
     public class PubSubEvent<TPayload> : EventBase
     {
-        public SubscriptionToken Subscribe(Action<TPayload> action) => Subscribe(action, ThreadOption.PublisherThread);
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption) => Subscribe(action, threadOption, false);
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption, bool keepSubscriberReferenceAlive) =>
-            Subscribe(action, threadOption, keepSubscriberReferenceAlive, null);
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption, bool keepSubscriberReferenceAlive,
-            Predicate<TPayload> filter) =>
-            InternalSubscribe(action, threadOption, filter == null ? null : payload => filter((TPayload)payload));
+        public void Subscribe(Action<TPayload> action, ThreadOption threadOption = ThreadOption.PublisherThread) =>
+            InternalSubscribe(action, threadOption);
 
         public void Unsubscribe(Action<TPayload> subscriber) => InternalUnsubscribe(subscriber);
 

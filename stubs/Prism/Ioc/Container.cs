@@ -178,11 +178,6 @@ namespace Prism.Ioc
 
     public static class ContainerRegistryExtensions
     {
-        public static IContainerRegistry Register<T>(this IContainerRegistry registry) => registry.Register(typeof(T), typeof(T));
-
-        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom =>
-            registry.Register(typeof(TFrom), typeof(TTo));
-
         public static IContainerRegistry RegisterSingleton<T>(this IContainerRegistry registry) =>
             registry.RegisterSingleton(typeof(T), typeof(T));
 
@@ -196,9 +191,6 @@ namespace Prism.Ioc
         public static IContainerRegistry RegisterForNavigation(this IContainerRegistry registry, Type viewType, string name) =>
             registry.Register(typeof(object), viewType, name);
 
-        public static IContainerRegistry RegisterForNavigation<TView>(this IContainerRegistry registry, string name = null) =>
-            registry.RegisterForNavigation(typeof(TView), name ?? typeof(TView).Name);
-
         public static IContainerRegistry RegisterDialog<TView, TViewModel>(this IContainerRegistry registry, string name = null)
         {
             Prism.Mvvm.ViewModelLocationProvider.Register(typeof(TView), typeof(TViewModel));
@@ -207,8 +199,8 @@ namespace Prism.Ioc
     }
 
     /// <summary>The application's container, for code that XAML creates (view-model wiring, regions).</summary>
-    public static class ContainerLocator
+    internal static class ContainerLocator
     {
-        public static IContainerProvider Container { get; internal set; }
+        public static IContainerProvider Container { get; set; }
     }
 }

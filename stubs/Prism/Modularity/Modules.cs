@@ -14,8 +14,7 @@ namespace Prism.Modularity
 
     public enum InitializationMode
     {
-        WhenAvailable,
-        OnDemand
+        WhenAvailable
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -43,12 +42,10 @@ namespace Prism.Modularity
 
     public interface IModuleCatalog
     {
-        IEnumerable<ModuleInfo> Modules { get; }
-
         IModuleCatalog AddModule(ModuleInfo moduleInfo);
     }
 
-    public class ModuleCatalog : IModuleCatalog
+    internal class ModuleCatalog : IModuleCatalog
     {
         private readonly List<ModuleInfo> _modules = new();
 
@@ -61,26 +58,26 @@ namespace Prism.Modularity
         }
     }
 
-    public class ModuleManager
+    internal class ModuleManager
     {
-        private readonly IModuleCatalog _catalog;
+        private readonly ModuleCatalog _catalog;
         private readonly IContainerExtension _container;
 
-        public ModuleManager(IModuleCatalog catalog, IContainerExtension container)
+        public ModuleManager(ModuleCatalog catalog, IContainerExtension container)
         {
             _catalog = catalog;
             _container = container;
         }
 
         /// <summary>
-        /// Initialises every WhenAvailable module (and the modules it depends on) once, in
+        /// Initialises every module (and the modules it depends on) once, in
         /// dependency order: RegisterTypes, then OnInitialized. Throws on an unknown dependency or a cycle.
         /// </summary>
         public void Run()
         {
             var done = new HashSet<string>();
             var visiting = new HashSet<string>();
-            foreach (ModuleInfo module in _catalog.Modules.Where(m => m.InitializationMode == InitializationMode.WhenAvailable).ToList())
+            foreach (ModuleInfo module in _catalog.Modules.ToList())
             {
                 Initialize(module, done, visiting);
             }

@@ -9,7 +9,7 @@ namespace Prism.Mvvm
         public event PropertyChangedEventHandler? PropertyChanged;
 
         /// <summary>Stores and notifies only when the value differs (EqualityComparer&lt;T&gt;.Default); returns whether it did.</summary>
-        protected virtual bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+        protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
         {
             if (EqualityComparer<T>.Default.Equals(storage, value))
             {
@@ -23,12 +23,7 @@ namespace Prism.Mvvm
 
         protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
-            OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
-        }
-
-        protected virtual void OnPropertyChanged(PropertyChangedEventArgs args)
-        {
-            PropertyChanged?.Invoke(this, args);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

@@ -4,7 +4,7 @@ using Prism.Ioc;
 
 namespace Prism.Mvvm
 {
-    public static class ViewModelLocationProvider
+    internal static class ViewModelLocationProvider
     {
         private static readonly Dictionary<Type, Type> _registered = new();
 

@@ -17,12 +17,10 @@ namespace Prism.Regions
         void RequestNavigate(string regionName, string source, NavigationParameters navigationParameters);
     }
 
-    public interface IRegionCollection : IEnumerable<IRegion>
+    public interface IRegionCollection
     {
         /// <summary>Throws KeyNotFoundException for an unknown name.</summary>
         IRegion this[string regionName] { get; }
-
-        bool ContainsRegionWithName(string regionName);
 
         /// <summary>Adds the region; a later region of the same name replaces the earlier one.</summary>
         void Add(IRegion region);
@@ -35,8 +33,6 @@ namespace Prism.Regions
         IRegionNavigationService NavigationService { get; }
 
         IViewsCollection ActiveViews { get; }
-
-        IViewsCollection Views { get; }
     }
 
     public interface IViewsCollection : IEnumerable<object>
@@ -165,16 +161,6 @@ namespace Prism.Regions
                     _regions[region.Name] = region;
                 }
             }
-
-            public IEnumerator<IRegion> GetEnumerator()
-            {
-                lock (_regions)
-                {
-                    return _regions.Values.ToList().GetEnumerator();
-                }
-            }
-
-            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
     }
 
@@ -200,8 +186,6 @@ namespace Prism.Regions
         public IRegionNavigationService NavigationService { get; }
 
         public IViewsCollection ActiveViews => _activeViews;
-
-        public IViewsCollection Views => new ViewsCollection(_views.Select(entry => entry.View));
 
         internal object FindView(string name, NavigationContext context)
         {
@@ -234,12 +218,7 @@ namespace Prism.Regions
 
         private sealed class ViewsCollection : IViewsCollection
         {
-            public ViewsCollection(IEnumerable<object> items = null)
-            {
-                Items = items?.ToList() ?? new List<object>();
-            }
-
-            public List<object> Items { get; }
+            public List<object> Items { get; } = new();
 
             public bool Contains(object value) => Items.Contains(value);
 
