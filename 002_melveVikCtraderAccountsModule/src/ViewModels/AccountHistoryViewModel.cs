@@ -272,8 +272,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
         }
 
         /// <summary>
-        /// Adds trades to the account's in-memory collection only. Nothing is saved through the
-        /// repository here.
+        /// Adds the trades not yet held to the account's trade collection, then saves the account
+        /// through the repository.
         /// </summary>
         private void InsertRecordsToDatabase(IEnumerable<HistoricalTradeModel> historicalTrades)
         {
@@ -284,6 +284,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
                     Account.Trades.Add(historicalTrade);
                 }
             }
+
+            _accountsRepository.AddOrUpdate(Account);
         }
 
         /// <summary>

@@ -192,9 +192,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
             // The new id is the sum of the existing ids plus one: ids 1, 2 and 3 give 7, and an
             // empty list gives 1.
             var category = new CategoryModel { Name = CategoryName, Id = _categories.Select(e => e.Id).Sum() + 1 };
-            // Contains relies on CategoryModel's equality; on a match an error dialog is shown and
-            // nothing is stored.
-            if (Categories.Contains(category))
+            // A name already held is refused: an error dialog is shown and nothing is stored.
+            if (Categories.Any(iCategory => iCategory.Name == category.Name))
             {
                 await _dialogCoordinator.ShowMessageAsync(this, "Error", "A category with this name already exist");
                 return;
