@@ -53,7 +53,7 @@ namespace melveVik.CtraderAccountsModule.Models
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(Id, Name);
+            return HashCode.Combine(Id, StringComparer.OrdinalIgnoreCase.GetHashCode(Name ?? string.Empty));
         }
 
     }

@@ -57,8 +57,8 @@ namespace melveVik.CtraderAccountsModule.Models
 
         public override int GetHashCode()
         {
-            // Adds 544 to the name's hash code, or yields 544 when Name is null or empty.
-            return 17 + (17 * 31 + (!string.IsNullOrEmpty(Name) ? Name.GetHashCode() : 0));
+            // Adds 544 to the name's case-insensitive hash code, or yields 544 when Name is null or empty.
+            return 17 + (17 * 31 + (!string.IsNullOrEmpty(Name) ? StringComparer.OrdinalIgnoreCase.GetHashCode(Name) : 0));
         }
 
         #endregion

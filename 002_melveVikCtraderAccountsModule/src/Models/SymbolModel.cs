@@ -114,7 +114,7 @@ namespace melveVik.CtraderAccountsModule.Models
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(Name, TradingAccountId);
+            return HashCode.Combine(Id, TradingAccountId);
         }
 
         /// <summary>
@@ -167,6 +167,7 @@ namespace melveVik.CtraderAccountsModule.Models
                 { 
                     ConversionSymbolId = conversionSymbol.Id,
                     DatabaseId = $"{conversionSymbol.Id}_{symbol.Data.SymbolId}_{accountId}",
+                    SymbolDatabaseId = $"{accountId}_{symbol.Data.SymbolId}",
                 }).ToList(),
 
                 BaseAsset = assets.First(asset => asset.Id == symbol.BaseAsset.AssetId),

@@ -40,12 +40,12 @@ namespace melveVik.CtraderAccountsModule.Models
                 return false;
             }
 
-            return AccessToken.Equals(other.AccessToken, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(AccessToken, other.AccessToken, StringComparison.OrdinalIgnoreCase);
         }
 
         public override int GetHashCode()
         {
-            return 17 + 17 * 31 + (!string.IsNullOrEmpty(AccessToken) ? AccessToken.GetHashCode() : 0);
+            return 17 + 17 * 31 + (!string.IsNullOrEmpty(AccessToken) ? StringComparer.OrdinalIgnoreCase.GetHashCode(AccessToken) : 0);
         }
     }
 }

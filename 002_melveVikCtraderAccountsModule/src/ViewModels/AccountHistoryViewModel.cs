@@ -195,7 +195,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
             try
             {
                 var deals = await _apiService.GetDeals(_account.Id, _account.IsLive, startDateTimeOffset, EndDate);
-                if (deals.Any())
+                // Deals that arrive after the user canceled are neither shown nor stored.
+                if (deals.Any() && !_cancellationTokenSource.IsCancellationRequested)
                 {
                     // Deals whose symbol is unknown to the account are dropped. Only trades that
                     // close a position or carry a non-zero closed volume are kept, so an opening

@@ -166,8 +166,9 @@ namespace melveVik.CtraderAccountsModule.ViewModels
         return;
 
       // Collection changes go through the application dispatcher, so the bound collection is
-      // changed on the UI thread.
-      await Application.Current.Dispatcher.InvokeAsync(() => Orders.AddRange(newOrders));
+      // changed on the UI thread; the add checks again there, so an update running alongside
+      // cannot list an order twice.
+      await Application.Current.Dispatcher.InvokeAsync(() => Orders.AddRange(newOrders.Where(iOrder => !Orders.Contains(iOrder)).ToList()));
     }
 
     private bool FilterOrders(object obj)

@@ -133,7 +133,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       if (!newPositions.Any())
         return;
 
-      await Application.Current.Dispatcher.InvokeAsync(() => Positions.AddRange(newPositions));
+      await Application.Current.Dispatcher.InvokeAsync(() => Positions.AddRange(newPositions.Where(iPosition => !Positions.Contains(iPosition)).ToList()));
     }
 
     private bool FilterPositions(object obj)

@@ -188,7 +188,8 @@ public class AccountTransactionsViewModel : ViewModelBase
         {
             var transactionsFromApi = await _apiService.GetCashFlowHistory(_account.Id, _account.IsLive, startDateTimeOffset, EndDate);
 
-            if (transactionsFromApi.Any())
+            // Records that arrive after the user canceled are neither shown nor stored.
+            if (transactionsFromApi.Any() && !_cancellationTokenSource.IsCancellationRequested)
             {
                 // Each API record is mapped to a model tied to the current Account.
                 TransactionModel[] transactions = transactionsFromApi.Select(iTransaction => TransactionFactory.GetTransaction(iTransaction, Account))

@@ -354,13 +354,13 @@ namespace melveVik.CtraderAccountsModule.ViewModels
           {
             if (!tokenSource.Token.IsCancellationRequested)
             {
-              // Each account is removed from the repository, refetched from the platform, given
-              // the new balance and symbols, then added back. Symbols are rebuilt with the
-              // account's own Id and Assets.
-              await this._accountsRepository.Remove(account);
+              // Each account is refetched from the platform and given the new balance and
+              // symbols, then removed from the repository and added back, so a failed fetch leaves
+              // it stored. Symbols are rebuilt with the account's own Id and Assets.
               Account accountModelById = await this._accountsService.GetAccountModelById(account.Id, false, true);
               account.Balance = accountModelById.Balance;
               account.Symbols = accountModelById.Symbols.Select<Symbol, SymbolModel>((Func<Symbol, SymbolModel>) (symbol => SymbolModel.FromSymbol(symbol, account.Id, account.Assets))).ToList<SymbolModel>();
+              await this._accountsRepository.Remove(account);
               await this._accountsRepository.Add(account);
               progress2 += step;
               progress1.Report(progress2);

@@ -82,6 +82,7 @@ public abstract class AddAccountsBaseViewModel : ViewModelBase
     private void ApiCredentialsUpdatedEvent_Handler(ApiCredentialsModel apiCredentialsModel)
     {
         _apiCredentials = apiCredentialsModel;
+        App = new App(_apiCredentials.ClientId, _apiCredentials.Secret, _apiCredentials.RedirectUri);
     }
 
     private async void ProgressDialogController_Canceled(object sender, EventArgs e)

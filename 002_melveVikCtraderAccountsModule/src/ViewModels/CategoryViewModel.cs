@@ -189,9 +189,9 @@ namespace melveVik.CtraderAccountsModule.ViewModels
 
         private async void AddCategory()
         {
-            // The new id is the sum of the existing ids plus one: ids 1, 2 and 3 give 7, and an
-            // empty list gives 1.
-            var category = new CategoryModel { Name = CategoryName, Id = _categories.Select(e => e.Id).Sum() + 1 };
+            // The new id is the largest existing id plus one: ids 1, 2 and 3 give 4, and an empty
+            // list gives 1.
+            var category = new CategoryModel { Name = CategoryName, Id = _categories.Select(e => e.Id).DefaultIfEmpty().Max() + 1 };
             // A name already held is refused: an error dialog is shown and nothing is stored.
             if (Categories.Any(iCategory => iCategory.Name == category.Name))
             {
@@ -360,6 +360,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
                 // displayed list is emptied.
                 await _categoriesRepository.Remove(Categories.ToArray());
                 Categories.Clear();
+                SetSelectedCategoryNames();
             }
         }
     }

@@ -210,6 +210,25 @@ public class AccountsJobsTests
     }
 
     [Fact]
+    public async Task Categories_added_one_after_another_keep_distinct_positive_ids()
+    {
+        using var harness = new AccountsHarness();
+        var categories = new Categories(harness);
+        categories.Open(new NavigationParameters());
+        Assert.True(await AccountsHarness.Until(() => categories.Categories != null));
+
+        for (var i = 1; i <= 32; i++)
+        {
+            categories.CategoryName = "Category " + i;
+            categories.AddCategoryCommand.Execute();
+            Assert.True(await AccountsHarness.Until(() => categories.Categories.Count == i));
+        }
+
+        Assert.All(categories.Categories, category => Assert.True(category.Id > 0));
+        Assert.Equal(32, categories.Categories.Select(category => category.Id).Distinct().Count());
+    }
+
+    [Fact]
     public async Task The_account_pickers_offer_active_accounts_and_symbols_and_publish_the_choice()
     {
         using var harness = new AccountsHarness();
@@ -344,6 +363,21 @@ public class AccountsJobsTests
         Assert.False(stored.Single(account => account.Id == AccountsHarness.DemoAccountId).IsActive);
         Assert.True(stored.Single(account => account.Id == AccountsHarness.LiveAccountId).IsActive);
         await harness.ServiceManager.StopServices();
+    }
+}
+
+public class AccountModelsTests
+{
+    [Fact]
+    public void Models_equal_under_Equals_find_each_other_in_a_hash_set_and_an_unset_token_compares_unequal()
+    {
+        Assert.Equal(new[] { true, true, true }, new[]
+        {
+            new HashSet<AssetModel> { new() { Id = 2, TradingAccountId = 5001, Name = "USD" } }.Contains(new AssetModel { Id = 2, TradingAccountId = 5001, Name = "usd" }),
+            new HashSet<SymbolModel> { new() { Id = 1, TradingAccountId = 5001, Name = "EURUSD" } }.Contains(new SymbolModel { Id = 1, TradingAccountId = 5001 }),
+            new HashSet<BrokerModel> { new() { Name = "Loopback Broker" } }.Contains(new BrokerModel { Name = "loopback broker" })
+        });
+        Assert.False(new TokenModel().Equals(new TokenModel { AccessToken = AccountsHarness.AccessToken }));
     }
 }
 
