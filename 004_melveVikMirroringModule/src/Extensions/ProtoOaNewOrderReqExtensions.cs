@@ -111,7 +111,9 @@ public static class ProtoOaNewOrderReqExtensions
 
         if (orderReq.OrderType == ProtoOAOrderType.Market || orderReq.OrderType == ProtoOAOrderType.MarketRange)
         {
-            if (copyStopLoss)
+            // The mapping's flags gate the copy's levels, so with reverse the master's stop loss
+            // needs the take profit flag and its take profit the stop loss flag.
+            if (reverse ? copyTakeProfit : copyStopLoss)
             {
                 if (order.StopLoss != null)
                 {
@@ -134,7 +136,7 @@ public static class ProtoOaNewOrderReqExtensions
 
             // Take profit is handled the same way; with reverse, the master's take profit distance
             // becomes the copy's stop loss distance.
-            if (copyTakeProfit)
+            if (reverse ? copyStopLoss : copyTakeProfit)
             {
                 if (order.TakeProfit != null)
                 {

@@ -74,7 +74,7 @@ public static class SlaveAccountExtensions
         // filled limit order needs CopyMarketOrders, not CopyLimitOrders. Because && binds tighter
         // than ||, each kind is paired with its own switch.
         return
-            (order.IsPosition() || order.OrderStatus == ProtoOAOrderStatus.OrderStatusFilled) && account.CopyMarketOrders ||
+            (order.IsPosition() || order.OrderStatus == ProtoOAOrderStatus.OrderStatusFilled) ? account.CopyMarketOrders :
             order.OrderType == ProtoOAOrderType.Limit && account.CopyLimitOrders ||
             order.OrderType == ProtoOAOrderType.Stop && account.CopyStopOrders ||
             order.OrderType == ProtoOAOrderType.StopLimit && account.CopyStopLimitOrders;

@@ -112,7 +112,7 @@ public abstract class ProfileBase : BindableBase, IProfile, IEquatable<IProfile>
 
     /// <summary>
     /// The added constant never varies, so the hash depends only on Name ignoring case, as Equals
-    /// requires.
+    /// requires; a profile with no name yet hashes as an empty name.
     /// </summary>
-    public override int GetHashCode() => 17 + (17 * 31) + StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
+    public override int GetHashCode() => 17 + (17 * 31) + StringComparer.OrdinalIgnoreCase.GetHashCode(Name ?? string.Empty);
 }

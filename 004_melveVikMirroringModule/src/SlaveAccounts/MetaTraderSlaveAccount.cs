@@ -45,8 +45,8 @@ namespace melveVik.MirroringModule.SlaveAccounts
 
         /// <summary>
         /// Overwrites Balance and Equity with the terminal's reply. When the client is not
-        /// connected it returns before that assignment, so both keep their old values. When no
-        /// reply arrives within five seconds, both are set to zero.
+        /// connected, or when no reply arrives within five seconds, it returns before that
+        /// assignment, so both keep their old values.
         /// </summary>
         public async Task UpdateBalanceAndEquity(MetaTraderAccountServer mt4AccountServer, TcpClient accountClient)
         {
@@ -108,6 +108,11 @@ namespace melveVik.MirroringModule.SlaveAccounts
                 // Detaching in finally also covers the early return and any exception from
                 // SendMessage.
                 mt4AccountServer.OnMessageReceivedEvent -= MessageReceived;
+            }
+
+            if (!value.isResponseReceived)
+            {
+                return;
             }
 
             Equity = value.equity;

@@ -300,8 +300,8 @@ namespace melveVik.MirroringModule.SlaveAccounts
         }
 
         /// <summary>
-        /// With ReverseTrading, a lead Buy is checked against CopySell and a Sell against CopyBuy.
-        /// When that check fails, control falls through to the direct check below.
+        /// With ReverseTrading, a lead Buy is checked against CopySell and a Sell against CopyBuy,
+        /// the side the copy trades; otherwise each side is checked against its own switch.
         /// </summary>
         public bool IsOrderTradeSideValid(ProtoOATradeSide tradeSide)
         {
@@ -312,6 +312,8 @@ namespace melveVik.MirroringModule.SlaveAccounts
                     case ProtoOATradeSide.Buy when CopySell:
                     case ProtoOATradeSide.Sell when CopyBuy:
                         return true;
+                    default:
+                        return false;
                 }
             }
 

@@ -45,6 +45,7 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
     /// </summary>
     private bool _isInMassSelection;
     private IProfile? _profile;
+    private long? _masterAccountId;
     private IEnumerable<OrderType>? _orderTypes;
     private string? _searchText;
 
@@ -113,7 +114,8 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
 
         // The leader account id is left out of the candidates; when none is passed, every active
         // account is listed.
-        if (NavigationContext.Parameters["ProfileMasterAccountId"] is long accountId)
+        _masterAccountId = NavigationContext.Parameters["ProfileMasterAccountId"] as long?;
+        if (_masterAccountId is long accountId)
         {
             await LoadAccounts(accountId);
         }
@@ -121,6 +123,9 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
         {
             await LoadAccounts(Array.Empty<long>());
         }
+
+        // Unloaded may have run while the accounts were read.
+        if (_profile is null) return;
 
         // This runs after loading so that passed followers can replace their freshly built
         // counterparts at the same position.
@@ -162,8 +167,8 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
 
     private async void AccountsUpdatedEvent_Handler(AccountsUpdatedEventArgs args)
     {
-        // Reloads with no ids excluded, carrying selections over by account id.
-        await LoadAccounts();
+        // Reloads without the leader account, carrying selections over by account id.
+        await LoadAccounts(_masterAccountId is long accountId ? new[] { accountId } : Array.Empty<long>());
     }
 
     private void AccountsRemovedEvent_Handler(IEnumerable<AccountModel> accounts)
@@ -189,6 +194,7 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
     {
         // Rebuilds the list without the given account. For example, account 7 disappears from the
         // candidates and its selection is lost.
+        _masterAccountId = account.Id;
         await LoadAccounts(account.Id);
     }
 
@@ -263,6 +269,9 @@ public class CtraderSlaveAccountSelectionViewModel : SlaveAccountSelectionViewMo
                                   };
                               });
         }, TaskContinuationOptions.OnlyOnRanToCompletion);
+
+        // Unloaded may have run while the repository was read; the cleared list stays empty.
+        if (_profile is null) return;
 
         // Old instances are kept only to copy IsSelected onto the new wrapper with the same
         // AccountId. Other per-account settings are not carried over, and selections of accounts

@@ -148,11 +148,11 @@ namespace melveVik.MirroringModule.ViewModels
 			}
 
             // The comparison is case-sensitive, so renaming "Alpha" to "alpha" still prompts; only
-            // an explicit Negative answer stops the save.
+            // an explicit Affirmative answer lets the save go on.
             if (_isModifying && this._modifyingProfileName != this.Profile.Name)
             {
                 var result = await DialogCoordinator.ShowMessageAsync(this, "Warning", "Changing profile name causes the profile to not recognize and track its current open positions/orders on slave accounts, if the profile has no open positions/orders on slave accounts then there will be no issue, are you sure you want to continue?", MessageDialogStyle.AffirmativeAndNegative, new MetroDialogSettings() { AffirmativeButtonText = "I'm sure, continue", NegativeButtonText = "Cancel" });
-                if (result == MessageDialogResult.Negative)
+                if (result != MessageDialogResult.Affirmative)
                     return;
             }
 

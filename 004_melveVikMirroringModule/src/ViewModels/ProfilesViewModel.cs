@@ -415,8 +415,8 @@ namespace melveVik.MirroringModule.ViewModels
         {
             MessageDialogResult result = await _dialogCoordinator.ShowMessageAsync(this, "Confirmation", "Are you sure that you want to remove the selected mirroring profile(s)?", MessageDialogStyle.AffirmativeAndNegative);
 
-            // Only an explicit Negative result cancels; any other result goes on to remove.
-            if (result == MessageDialogResult.Negative)
+            // Only an explicit Affirmative result goes on to remove; any other result cancels.
+            if (result != MessageDialogResult.Affirmative)
             {
                 return;
             }

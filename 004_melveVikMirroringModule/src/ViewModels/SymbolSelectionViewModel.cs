@@ -33,6 +33,7 @@ namespace melveVik.MirroringModule.ViewModels
         /// </summary>
         private ICollectionView? _symbolsCollectionView;
         private ObservableCollection<ISymbol>? _symbols;
+        private ObservableCollectionWithChange<ISymbol>? _sourceSymbols;
         private bool _isSelected;
         private string? _searchText;
 
@@ -88,6 +89,7 @@ namespace melveVik.MirroringModule.ViewModels
                     // Symbols have changed from when this view has been created
                     // So, the view needs to track for changes
                     symbolsWithChange.OnChanged += Symbols_OnChanged;
+                    _sourceSymbols = symbolsWithChange;
 
                     // Bindings use this local copy, and changes in the source reach it only
                     // through Symbols_OnChanged.
@@ -108,6 +110,9 @@ namespace melveVik.MirroringModule.ViewModels
         protected override void Unloaded()
         {
             _eventAggregator.GetEvent<SymbolSearchEvent>().Unsubscribe(SearchEvent_Handler);
+            if (_sourceSymbols != null)
+                _sourceSymbols.OnChanged -= Symbols_OnChanged;
+            _sourceSymbols = null;
             Symbols = null;
             SearchText = null;
             _symbolsCollectionView = null;

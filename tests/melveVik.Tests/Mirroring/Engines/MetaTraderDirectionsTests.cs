@@ -9,6 +9,7 @@ using melveVik.MirroringModule.Models;
 using melveVik.MirroringModule.Profiles;
 using melveVik.MirroringModule.SlaveAccounts;
 using melveVik.MirroringModule.Symbols;
+using melveVik.MirroringModule.SymbolMappings;
 using MetaTraderTerminal;
 using OpenAPI.Net;
 using Xunit;
@@ -49,6 +50,41 @@ public class MetaTraderDirectionsTests
         Assert.True(await Until(() => harness.Positions(SlaveA).Length == 1), harness.Server.Describe(SlaveA));
         var position = harness.Positions(SlaveA)[0];
         Assert.Equal((ProtoOATradeSide.Sell, 1.095, 1.08, "Mt5|12"), (position.TradeData.TradeSide, position.StopLoss, position.TakeProfit, position.TradeData.Label));
+    }
+
+    // A mapping that copies the take profit but not the stop loss gates the copy's levels, also when reversed.
+    [Fact]
+    public void A_mapping_gates_the_levels_of_the_reversed_copy()
+    {
+        var order = new MetaTraderOrderModel { Ticket = 13, Type = MetaTraderOrderType.BuyMarket, Symbol = "EURUSD", Volume = 0.5m, Price = 1.085, StopLoss = 1.08, TakeProfit = 1.095 };
+        var request = new Mt5ToCtraderProfile { Name = "Mt5" }.GetCreateOrderMessage(order, SlaveA, new SymbolModel { Name = "EURUSD", Digits = 5 }, 50_000, true,
+            new CtraderSymbolMapping { CopyStopLoss = false, CopyTakeProfit = true });
+        Assert.Equal((false, true, 500L), (request.HasRelativeStopLoss, request.HasRelativeTakeProfit, request.RelativeTakeProfit));
+    }
+
+    // The engines' filters: a filled limit order is a market copy, and a reversed copy is checked against the side it trades.
+    [Fact]
+    public void A_slave_copies_only_the_kinds_and_sides_it_allows()
+    {
+        var slave = new CtraderToMt4SlaveAccount { CopyMarketOrders = false, CopyLimitOrders = true, CopySell = false, ReverseTrading = true };
+        Assert.False(slave.IsOrderTypeValid(new ProtoOAOrder { OrderType = ProtoOAOrderType.Limit, OrderStatus = ProtoOAOrderStatus.OrderStatusFilled }));
+        Assert.False(slave.IsOrderTradeSideValid(ProtoOATradeSide.Buy));
+    }
+
+    // CtraderToMt4/Mt5Engine compare a slave's equity with its minimum after UpdateBalanceAndEquity; a terminal that does not answer leaves the known values.
+    [Fact]
+    public async Task A_silent_terminal_leaves_the_known_balance_and_equity()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var terminal = await listener.AcceptTcpClientAsync();
+        var slave = new CtraderToMt4SlaveAccount { Balance = 1000, Equity = 900 };
+
+        await slave.UpdateBalanceAndEquity(new MetaTraderAccountServer(0), client);
+        listener.Stop();
+        Assert.Equal((1000m, 900m), (slave.Balance, slave.Equity));
     }
 
     // Mt4ToCtraderEngine / Mt5ToCtraderEngine: the app polls the master EA with "orders" and stops the
