@@ -120,8 +120,10 @@ namespace melveVik.MirroringModule.Engines
             }
             catch (System.Net.Sockets.SocketException ex)
             {
-                // A socket failure is rethrown as InvalidOperationException carrying a message for
-                // the user, with the socket error kept as the inner exception.
+                // A socket failure stops the engine again and is rethrown as
+                // InvalidOperationException carrying a message for the user, with the socket error
+                // kept as the inner exception.
+                await TryStop();
                 throw new InvalidOperationException($"Connection attempt to Master EA failed, please first" +
                                            $" run the Master EA on your MetaTrader 4 terminal then try to start a" +
                                            $" MetaTrader 4 to cTrader mirroring profile", ex);
@@ -324,27 +326,34 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         private async void Listener_OnOrdersClosed(object sender, MetaTraderOrderModel[] orders)
         {
-            foreach (MetaTraderOrderModel order in orders)
+            try
             {
-                Mt4ToCtraderSymbol copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol
-                    => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
-
-                if (copySymbol == null || !copySymbol.IsSelected)
-                    continue;
-
-                switch (order.Type)
+                foreach (MetaTraderOrderModel order in orders)
                 {
-                    case MetaTraderOrderType.BuyMarket:
-                    case MetaTraderOrderType.SellMarket:
-                        await CloseOrderOnSlaveAccounts(order);
-                        break;
-                    case MetaTraderOrderType.BuyLimit:
-                    case MetaTraderOrderType.SellLimit:
-                    case MetaTraderOrderType.BuyStop:
-                    case MetaTraderOrderType.SellStop:
-                        await CancelOrderOnSlaveAccounts(order);
-                        break;
+                    Mt4ToCtraderSymbol copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol
+                        => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
+
+                    if (copySymbol == null || !copySymbol.IsSelected)
+                        continue;
+
+                    switch (order.Type)
+                    {
+                        case MetaTraderOrderType.BuyMarket:
+                        case MetaTraderOrderType.SellMarket:
+                            await CloseOrderOnSlaveAccounts(order);
+                            break;
+                        case MetaTraderOrderType.BuyLimit:
+                        case MetaTraderOrderType.SellLimit:
+                        case MetaTraderOrderType.BuyStop:
+                        case MetaTraderOrderType.SellStop:
+                            await CancelOrderOnSlaveAccounts(order);
+                            break;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
         }
 
@@ -354,15 +363,22 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         private async void Listener_OnOrdersModified(object sender, MetaTraderOrderModel[] orders)
         {
-            foreach (MetaTraderOrderModel order in orders)
+            try
             {
-                Mt4ToCtraderSymbol copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol
-                    => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
+                foreach (MetaTraderOrderModel order in orders)
+                {
+                    Mt4ToCtraderSymbol copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol
+                        => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
 
-                if (copySymbol == null || !copySymbol.IsSelected)
-                    continue;
+                    if (copySymbol == null || !copySymbol.IsSelected)
+                        continue;
 
-                await ModifyOrderOnSlaveAccounts(order, copySymbol);
+                    await ModifyOrderOnSlaveAccounts(order, copySymbol);
+                }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
         }
 
@@ -372,15 +388,22 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         private async void Listener_OnOrdersOpened(object sender, MetaTraderOrderModel[] orders)
         {
-            foreach (MetaTraderOrderModel order in orders)
+            try
             {
-                Mt4ToCtraderSymbol copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol
-                    => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
+                foreach (MetaTraderOrderModel order in orders)
+                {
+                    Mt4ToCtraderSymbol copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol
+                        => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
 
-                if (copySymbol == null || !copySymbol.IsSelected)
-                    continue;
+                    if (copySymbol == null || !copySymbol.IsSelected)
+                        continue;
 
-                await ExecuteOrderOnSlaveAccounts(order, copySymbol);
+                    await ExecuteOrderOnSlaveAccounts(order, copySymbol);
+                }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
         }
 
@@ -670,10 +693,10 @@ namespace melveVik.MirroringModule.Engines
 
         /// <summary>
         /// Runs the guards in order: min equity, ignore-new-trades, order type, trade side, ticket
-        /// already mirrored, then a mapped symbol that is enabled for trading. After that it
-        /// converts the master volume to slave units and rounds the protection prices. With an
-        /// existing mirror it either does nothing, amends a pending order, or fixes SL/TP, then
-        /// partially closes or tops up. Otherwise it sends a new order.
+        /// already mirrored (unless its mirror is passed in), then a mapped symbol that is enabled
+        /// for trading. After that it converts the master volume to slave units and rounds the
+        /// protection prices. With an existing mirror it either does nothing, amends a pending order,
+        /// or fixes SL/TP, then partially closes or tops up. Otherwise it sends a new order.
         /// </summary>
         private async Task ExecuteOrderOnSlaveAccount(Mt4ToCtraderSlaveAccount slaveAccount,
             MetaTraderOrderModel order, Mt4ToCtraderSymbol copySymbol,
@@ -691,7 +714,7 @@ namespace melveVik.MirroringModule.Engines
             if (!slaveAccount.IsOrderTradeSideValid(order.TradeSide))
                 return;
 
-            if (slaveAccount.MirrorOrders.ContainsKey(order.Ticket))
+            if (mirrorOrder == null && slaveAccount.MirrorOrders.ContainsKey(order.Ticket))
                 return;
 
             // An empty result means the copied symbol has no slave counterpart, and the order is
@@ -754,9 +777,9 @@ namespace melveVik.MirroringModule.Engines
                 if (volume == mirrorOrder.SlaveOrder.Volume)
                     return;
 
-                // The extra amount above the existing slave volume goes through GetVolumeInUnits
-                // again. A null result stops the top-up.
-                volume = await slaveAccount.GetVolumeInUnits(volume.Value - mirrorOrder.SlaveOrder.Volume, order.Symbol, slaveSymbol, _accountsService, _client);
+                // Only the extra amount above the existing slave volume, already in units, is
+                // sent as the top-up.
+                volume = volume.Value - mirrorOrder.SlaveOrder.Volume;
 
                 if (volume == null)
                     return;
@@ -837,7 +860,7 @@ namespace melveVik.MirroringModule.Engines
                     .ToArray();
 
                 slaveAccount.Token = await _profilesRepository.GetAll().ContinueWith(task => task.Result.FirstOrDefault(
-                    profile => profile.UserId == slaveAccount.Model.UserId).Token, TaskContinuationOptions.OnlyOnRanToCompletion);
+                    profile => profile.UserId == slaveAccount.Model.UserId)?.Token, TaskContinuationOptions.OnlyOnRanToCompletion);
 
                 if (slaveAccount.Token == null)
                 {
@@ -949,7 +972,7 @@ namespace melveVik.MirroringModule.Engines
             if (!slaveAccount.MirrorOrders.TryGetValue(labelInfo.Id, out MetaTraderToCtraderMirrorOrderModel mirrorOrder))
 
                 mirrorOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder =>
-                    iOrder.SlaveOrder.PositionId == executionEvent.GetId());
+                    iOrder.SlaveOrder?.PositionId == executionEvent.GetId());
 
             if (mirrorOrder == null)
                 return;
@@ -1144,9 +1167,9 @@ namespace melveVik.MirroringModule.Engines
         private System.Timers.Timer _minEquityCheckerTimer;
         /// <summary>
         /// For each slave below its minimum, it sets IsMinEquityReached, which the open, modify and
-        /// snapshot-sync paths check. It then closes market positions, cancels every other mirrored
-        /// order, and reports the account through OnError. The timer is started again in finally,
-        /// but only while the engine runs.
+        /// snapshot-sync paths check. It then closes positions, cancels every other mirrored order,
+        /// and reports the account through OnError. A failure is passed to OnException. The timer
+        /// is started again in finally, but only while the engine runs.
         /// </summary>
         private async void MinEquityCheckerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -1157,8 +1180,9 @@ namespace melveVik.MirroringModule.Engines
             {
                 foreach ((_, Mt4ToCtraderSlaveAccount slaveAccount) in _slaveAccounts)
                 {
-                    // A MinEquity of zero turns the check off for that slave.
-                    if (slaveAccount.MinEquity == decimal.Zero)
+                    // A MinEquity of zero turns the check off for that slave, and a slave already
+                    // handled is not handled again.
+                    if (slaveAccount.MinEquity == decimal.Zero || slaveAccount.IsMinEquityReached)
                         continue;
 
                     await slaveAccount.UpdateBalanceAndEquity(_accountsService);
@@ -1172,7 +1196,14 @@ namespace melveVik.MirroringModule.Engines
 
                     foreach ((long _, MetaTraderToCtraderMirrorOrderModel mirrorOrder) in slaveAccount.MirrorOrders)
                     {
-                        switch (mirrorOrder.SlaveOrder.Type)
+                        // A mirror whose order was just sent waits for its slave order first.
+                        await WaitForSlaveOrder(mirrorOrder);
+
+                        if (mirrorOrder.SlaveOrder == null)
+                            continue;
+
+                        // A position is closed whatever order type it came from.
+                        switch (mirrorOrder.SlaveOrder.IsPosition ? ProtoOAOrderType.Market : mirrorOrder.SlaveOrder.Type)
                         {
                             case ProtoOAOrderType.Market:
                             case ProtoOAOrderType.MarketRange:
@@ -1197,6 +1228,10 @@ namespace melveVik.MirroringModule.Engines
 
                     OnError?.Invoke(this, messageBuilder.ToString());
                 }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
             finally
             {

@@ -138,7 +138,7 @@ namespace melveVik.MirroringModule.Engines
             // executionEvent.GetId().
             if ((slaveAccount.MirrorOrders.TryGetValue(labelInfo.Id, out var ctraderOrder) == false))
             {
-                ctraderOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder => iOrder.SlaveOrder.PositionId == executionEvent.GetId());
+                ctraderOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder => iOrder.SlaveOrder?.PositionId == executionEvent.GetId());
             }
 
             if (ctraderOrder == null)
@@ -225,12 +225,14 @@ namespace melveVik.MirroringModule.Engines
 
             try
             {
-                // A socket failure is rethrown as InvalidOperationException with a message for the
-                // user and the original as the inner exception.
+                // A socket failure stops the engine again and is rethrown as
+                // InvalidOperationException with a message for the user and the original as the
+                // inner exception.
                 await _client.ConnectAsync();
             }
             catch (System.Net.Sockets.SocketException ex)
             {
+                await TryStop();
                 throw new InvalidOperationException("Connection attempt to Master EA failed, please first run the Master EA on your MetaTrader terminal then try to start a MetaTrader to cTrader mirroring profile", ex);
             }
 
@@ -456,32 +458,39 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         private async void Listener_OnOrdersClosed(object sender, MetaTraderOrderModel[] orders)
         {
-            foreach (var order in orders)
+            try
             {
-                var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
-                if (copySymbol == null || copySymbol.IsSelected == false)
+                foreach (var order in orders)
                 {
-                    continue;
+                    var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
+                    if (copySymbol == null || copySymbol.IsSelected == false)
+                    {
+                        continue;
+                    }
+
+                    switch (order.Type)
+                    {
+                        case Enums.MetaTraderOrderType.BuyMarket:
+                        case Enums.MetaTraderOrderType.SellMarket:
+
+                            await CloseOrderOnSlaveAccounts(order);
+                            break;
+
+                        case Enums.MetaTraderOrderType.BuyLimit:
+                        case Enums.MetaTraderOrderType.SellLimit:
+                        case Enums.MetaTraderOrderType.BuyStop:
+                        case Enums.MetaTraderOrderType.SellStop:
+                        case Enums.MetaTraderOrderType.BuyStopLimit:
+                        case Enums.MetaTraderOrderType.SellStopLimit:
+
+                            await CancelOrderOnSlaveAccounts(order);
+                            break;
+                    }
                 }
-
-                switch (order.Type)
-                {
-                    case Enums.MetaTraderOrderType.BuyMarket:
-                    case Enums.MetaTraderOrderType.SellMarket:
-
-                        await CloseOrderOnSlaveAccounts(order);
-                        break;
-
-                    case Enums.MetaTraderOrderType.BuyLimit:
-                    case Enums.MetaTraderOrderType.SellLimit:
-                    case Enums.MetaTraderOrderType.BuyStop:
-                    case Enums.MetaTraderOrderType.SellStop:
-                    case Enums.MetaTraderOrderType.BuyStopLimit:
-                    case Enums.MetaTraderOrderType.SellStopLimit:
-
-                        await CancelOrderOnSlaveAccounts(order);
-                        break;
-                }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
         }
 
@@ -491,15 +500,22 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         private async void Listener_OnOrdersModified(object sender, MetaTraderOrderModel[] orders)
         {
-            foreach (var order in orders)
+            try
             {
-                var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
-                if (copySymbol == null || copySymbol.IsSelected == false)
+                foreach (var order in orders)
                 {
-                    continue;
-                }
+                    var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
+                    if (copySymbol == null || copySymbol.IsSelected == false)
+                    {
+                        continue;
+                    }
 
-                await ModifyOrderOnSlaveAccounts(order, copySymbol);
+                    await ModifyOrderOnSlaveAccounts(order, copySymbol);
+                }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
         }
 
@@ -509,15 +525,22 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         private async void Listener_OnOrdersOpened(object sender, MetaTraderOrderModel[] orders)
         {
-            foreach (var order in orders)
+            try
             {
-                var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
-                if (copySymbol == null || copySymbol.IsSelected == false)
+                foreach (var order in orders)
                 {
-                    continue;
-                }
+                    var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(order.Symbol, StringComparison.OrdinalIgnoreCase));
+                    if (copySymbol == null || copySymbol.IsSelected == false)
+                    {
+                        continue;
+                    }
 
-                await ExecuteOrderOnSlaveAccounts(order, copySymbol);
+                    await ExecuteOrderOnSlaveAccounts(order, copySymbol);
+                }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
         }
 
@@ -824,8 +847,9 @@ namespace melveVik.MirroringModule.Engines
         /// <summary>
         /// Opens the master order on one slave, or reconciles an existing mirror entry. It skips
         /// accounts at their equity limit or set to ignore new trades, order types or sides the
-        /// account doesn't copy, and tickets already in the map. The slave symbol is the mapped
-        /// name, matched ignoring case, and it must be enabled for trading.
+        /// account doesn't copy, and tickets already in the map unless their entry is passed in.
+        /// The slave symbol is the mapped name, matched ignoring case, and it must be enabled for
+        /// trading.
         /// </summary>
         private async Task ExecuteOrderOnSlaveAccount(MirroringModule.SlaveAccounts.Mt5ToCtraderSlaveAccount slaveAccount, 
                                                       MetaTraderOrderModel order, 
@@ -836,7 +860,7 @@ namespace melveVik.MirroringModule.Engines
                 slaveAccount.IgnoreNewTrades == true ||
                 slaveAccount.IsOrderTypeValid(order.Type) == false ||
                 slaveAccount.IsOrderTradeSideValid(order.TradeSide) == false ||
-                slaveAccount.MirrorOrders.ContainsKey(order.Ticket) == true)
+                (mirrorOrder == null && slaveAccount.MirrorOrders.ContainsKey(order.Ticket) == true))
             {
                 return;
             }
@@ -919,9 +943,8 @@ namespace melveVik.MirroringModule.Engines
                     return;
                 }
 
-                // A larger target sends only the extra. The difference is passed through
-                // GetVolumeInUnits again, and a null result sends nothing.
-                orderVolume = await slaveAccount.GetVolumeInUnits((decimal)(orderVolume.Value - mirrorOrder.SlaveOrder.Volume), order.Symbol, slaveSymbol, _accountsService, _client);
+                // A larger target sends only the extra, which is already in units.
+                orderVolume = orderVolume.Value - mirrorOrder.SlaveOrder.Volume;
                 if (orderVolume == null)
                 {
                     return;
@@ -1007,7 +1030,7 @@ namespace melveVik.MirroringModule.Engines
 
                 // The token comes from the stored profile with the same user id as the account
                 // model.
-                slaveAccount.Token = await _profilesRepository.GetAll().ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == slaveAccount.Model.UserId).Token, TaskContinuationOptions.OnlyOnRanToCompletion);
+                slaveAccount.Token = await _profilesRepository.GetAll().ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == slaveAccount.Model.UserId)?.Token, TaskContinuationOptions.OnlyOnRanToCompletion);
                 if (slaveAccount.Token == null)
                 {
                     OnError?.Invoke(this, $"Couldn't get the {slaveAccount.AccountNumber} slave account token from database");
@@ -1238,8 +1261,8 @@ namespace melveVik.MirroringModule.Engines
         /// <summary>
         /// For each slave with a minimum equity set, equity at or below it triggers the stop.
         /// Example: MinEquity 500 and Equity 500 triggers it, while Equity 500.01 does not. The
-        /// account is marked, which blocks opens, modifies and sync, and its market entries are
-        /// closed in full while every other entry is cancelled.
+        /// account is marked, which blocks opens, modifies and sync, and its positions are closed in
+        /// full while every other entry is cancelled. A failure is passed to OnException.
         /// </summary>
         private async void MinEquityCheckerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -1254,7 +1277,8 @@ namespace melveVik.MirroringModule.Engines
                 {
                     // A MinEquity of zero turns the check off for that account.
                     if (slaveAccount.MinEquity > 0) await slaveAccount.UpdateBalanceAndEquity(_accountsService);
-                    if (slaveAccount.MinEquity == 0 || slaveAccount.Equity > slaveAccount.MinEquity)
+                    // An account already marked has been handled and is not handled again.
+                    if (slaveAccount.MinEquity == 0 || slaveAccount.IsMinEquityReached || slaveAccount.Equity > slaveAccount.MinEquity)
                     {
                         continue;
                     }
@@ -1262,7 +1286,16 @@ namespace melveVik.MirroringModule.Engines
                     slaveAccount.IsMinEquityReached = true;
                     foreach (var (_, mirrorOrder) in slaveAccount.MirrorOrders)
                     {
-                        if (mirrorOrder.SlaveOrder.Type == ProtoOAOrderType.Market ||
+                        // An entry whose order was just sent waits for its slave order first.
+                        await WaitForSlaveOrder(mirrorOrder);
+                        if (mirrorOrder.SlaveOrder == null)
+                        {
+                            continue;
+                        }
+
+                        // A position is closed whatever order type it came from.
+                        if (mirrorOrder.SlaveOrder.IsPosition == true ||
+                            mirrorOrder.SlaveOrder.Type == ProtoOAOrderType.Market ||
                             mirrorOrder.SlaveOrder.Type == ProtoOAOrderType.MarketRange)
                         {
                             await ClosePosition(slaveAccount, mirrorOrder.SlaveOrder.Volume, mirrorOrder.SlaveOrder);
@@ -1282,6 +1315,10 @@ namespace melveVik.MirroringModule.Engines
                     // The notice goes out through OnError so the user sees it.
                     OnError?.Invoke(this, notification.ToString());
                 }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
             finally
             {                

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using melveVik.CtraderAccountsModule.Models;
 using melveVik.MirroringModule.MasterAccounts;
+using melveVik.MirroringModule.Engines;
 using melveVik.MirroringModule.Enums;
 using melveVik.MirroringModule.Extensions;
 using melveVik.MirroringModule.Helpers;
@@ -125,6 +127,108 @@ public class MetaTraderDirectionsTests
         Assert.True(await harness.Mirroring.TryStopProfile(profile));
         Assert.True(await Until(() => !slave.IsConnected));
     }
+
+    // Mt4ToCtraderEngine / Mt5ToCtraderEngine.TryStart: a start that fails leaves the engine stopped.
+    [Theory]
+    [InlineData("mt4")]
+    [InlineData("mt5")]
+    public async Task A_MetaTrader_master_profile_that_cannot_start_is_left_stopped(string platform)
+    {
+        using var harness = await MirroringHarness.Start();
+        var (engine, _) = Engine(harness, platform, FreePort());
+        var errors = new List<string>();
+        engine.OnError += (_, error) => errors.Add(error);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(engine.TryStart);
+        Assert.False(engine.IsRunning);
+
+        // A slave account whose user has no stored profile is reported, not thrown.
+        await harness.ProfilesRepository.Remove((await harness.ProfilesRepository.GetAll()).ToArray());
+        Assert.True(await Until(() => !harness.ProfilesRepository.GetAll().Result.Any()));
+        Assert.False(await engine.TryStart());
+        Assert.False(engine.IsRunning);
+        Assert.Contains(errors, error => error.Contains("token"));
+    }
+
+    // The engines' snapshot sync (SyncOpenOrders, run by reflection: the listener does not run here)
+    // tops a slave position that is smaller than the master's up by the difference.
+    [Theory]
+    [InlineData("mt4")]
+    [InlineData("mt5")]
+    public async Task A_slave_position_smaller_than_the_master_is_topped_up_on_sync(string platform)
+    {
+        using var harness = await MirroringHarness.Start();
+        var (engine, slave) = Engine(harness, platform, 0);
+        var positionId = harness.Server.OpenMarket(SlaveA, "EURUSD", ProtoOATradeSide.Buy, 0.4, $"{engine.Profile.Name}|21");
+        var orders = new[] { new MetaTraderOrderModel { Ticket = 21, Type = MetaTraderOrderType.BuyMarket, Symbol = "EURUSD", Volume = 1, Price = 1.085 } };
+
+        await Call(engine, "SetSlaveAccounts");
+        await slave.FillMirrorOrders(engine.Profile, harness.TradingAccounts, orders);
+        await Call(engine, "SyncOpenOrders", slave, orders);
+
+        Assert.True(await Until(() => harness.Positions(SlaveA) is [{ TradeData.Volume: 10_000_000 } position] && position.PositionId == positionId),
+            harness.Server.Describe(SlaveA));
+    }
+
+    // The engines' min-equity check: a slave at its minimum has its mirrored position closed, even when
+    // the position's last event was its protection order, and is reported once.
+    [Theory]
+    [InlineData("mt4")]
+    [InlineData("mt5")]
+    public async Task A_slave_at_its_minimum_equity_has_its_position_closed_and_is_reported_once(string platform)
+    {
+        using var harness = await MirroringHarness.Start();
+        using var master = new Terminal(new TerminalSeed { Platform = platform, Role = "master", Port = 0 });
+        master.Start();
+        var (engine, slave) = Engine(harness, platform, master.Port);
+        slave.MinEquity = 1;
+        var errors = new List<string>();
+        var exceptions = new List<Exception>();
+        engine.OnError += (_, error) => { lock (errors) errors.Add(error); };
+        engine.OnException += (_, exception) => exceptions.Add(exception);
+        Assert.True(await engine.TryStart());
+        using var stop = System.Reactive.Disposables.Disposable.Create(() => engine.TryStop().Wait());
+
+        // Events for the profile's trades arrive while a mirror still waits for its slave order.
+        slave.MirrorOrders[33] = new MetaTraderToCtraderMirrorOrderModel();
+        slave.MirrorOrders[31] = new MetaTraderToCtraderMirrorOrderModel();
+        harness.Server.OpenMarket(SlaveA, "GBPUSD", ProtoOATradeSide.Buy, 0.1, $"{engine.Profile.Name}|34");
+        var positionId = harness.Server.OpenMarket(SlaveA, "EURUSD", ProtoOATradeSide.Buy, 0.5, $"{engine.Profile.Name}|31");
+        harness.Server.SetStopLossTakeProfit(SlaveA, positionId, 1.08, null);
+        Assert.True(await Until(() => slave.MirrorOrders[31].SlaveOrder?.StopLossInPrice == 1.08));
+        slave.MirrorOrders.TryRemove(33, out _);
+        Assert.Empty(exceptions);
+
+        slave.MinEquity = 1_000_000;
+        Assert.True(await Until(() => harness.Positions(SlaveA).All(position => position.PositionId != positionId)), harness.Server.Describe(SlaveA));
+        await Task.Delay(2500);
+        lock (errors) Assert.Single(errors, error => error.Contains("minimum equity"));
+    }
+
+    private static (IEngine Engine, MetaTraderToCtraderSlaveAccount Slave) Engine(MirroringHarness harness, string platform, int port)
+    {
+        if (platform == "mt4")
+        {
+            var slave = new Mt4ToCtraderSlaveAccount { AccountId = SlaveA, AccountNumber = harness.Account(SlaveA).Number };
+            var profile = new Mt4ToCtraderProfile
+            {
+                Name = "Mt4 master", RelationalMasterAccount = new Mt4ToCtraderMasterAccount { Port = port }, RelationalSlaveAccounts = new() { slave },
+                RelationalSymbols = new() { new Mt4ToCtraderSymbol { Name = "EURUSD", IsSelected = true } }
+            };
+            return (new Mt4ToCtraderEngine(profile, harness.AccountsRepository, harness.ProfilesRepository, harness.Api, harness.TradingAccounts), slave);
+        }
+
+        var mt5Slave = new Mt5ToCtraderSlaveAccount { AccountId = SlaveA, AccountNumber = harness.Account(SlaveA).Number };
+        var mt5Profile = new Mt5ToCtraderProfile
+        {
+            Name = "Mt5 master", RelationalMasterAccount = new Mt5ToCtraderMasterAccount { Port = port }, RelationalSlaveAccounts = new() { mt5Slave },
+            RelationalSymbols = new() { new Mt5ToCtraderSymbol { Name = "EURUSD", IsSelected = true } }
+        };
+        return (new Mt5ToCtraderEngine(mt5Profile, harness.AccountsRepository, harness.ProfilesRepository, harness.Api, harness.TradingAccounts), mt5Slave);
+    }
+
+    private static Task Call(object engine, string method, params object[] arguments) =>
+        (Task)engine.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(engine, arguments)!;
 
     private static int FreePort()
     {
