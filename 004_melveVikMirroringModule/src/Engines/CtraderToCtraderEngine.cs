@@ -202,6 +202,13 @@ namespace melveVik.MirroringModule.Engines
             try
             {
                 await TryStop();
+
+                // A restart lets slaves that reached their minimum equity trade again.
+                foreach (var slaveAccount in _profile.RelationalSlaveAccounts)
+                {
+                    slaveAccount.IsMinEquityReached = false;
+                }
+
                 return await TryStart();
             }
             finally
@@ -388,7 +395,8 @@ namespace melveVik.MirroringModule.Engines
 
                 // Fills of an id that is already mirrored add to it. On hedged accounts a position
                 // fill reuses the slave's existing PositionId, so the volume is added to the same
-                // slave position, and any other kind of order is recorded without sending. On
+                // slave position; it waits for the slave's first fill, as the modify path does, and
+                // is skipped if none comes. Any other kind of order is recorded without sending. On
                 // netted accounts the request goes out unchanged. A fill with no existing pair
                 // starts a new one.
                 if (!executionEvent.Order.IsPending())
@@ -399,7 +407,14 @@ namespace melveVik.MirroringModule.Engines
                         {
                             if (executionEvent.Order.IsPosition())
                             {
-                                request.PositionId = mirrorOrder.SlaveOrder!.PositionId;
+                                await WaitForSlaveOrder(mirrorOrder);
+
+                                if (mirrorOrder.SlaveOrder == null)
+                                {
+                                    continue;
+                                }
+
+                                request.PositionId = mirrorOrder.SlaveOrder.PositionId;
                             }
                             else
                             {
@@ -851,7 +866,7 @@ namespace melveVik.MirroringModule.Engines
 
             // The token comes from the profile record whose UserId matches the account's owner.
             _masterAccount.Token = await _profilesRepository.GetAll()
-                                        .ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == _masterAccount.Model.UserId)!.Token,
+                                        .ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == _masterAccount.Model.UserId)?.Token,
                                                       TaskContinuationOptions.OnlyOnRanToCompletion);
 
             if (_masterAccount.Token == null)
@@ -913,7 +928,7 @@ namespace melveVik.MirroringModule.Engines
 
 
                 slaveAccount.Token = await _profilesRepository.GetAll()
-                                         .ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == slaveAccount.Model.UserId)!.Token,
+                                         .ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == slaveAccount.Model.UserId)?.Token,
                                                        TaskContinuationOptions.OnlyOnRanToCompletion);
 
                 if (slaveAccount.Token == null)
@@ -1303,7 +1318,9 @@ namespace melveVik.MirroringModule.Engines
                 GuaranteedStopLoss = order.TradeData.GuaranteedStopLoss
             };
 
-            double? stopLossPrice = order.GetStopLossInPrice(slaveSymbol, slaveAccount.ReverseTrading);
+            (bool slSet, bool tpSet) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
+
+            double? stopLossPrice = !slSet ? null : order.GetStopLossInPrice(slaveSymbol, slaveAccount.ReverseTrading);
 
             if (stopLossPrice.HasValue)
             {
@@ -1315,7 +1332,7 @@ namespace melveVik.MirroringModule.Engines
                 }
             }
 
-            double? takeProfitPrice = order.GetTakeProfitInPrice(slaveSymbol, slaveAccount.ReverseTrading);
+            double? takeProfitPrice = !tpSet ? null : order.GetTakeProfitInPrice(slaveSymbol, slaveAccount.ReverseTrading);
 
             if (takeProfitPrice.HasValue)
             {
@@ -1378,7 +1395,8 @@ namespace melveVik.MirroringModule.Engines
         }
 
         /// <summary>
-        /// Runs once per second while the engine runs. A slave with MinEquity 0 is never checked.
+        /// Runs once per second while the engine runs. A slave with MinEquity 0, or one that has
+        /// already reached it, is not checked.
         /// An equity at or below the minimum marks the slave as reached, closes every mirrored
         /// position, cancels every mirrored pending order and reports it through OnError. Example:
         /// with MinEquity 1000, an equity of 1000 triggers and 1000.01 does not. The reached flag
@@ -1396,7 +1414,7 @@ namespace melveVik.MirroringModule.Engines
                 foreach ((long id, var slaveAccount) in _slaveAccounts)
                 {
                     if (slaveAccount.MinEquity > 0) await slaveAccount.UpdateBalanceAndEquity(_accountsService);
-                    if (slaveAccount.MinEquity == 0 || slaveAccount.Equity > slaveAccount.MinEquity)
+                    if (slaveAccount.MinEquity == 0 || slaveAccount.IsMinEquityReached || slaveAccount.Equity > slaveAccount.MinEquity)
                     {
                         continue;
                     }
@@ -1405,6 +1423,14 @@ namespace melveVik.MirroringModule.Engines
 
                     foreach ((long orderId, var order) in slaveAccount.MirrorOrders)
                     {
+                        // A copy still on its way is waited for, as in the close path.
+                        await WaitForSlaveOrder(order);
+
+                        if (order.SlaveOrder == null)
+                        {
+                            continue;
+                        }
+
                         // Market and MarketRange slave orders are positions and are closed in
                         // full; every other type is a pending order and is cancelled.
                         if (order.SlaveOrder!.Type == ProtoOAOrderType.Market ||

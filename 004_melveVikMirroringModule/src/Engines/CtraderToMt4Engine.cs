@@ -433,7 +433,7 @@ namespace melveVik.MirroringModule.Engines
                     receivedOrders = csv.GetRecords<MetaTraderOrderModel>().ToArray();
                 }
             }
-            catch(Exception e) when (e is IOException || e is ArgumentNullException)
+            catch(Exception e) when (e is IOException || e is ArgumentNullException || e is CsvHelperException)
             {
                 OnException?.Invoke(this, e);
                 return;
@@ -470,7 +470,7 @@ namespace melveVik.MirroringModule.Engines
                     slaveAccount.Symbols = csv.GetRecords<Mt4ToCtraderSymbol>().Where(symbol => symbol.TradeAllowed).ToArray();
                 }
             }
-            catch (Exception e) when (e is IOException || e is ArgumentNullException)
+            catch (Exception e) when (e is IOException || e is ArgumentNullException || e is CsvHelperException)
             {
                 OnException?.Invoke(this, e);
                 return;
@@ -541,7 +541,7 @@ namespace melveVik.MirroringModule.Engines
                 if (!slaveAccount.IsOrderTypeValid(order.Type) && order.Type != ProtoOAOrderType.StopLossTakeProfit) continue;
 
                 string orderType = order.GetTypeString(slaveAccount.ReverseTrading);
-                if (string.IsNullOrEmpty(orderType)) return;
+                if (string.IsNullOrEmpty(orderType)) continue;
 
                 // Getting trade side
                 var tradeSide = order.GetTradeSide(slaveAccount.ReverseTrading);
@@ -597,6 +597,7 @@ namespace melveVik.MirroringModule.Engines
                 if (string.IsNullOrEmpty(masterSymbolName)) continue;
 
                 var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol => iSymbol.Name.Equals(masterSymbolName, StringComparison.OrdinalIgnoreCase));
+                if (copySymbol == null) continue;
                 await CloseOrder(slaveAccount, order.MagicNumber, id, order.Volume, copySymbol);
             }
         }
@@ -678,7 +679,7 @@ namespace melveVik.MirroringModule.Engines
             }
 
             // Getting the token from the database
-            _masterAccount.Token = await _profilesRepository.GetAll().ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == _masterAccount.Model.UserId).Token, TaskContinuationOptions.OnlyOnRanToCompletion);
+            _masterAccount.Token = await _profilesRepository.GetAll().ContinueWith(task => task.Result.FirstOrDefault(profile => profile.UserId == _masterAccount.Model.UserId)?.Token, TaskContinuationOptions.OnlyOnRanToCompletion);
             if (_masterAccount.Token == null)
             {
                 OnError?.Invoke(this, $"Couldn't get the {_masterAccount.AccountNumber} master account token from database");
@@ -833,7 +834,7 @@ namespace melveVik.MirroringModule.Engines
             {
                 foreach (var slaveAccount in _slaveAccounts)
                 {
-                    if (slaveAccount.MinEquity == 0 || !_slaveAccountClients.TryGetValue(slaveAccount.AccountNumber, out var accountClient)) continue;
+                    if (slaveAccount.MinEquity == 0 || slaveAccount.IsMinEquityReached || !_slaveAccountClients.TryGetValue(slaveAccount.AccountNumber, out var accountClient)) continue;
                     await slaveAccount.UpdateBalanceAndEquity(_server, accountClient);
                     if (slaveAccount.Equity <= slaveAccount.MinEquity)
                     {
@@ -960,6 +961,7 @@ namespace melveVik.MirroringModule.Engines
             try
             {
                 await TryStop();
+                ResetSlaveAccounts();
                 return await TryStart();
             }
             finally

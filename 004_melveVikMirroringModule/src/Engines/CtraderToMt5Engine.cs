@@ -310,6 +310,9 @@ namespace melveVik.MirroringModule.Engines
                 // Stop the profile if it's not
                 await TryStop();
 
+                // Let slave accounts that reached their minimum equity trade again
+                ResetSlaveAccounts();
+
                 // Start the profile
                 return await TryStart();
             }
@@ -884,7 +887,7 @@ namespace melveVik.MirroringModule.Engines
                 // Read records
                 receivedOrders = reader.GetRecords<MetaTraderOrderModel>().ToArray();
             }
-            catch (Exception e) when (e is IOException || e is ArgumentNullException)
+            catch (Exception e) when (e is IOException || e is ArgumentNullException || e is CsvHelperException)
             {
                 OnException?.Invoke(this, e);
                 return; // Stop running the function
@@ -928,7 +931,7 @@ namespace melveVik.MirroringModule.Engines
                 // Read records
                 slaveAccount.Symbols = reader.GetRecords<Mt5ToCtraderSymbol>().ToArray();
             }
-            catch (Exception e) when (e is IOException || e is ArgumentNullException)
+            catch (Exception e) when (e is IOException || e is ArgumentNullException || e is CsvHelperException)
             {
                 OnException?.Invoke(this, e);
                 return; // Stop running the function
@@ -964,7 +967,7 @@ namespace melveVik.MirroringModule.Engines
             _masterAccount.Token = await _profilesRepository.GetAll().ContinueWith(task =>
             {
                 // Get token from profiles by user id
-                return task.Result.FirstOrDefault(profile => profile.UserId == _masterAccount.Model.UserId).Token;
+                return task.Result.FirstOrDefault(profile => profile.UserId == _masterAccount.Model.UserId)?.Token;
             }, TaskContinuationOptions.OnlyOnRanToCompletion);
             if (_masterAccount.Token is null)
             {
@@ -1334,7 +1337,7 @@ namespace melveVik.MirroringModule.Engines
                     _ => string.Empty,
                 };
                 if (string.IsNullOrEmpty(orderType))
-                    return; // Stop running the function
+                    continue; // Go to next itteration
 
                 // Get order trade side string
                 var orderTradeSide = tradeSide.ToString().ToLower(CultureInfo.InvariantCulture);
@@ -1438,6 +1441,8 @@ namespace melveVik.MirroringModule.Engines
                 // Get master symbol
                 var copySymbol = _profile.RelationalSymbols.FirstOrDefault(iSymbol =>
                     iSymbol.Name.Equals(masterSymbolName, StringComparison.OrdinalIgnoreCase));
+                if (copySymbol is null)
+                    continue; // Go to next itteration
 
                 // Close slave account order
                 await CloseOrder(slaveAccount, order.MagicNumber, order.Type.GetString(slaveAccount.ReverseTrading), order.Volume, copySymbol);
@@ -1460,8 +1465,8 @@ namespace melveVik.MirroringModule.Engines
                 // Check profile slave accounts
                 foreach (var slaveAccount in _slaveAccounts)
                 {
-                    // Check min equity has defined or not
-                    if (slaveAccount.MinEquity == 0)
+                    // Check min equity has defined or not, or has been reached already
+                    if (slaveAccount.MinEquity == 0 || slaveAccount.IsMinEquityReached)
                         continue; // Go to next itteration
 
                     // Skip slave account if its client isn't received yet

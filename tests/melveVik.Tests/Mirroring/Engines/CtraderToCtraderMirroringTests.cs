@@ -1,5 +1,6 @@
 using melveVik.CtraderAccountsModule.Models;
 using melveVik.MirroringModule.Enums;
+using melveVik.MirroringModule.Models;
 using melveVik.MirroringModule.SymbolMappings;
 using melveVik.MirroringModule.Utils;
 using OpenAPI;
@@ -109,7 +110,7 @@ public class CtraderToCtraderMirroringTests
         Assert.Equal((ProtoOAOrderType.Stop, ProtoOATradeSide.Sell, 1.07), (pending.OrderType, pending.TradeData.TradeSide, pending.StopPrice));
     }
 
-    // Slave A (balance 10000) stops at equity 9500; slave B has no minimum.
+    // Slave A (balance 10000) stops at equity 9500, reported once; slave B has no minimum.
     [Fact]
     public async Task A_slave_at_its_minimum_equity_is_flattened_and_copies_nothing_more()
     {
@@ -127,12 +128,45 @@ public class CtraderToCtraderMirroringTests
         // A 71-pip fall costs the slave's 1 lot 710, leaving equity 9290.
         harness.Server.SetPrice("EURUSD", 1.078, 1.0781);
         Assert.True(await Until(() => harness.Positions(SlaveA).Length == 0), harness.Server.Describe(SlaveA));
-        Assert.Contains(harness.NotificationMessages, message => message.Contains("minimum equity"));
+        Assert.True(await Until(() => harness.NotificationMessages.Any(message => message.Contains("minimum equity"))));
 
         harness.Server.OpenMarket(Master, "EURUSD", ProtoOATradeSide.Buy, 1);
         Assert.True(await Until(() => harness.Positions(SlaveB).Length == 2));
-        await Task.Delay(500);
+        await Task.Delay(1500);
         Assert.Empty(harness.Positions(SlaveA));
+        Assert.Single(harness.NotificationMessages, message => message.Contains("minimum equity"));
+    }
+
+    // A pair whose slave copy is still on its way (no slave order yet) when the minimum is reached is
+    // waited for and passed over; the slave's position is still closed.
+    [Fact]
+    public async Task A_copy_still_on_its_way_does_not_stop_the_minimum_equity_flattening()
+    {
+        using var harness = await MirroringHarness.Start();
+        var guarded = harness.Slave(SlaveA);
+        guarded.MinEquity = 9500;
+        Assert.True(await harness.Mirroring.TryStartProfile(harness.Profile("InFlight", guarded)));
+        harness.Server.OpenMarket(Master, "EURUSD", ProtoOATradeSide.Buy, 1);
+        Single(harness, SlaveA, _ => true);
+        guarded.MirrorOrders.TryAdd(0, new CtraderToCtraderMirrorOrderModel());
+
+        harness.Server.SetPrice("EURUSD", 1.078, 1.0781);
+        await Task.Delay(5000);
+        Assert.True(await Until(() => harness.Positions(SlaveA).Length == 0 && harness.NotificationMessages.Any(message => message.Contains("minimum equity"))));
+    }
+
+    // The master adds to its position before slave A's first copy is known: the addition joins that copy.
+    [Fact]
+    public async Task A_second_fill_before_the_slave_copy_is_known_joins_the_copy()
+    {
+        using var harness = await MirroringHarness.Start();
+        Assert.True(await harness.Mirroring.TryStartProfile(harness.Profile("Adds", harness.Slave(SlaveA))));
+
+        var positionId = harness.Server.OpenMarket(Master, "EURUSD", ProtoOATradeSide.Buy, 1);
+        await harness.Api.SendMessage(new ProtoOANewOrderReq { CtidTraderAccountId = Master, SymbolId = 1, OrderType = ProtoOAOrderType.Market,
+            TradeSide = ProtoOATradeSide.Buy, Volume = 10_000_000, PositionId = positionId }, ProtoOAPayloadType.ProtoOaNewOrderReq, true);
+
+        Single(harness, SlaveA, position => Lots(position.TradeData.Volume) == 2);
     }
 
     [Fact]
@@ -162,6 +196,49 @@ public class CtraderToCtraderMirroringTests
         {
             File.Delete(file);
         }
+    }
+
+    // Slave A's mapping copies no stop loss; the open-orders sync at the next start keeps it so.
+    [Fact]
+    public async Task The_start_sync_amends_a_pending_copy_without_the_levels_the_slave_does_not_copy()
+    {
+        using var harness = await MirroringHarness.Start();
+        var file = Path.Combine(Path.GetTempPath(), $"melveVik-mapping-{Guid.NewGuid():N}.csv");
+        SymbolMappingsReaderWriter.WriteSymbolMappings<CtraderSymbolMapping>(file, new ISymbolMapping[]
+        {
+            new CtraderSymbolMapping { MasterAccountSymbolName = "EURUSD", SlaveAccountSymbolName = "EURUSD", CopyStopLoss = false }
+        });
+        try
+        {
+            var slave = harness.Slave(SlaveA);
+            (slave.SymbolMappingType, slave.SymbolMappingFilePath, slave.SyncOpenOrders) = (SymbolMappingType.Manual, file, true);
+            var profile = harness.Profile("NoStops", slave);
+            Assert.True(await harness.Mirroring.TryStartProfile(profile));
+
+            var orderId = harness.Server.PlacePending(Master, "EURUSD", ProtoOAOrderType.Limit, ProtoOATradeSide.Buy, 0.5, 1.07, 1.06);
+            SingleOrder(harness, SlaveA, order => order.LimitPrice == 1.07 && !order.HasStopLoss);
+            Assert.True(await harness.Mirroring.TryStopProfile(profile));
+
+            harness.Server.AmendPending(Master, orderId, 1.065);
+            Assert.True(await harness.Mirroring.TryStartProfile(profile));
+            Assert.False(SingleOrder(harness, SlaveA, order => order.LimitPrice == 1.065).HasStopLoss);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    // No profile record holds the master account owner's token: the start is refused with a message.
+    [Fact]
+    public async Task A_master_without_a_stored_token_keeps_the_profile_from_starting()
+    {
+        using var harness = await MirroringHarness.Start();
+        await harness.ProfilesRepository.Remove((await harness.ProfilesRepository.GetAll()).Single(profile => profile.UserId == 7101));
+        Assert.True(await Until(() => harness.ProfilesRepository.GetAll().Result.Count() == 1));
+
+        Assert.False(await harness.Mirroring.TryStartProfile(harness.Profile("Tokenless", harness.Slave(SlaveA))));
+        Assert.Contains(harness.NotificationMessages, message => message.Contains("master account token"));
     }
 
     // An account of another user, stored but never authorized on the app's API connection.
