@@ -202,13 +202,6 @@ namespace melveVik.MirroringModule.Engines
             try
             {
                 await TryStop();
-
-                // A restart lets slaves that reached their minimum equity trade again.
-                foreach (var slaveAccount in _profile.RelationalSlaveAccounts)
-                {
-                    slaveAccount.IsMinEquityReached = false;
-                }
-
                 return await TryStart();
             }
             finally

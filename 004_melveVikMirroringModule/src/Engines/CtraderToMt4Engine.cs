@@ -961,7 +961,6 @@ namespace melveVik.MirroringModule.Engines
             try
             {
                 await TryStop();
-                ResetSlaveAccounts();
                 return await TryStart();
             }
             finally

@@ -310,9 +310,6 @@ namespace melveVik.MirroringModule.Engines
                 // Stop the profile if it's not
                 await TryStop();
 
-                // Let slave accounts that reached their minimum equity trade again
-                ResetSlaveAccounts();
-
                 // Start the profile
                 return await TryStart();
             }
