@@ -117,7 +117,8 @@ public class MetaTraderDirectionsTests
         master.Stop();
         Assert.True(await Until(() => harness.Statuses.Count == 2));
         Assert.Equal(new[] { ProfileStatus.Running, ProfileStatus.Stopped }, harness.Statuses);
-        Assert.Contains(harness.NotificationMessages, message => message.Contains("Lost the connection with the Master EA"));
+        // The service sends the notification after it publishes the status.
+        Assert.True(await Until(() => harness.NotificationMessages.Any(message => message.Contains("Lost the connection with the Master EA"))));
     }
 
     // CtraderToMt4Engine / CtraderToMt5Engine: a slave EA's hello is answered with the profile name and
