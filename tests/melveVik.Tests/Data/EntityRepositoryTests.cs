@@ -1,3 +1,4 @@
+using LiteDB;
 using melveVik.Services.Data.Core;
 using melveVik.Services.Data.LiteDb;
 using Xunit;
@@ -84,6 +85,45 @@ public class EntityRepositoryTests : IDisposable
 
         var all = await ReadUntil(pets.GetAll, r => r.Length == 1 && r[0].Owner?.Name == "Carla");
         Assert.Equal("Carla", Assert.Single(all).Owner!.Name);
+    }
+
+    [Fact]
+    public async Task A_failed_write_reaches_its_caller_and_later_writes_still_run()
+    {
+        var owners = new EntityRepository<Owner>(_connection, new EntityConfiguration<Owner> { Id = o => o.Id });
+
+        await owners.Add(new Owner { Id = 1, Name = "Ann" });
+        await Assert.ThrowsAsync<LiteException>(() => owners.Add(new Owner { Id = 1, Name = "Anna" }));
+        await owners.Add(new Owner { Id = 2, Name = "Bob" });
+
+        var all = await ReadUntil(owners.GetAll, r => r.Length == 2);
+        Assert.Equal(new[] { "Ann", "Bob" }, all.OrderBy(o => o.Id).Select(o => o.Name));
+    }
+
+    [Fact]
+    public async Task Writes_in_a_transaction_are_rolled_back_together()
+    {
+        var owners = new EntityRepository<Owner>(_connection, new EntityConfiguration<Owner> { Id = o => o.Id });
+
+        Assert.True(_connection.BeginTransaction());
+        await _connection.Insert(new Owner { Id = 1, Name = "Ann" });
+        await Assert.ThrowsAsync<LiteException>(() => _connection.Insert(new Owner { Id = 1, Name = "Anna" }));
+        _connection.Commit();
+
+        Assert.Empty(await owners.GetAll());
+    }
+
+    [Fact]
+    public async Task Writes_queued_before_dispose_are_kept()
+    {
+        var owners = new EntityRepository<Owner>(_connection, new EntityConfiguration<Owner> { Id = o => o.Id });
+
+        var adding = owners.Add(Enumerable.Range(1, 1000).Select(i => new Owner { Id = i, Name = $"Owner {i}" }).ToArray());
+        _connection.Dispose();
+        await adding;
+
+        using var reopened = new LiteDbDataConnection($"Filename={_path};Upgrade=true");
+        Assert.Equal(1000, (await reopened.GetAll<Owner>()).Count());
     }
 
     [Fact]
