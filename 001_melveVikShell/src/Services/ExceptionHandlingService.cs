@@ -101,7 +101,7 @@ public class ExceptionHandlingService : Service
                 ? $"Error successfully reported to {_infoModel.DevelopedBy}"
                 : $"Couldn't send the error report to {_infoModel.DevelopedBy}, {exMessage}",
                 style, new MetroDialogSettings{ NegativeButtonText = "Retry" }) == MessageDialogResult.Negative)
-            await ReportException(userEmail, exceptionLog);
+            result = await ReportException(userEmail, exceptionLog);
 
         return result;
     }

@@ -123,6 +123,10 @@ public class LogsViewModel : ViewModelBase
     private async Task<DirectoryInfo> GetLogLevelDirectory(LogLevel level = null)
     {
         var layout = await GetLogsLayout(level);
+        if (layout == null)
+        {
+            return null;
+        }
 
         // Evaluates the layout text so any layout renderers in it are replaced, giving a concrete
         // folder path.
@@ -133,9 +137,9 @@ public class LogsViewModel : ViewModelBase
     private async Task<List<FileInfo>> GetLogLevelFiles(LogLevel level)
     {
         var directoryInfo = await GetLogLevelDirectory(level);
-        // A level whose folder has not been created yet yields an empty list, which later clears
-        // the displayed content.
-        if (!Directory.Exists(directoryInfo.FullName))
+        // A level without a folder layout, or whose folder has not been created yet, yields an
+        // empty list, which later clears the displayed content.
+        if (directoryInfo == null || !Directory.Exists(directoryInfo.FullName))
         {
             return new List<FileInfo>();
         }
@@ -146,6 +150,11 @@ public class LogsViewModel : ViewModelBase
     private async void OpenSelectedLogsLevelFolder()
     {
         var directoryInfo = await GetLogLevelDirectory(SelectedLogLevel);
+        if (directoryInfo == null)
+        {
+            return;
+        }
+
         if (!directoryInfo.Exists)
         {
             await _dialogCoordinator.ShowMessageAsync(this, "Error", "The log level folder doesn't exist", MessageDialogStyle.Affirmative,
@@ -193,6 +202,11 @@ public class LogsViewModel : ViewModelBase
     private async void OpenLogsFolder()
     {
         var directoryInfo = await GetLogLevelDirectory();
+        if (directoryInfo == null)
+        {
+            return;
+        }
+
         Process.Start(new ProcessStartInfo(directoryInfo.FullName)
         {
             UseShellExecute = true

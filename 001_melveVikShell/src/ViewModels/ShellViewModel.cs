@@ -204,11 +204,11 @@ public class ShellViewModel : ViewModelBase
 
         var dialogController = await _dialogCoordinator.ShowProgressAsync(this, "Reporting Logs", "Sending data, please wait...", false,
             new MetroDialogSettings { AnimateShow = false, AnimateHide = false });
+        var archiveFilePath = Path.Combine(logsDirectory.Parent.FullName, "logs.zip");
         try
         {
             // Removes any logs.zip left behind by an earlier attempt, because CreateFromDirectory
             // fails if the target file already exists.
-            var archiveFilePath = Path.Combine(logsDirectory.Parent.FullName, "logs.zip");
             if (File.Exists(archiveFilePath))
             {
                 File.Delete(archiveFilePath);
@@ -228,16 +228,23 @@ public class ShellViewModel : ViewModelBase
             var subject = $"Logs Report";
             var body = $"The user logs folder content is zipped and attached to this email.";
             await EmailSender.Send(subject, body, userEmail, _reportEmail.Address, _reportEmail, _infoModel, new[] { archiveFilePath });
-
+        }
+        catch (Exception exception)
+        {
+            // A failed send is shown in place of the success message below.
+            await dialogController.CloseAsync();
+            await _dialogCoordinator.ShowMessageAsync(this, "Error", $"The logs could not be sent: {exception.Message}", MessageDialogStyle.Affirmative,
+                new MetroDialogSettings { AnimateShow = false, AnimateHide = false });
+            return;
+        }
+        finally
+        {
+            // Deletes the archive and closes the progress dialog on both success and failure.
             if (File.Exists(archiveFilePath))
             {
                 File.Delete(archiveFilePath);
             }
-        }
-        finally
-        {
-            // Closes the progress dialog on both success and failure. If sending throws, the
-            // exception skips the success message below.
+
             if (dialogController.IsOpen)
             {
                 await dialogController.CloseAsync();

@@ -1,13 +1,14 @@
 /*
  * The Logs page: picking a level lists that level's log files from the folders NLogLogger
- * publishes and shows the newest file's text; a level whose folder does not exist yet shows
- * nothing.
+ * publishes and shows the newest file's text; a level whose folder does not exist yet, or whose
+ * folder variable is no simple layout, shows nothing.
  */
 using melveVik.SharedModule.Adapters;
 using melveVik.Services.Logging.NLog;
 using melveVik.Shell.ViewModels;
 using Microsoft.Extensions.Configuration;
 using NLog;
+using NLog.Layouts;
 using Xunit;
 
 namespace melveVik.Tests.Shell;
@@ -61,6 +62,28 @@ public class LogsTests : IDisposable
 
         Assert.Empty(logs.LogFiles);
         Assert.Null(logs.SelectedLogFile);
+        Assert.Equal(string.Empty, logs.LogFileContent);
+    }
+
+    [Fact]
+    public void LevelWhoseFolderIsNoSimpleLayoutShowsNothing()
+    {
+        LogManager.Configuration!.Variables["ErrorDirectory"] = new JsonLayout();
+        var logs = new LogsViewModel(new CustomDialogCoordinator()) { LogFileContent = "old text" };
+        var capture = new TelegramNotificationSettingsTests.FailureCapture();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(capture);
+        try
+        {
+            logs.LogLevelsSelectionChangedCommand.Execute(LogLevel.Error);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+
+        Assert.Null(capture.Failure);
+        Assert.Empty(logs.LogFiles);
         Assert.Equal(string.Empty, logs.LogFileContent);
     }
 }

@@ -33,7 +33,7 @@ public class TelegramNotificationSettingsTests : IDisposable
     }
 
     /// <summary>Catches what an async void command throws, which is posted to the current context.</summary>
-    private sealed class FailureCapture : SynchronizationContext
+    internal sealed class FailureCapture : SynchronizationContext
     {
         public Exception? Failure { get; private set; }
 
