@@ -44,7 +44,7 @@ namespace melveVik.Services.Data.Core
         {
             // Commits only when this call began the transaction, so a transaction already open on
             // the connection is left to whoever opened it; the finally block commits even when a
-            // delete throws, keeping the deletes done before it.
+            // delete throws, though the failed delete has then rolled back the ones before it.
             var isTransactionBegun = _connection.BeginTransaction();
             try
             {
