@@ -1,7 +1,7 @@
 /*
  * Keeps a live copy of one terminal connection's order list by polling it and diffing each reply
- * against the previous one. Start sends the first "orders" request, and every message that comes
- * back triggers the next request after a short delay. Replies that begin with the "orders" header
+ * against the previous one. Start sends the first "orders" request, and every orders reply
+ * triggers the next request after a short delay. Replies that begin with the "orders" header
  * are parsed as CSV rows into order models. The first parsed snapshot only fills the ticket-keyed
  * dictionary. Each later snapshot is compared with that dictionary to raise opened, modified and
  * closed events. OnOrdersReceived fires for every snapshot, including the first.
@@ -68,9 +68,9 @@ public class MetaTraderAccountListener : IDisposable
 	}
 
 	/// <summary>
-	/// Drives the polling loop: any incoming message, whether or not it carries orders, schedules
-	/// the next request, so the loop runs as long as the terminal keeps replying and _isRunning
-	/// stays true.
+	/// Drives the polling loop: each orders reply schedules the next request, so the loop runs as
+	/// long as the terminal keeps replying and _isRunning stays true. Other messages, such as a
+	/// balance reply, start no further request.
 	/// </summary>
 	private async void Client_OnMessageReceivedEvent(MetaTraderAccountClient client, string message)
 	{
@@ -80,10 +80,10 @@ public class MetaTraderAccountListener : IDisposable
 		{
 			message = message.Replace("orders\r\n", string.Empty, StringComparison.OrdinalIgnoreCase);
 			InvokeEvents(message);
-		}
 
-		await Task.Delay(100);
-		SendOrdersRequest();
+			await Task.Delay(100);
+			SendOrdersRequest();
+		}
 	}
 
 	private void AddOrder(MetaTraderOrderModel order)
@@ -94,6 +94,8 @@ public class MetaTraderAccountListener : IDisposable
 	private void InvokeEvents(string message)
 	{
 		var orders = GetOrders(message);
+		if (orders == null)
+			return;
 
 		// The first snapshot is taken as the baseline, so orders that already exist are reported
 		// through OnOrdersReceived but never as opened.
@@ -179,17 +181,18 @@ public class MetaTraderAccountListener : IDisposable
 
 	private MetaTraderOrderModel[] GetOrders(string message)
 	{
-		var orders = Array.Empty<MetaTraderOrderModel>();
+		MetaTraderOrderModel[] orders = null;
 
 		try
 		{
 			using var reader = new StringReader(message);
 			using var parser = new CsvReader(reader, CultureInfo.InvariantCulture, false);
-			// Parses without a header record, so column order in the message must match the
-			// model's mapping; IO or null errors are reported and yield an empty array.
+			// The first row is the header record, whose column names match the model's
+			// properties; IO, null or parse errors are reported and yield null, so a failed read
+			// is not taken for an empty snapshot.
 			orders = parser.GetRecords<MetaTraderOrderModel>().ToArray();
 		}
-		catch (Exception ex) when (ex is IOException or ArgumentNullException)
+		catch (Exception ex) when (ex is IOException or ArgumentNullException or CsvHelperException)
 		{
 			OnException?.Invoke(this, ex);
 		}
@@ -206,7 +209,7 @@ public class MetaTraderAccountListener : IDisposable
 		{
 			await _client.SendMessage("orders");
 		}
-		catch (TimeoutException ex)
+		catch (Exception ex)
 		{
 			OnException?.Invoke(this, ex);
 		}

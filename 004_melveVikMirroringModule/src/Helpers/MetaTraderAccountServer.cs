@@ -150,8 +150,7 @@ public class MetaTraderAccountServer
 			}
 			else if (line == null)
 			{
-				if (client.Connected)
-					client.Dispose();
+				client.Dispose();
 
 				OnClientDisconnectedEvent?.Invoke(this, client);
 				break;

@@ -162,10 +162,13 @@ namespace melveVik.MirroringModule.Services
             };
 
             // Handlers are attached before TryStart, so events raised during start already reach
-            // this service; TryStopProfile detaches them again.
+            // this service; TryStopProfile detaches them again. The engine is listed before
+            // TryStart, so a second start of the profile meanwhile finds it running, and so
+            // TryStopProfile finds it when starting fails.
             engine.OnError += Engine_OnErrorEvent;
             engine.OnException += Engine_OnExceptionEvent;
             engine.OnStop += Engine_OnStop;
+            _engines.Add(engine);
 
             bool result;
             try
@@ -179,6 +182,7 @@ namespace melveVik.MirroringModule.Services
                     await TryStopProfile(engine.Profile);
                 }
 
+                _engines.Remove(engine);
                 // The original exception reaches the caller after the cleanup attempt.
                 throw;
             }
@@ -196,6 +200,10 @@ namespace melveVik.MirroringModule.Services
                 // holds, and that original is what gets published.
                 profile.Status = ProfileStatus.Running;
                 _eventAggregator.GetEvent<ProfileStatusChangedEvent>().Publish(profile);
+            }
+            else
+            {
+                _engines.Remove(engine);
             }
 
             return result;
@@ -355,11 +363,11 @@ namespace melveVik.MirroringModule.Services
         }
 
         /// <summary>
-        /// Snapshots both the engines and the removed accounts before any await. Only engines whose
-        /// master is a CtraderMasterAccount are examined. For example, with removed ids 7 and 9 and
-        /// a master account of 9, the profile is stopped and the user notified. With a master of 3,
-        /// RemoveSlaveAccount(7) and RemoveSlaveAccount(9) are called on matching engine types,
-        /// with no check that the profile holds those ids.
+        /// Snapshots both the engines and the removed accounts before any await. For example, with
+        /// removed ids 7 and 9 and a CtraderMasterAccount of 9, the profile is stopped and the user
+        /// notified. With a master of 3, or a MetaTrader master, RemoveSlaveAccount(7) and
+        /// RemoveSlaveAccount(9) are called on matching engine types, with no check that the
+        /// profile holds those ids.
         /// </summary>
         private async void AccountsRemovedEvent_Hanlder(IEnumerable<AccountModel> accounts)
         {
@@ -368,36 +376,34 @@ namespace melveVik.MirroringModule.Services
 
             foreach (var engine in engines)
             {
-                if (engine.Profile.MasterAccount is CtraderMasterAccount ctraderMasterAccount)
+                if (engine.Profile.MasterAccount is CtraderMasterAccount ctraderMasterAccount &&
+                    accountsCopy.FirstOrDefault(iAccount => iAccount.Id == ctraderMasterAccount.AccountId) != null)
                 {
-                    if (accountsCopy.FirstOrDefault(iAccount => iAccount.Id == ctraderMasterAccount.AccountId) != null)
+                    await TryStopProfile(engine.Profile);
+                    var strBuilder = new StringBuilder();
+                    strBuilder.AppendLine("It looks like you have removed a running mirroring profile master account from melveVik, and due to that melveVik" +
+                                          " stopped the profile, detail:");
+                    var profileDetails = GetProfilesDetail(engine.Profile);
+                    strBuilder.AppendLine(profileDetails);
+                    await _notificationService.Send(strBuilder.ToString(), NotificationLevel.Info);
+                }
+                else
+                {
+                    foreach (var account in accountsCopy)
                     {
-                        await TryStopProfile(engine.Profile);
-                        var strBuilder = new StringBuilder();
-                        strBuilder.AppendLine("It looks like you have removed a running mirroring profile master account from melveVik, and due to that melveVik" +
-                                              " stopped the profile, detail:");
-                        var profileDetails = GetProfilesDetail(engine.Profile);
-                        strBuilder.AppendLine(profileDetails);
-                        await _notificationService.Send(strBuilder.ToString(), NotificationLevel.Info);
-                    }
-                    else
-                    {
-                        foreach (var account in accountsCopy)
+                        switch (engine)
                         {
-                            switch (engine)
-                            {
-                                case CtraderToCtraderEngine cToCEngine:
-                                    cToCEngine.RemoveSlaveAccount(account.Id);
-                                    break;
-                                
-                                case Mt4ToCtraderEngine m4ToCEngine:
-                                    m4ToCEngine.RemoveSlaveAccount(account.Id);
-                                    break;
-                                
-                                case Mt5ToCtraderEngine m5ToCEngine:
-                                    m5ToCEngine.RemoveSlaveAccount(account.Id);
-                                    break;
-                            }
+                            case CtraderToCtraderEngine cToCEngine:
+                                cToCEngine.RemoveSlaveAccount(account.Id);
+                                break;
+                            
+                            case Mt4ToCtraderEngine m4ToCEngine:
+                                m4ToCEngine.RemoveSlaveAccount(account.Id);
+                                break;
+                            
+                            case Mt5ToCtraderEngine m5ToCEngine:
+                                m5ToCEngine.RemoveSlaveAccount(account.Id);
+                                break;
                         }
                     }
                 }

@@ -178,7 +178,7 @@ public class CtraderToCtraderMirroringTests
         var profile = harness.Profile("Unconnected", harness.Slave(SlaveA), harness.Slave(OtherSlave));
         await Assert.ThrowsAsync<InvalidOperationException>(() => harness.Mirroring.TryStartProfile(profile));
         Assert.Equal(ProfileStatus.Stopped, harness.Mirroring.GetProfileStatus(profile));
-        Assert.Empty(harness.Statuses);
+        Assert.Equal(new[] { ProfileStatus.Stopped }, harness.Statuses);
 
         harness.Server.OpenMarket(Master, "EURUSD", ProtoOATradeSide.Buy, 1);
         await Task.Delay(1500);
