@@ -1393,7 +1393,7 @@ namespace melveVik.MirroringModule.Engines
         /// An equity at or below the minimum marks the slave as reached, closes every mirrored
         /// position, cancels every mirrored pending order and reports it through OnError. Example:
         /// with MinEquity 1000, an equity of 1000 triggers and 1000.01 does not. The reached flag
-        /// stops new copies and modifications for that slave.
+        /// stops new copies and modifications for that slave. A failure is passed to OnException.
         /// </summary>
         private async void MinEquityCheckerTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -1424,9 +1424,10 @@ namespace melveVik.MirroringModule.Engines
                             continue;
                         }
 
-                        // Market and MarketRange slave orders are positions and are closed in
-                        // full; every other type is a pending order and is cancelled.
-                        if (order.SlaveOrder!.Type == ProtoOAOrderType.Market ||
+                        // Positions, whatever order type they last heard of, and Market and
+                        // MarketRange slave orders are closed in full; every other type is a
+                        // pending order and is cancelled.
+                        if (order.SlaveOrder.IsPosition || order.SlaveOrder!.Type == ProtoOAOrderType.Market ||
                             order.SlaveOrder!.Type == ProtoOAOrderType.MarketRange)
                         {
                             await ClosePosition(slaveAccount, order.SlaveOrder.Volume, order.SlaveOrder);
@@ -1449,6 +1450,10 @@ namespace melveVik.MirroringModule.Engines
 
                     OnError?.Invoke(this, stringBuilder.ToString());
                 }
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(this, ex);
             }
             finally
             {

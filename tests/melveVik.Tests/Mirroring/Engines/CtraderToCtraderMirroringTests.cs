@@ -110,7 +110,8 @@ public class CtraderToCtraderMirroringTests
         Assert.Equal((ProtoOAOrderType.Stop, ProtoOATradeSide.Sell, 1.07), (pending.OrderType, pending.TradeData.TradeSide, pending.StopPrice));
     }
 
-    // Slave A (balance 10000) stops at equity 9500, reported once; slave B has no minimum.
+    // Slave A (balance 10000) stops at equity 9500, reported once; slave B has no minimum. Slave A's
+    // copy last heard of its stop loss and take profit, and is still closed as a position.
     [Fact]
     public async Task A_slave_at_its_minimum_equity_is_flattened_and_copies_nothing_more()
     {
@@ -119,9 +120,11 @@ public class CtraderToCtraderMirroringTests
         guarded.MinEquity = 9500;
         Assert.True(await harness.Mirroring.TryStartProfile(harness.Profile("Guarded", guarded, harness.Slave(SlaveB))));
 
-        harness.Server.OpenMarket(Master, "EURUSD", ProtoOATradeSide.Buy, 1);
+        var position = harness.Server.OpenMarket(Master, "EURUSD", ProtoOATradeSide.Buy, 1);
         Single(harness, SlaveB, _ => true);
         Single(harness, SlaveA, _ => true);
+        harness.Server.SetStopLossTakeProfit(Master, position, 1.07, 1.1);
+        Single(harness, SlaveA, copy => copy.StopLoss == 1.07 && copy.TakeProfit == 1.1);
         await Task.Delay(1500);
         Assert.Single(harness.Positions(SlaveA));
 
