@@ -780,9 +780,6 @@ namespace melveVik.MirroringModule.Engines
                 // Only the extra amount above the existing slave volume, already in units, is
                 // sent as the top-up.
                 volume = volume.Value - mirrorOrder.SlaveOrder.Volume;
-
-                if (volume == null)
-                    return;
             }
 
             // The mapping is looked up only when the slave has mappings. It is passed on as a

@@ -945,10 +945,6 @@ namespace melveVik.MirroringModule.Engines
 
                 // A larger target sends only the extra, which is already in units.
                 orderVolume = orderVolume.Value - mirrorOrder.SlaveOrder.Volume;
-                if (orderVolume == null)
-                {
-                    return;
-                }
             }
 
             // A mapping is looked up only when the account has symbol mappings at all.
