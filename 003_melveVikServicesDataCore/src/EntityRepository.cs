@@ -62,7 +62,7 @@ namespace melveVik.Services.Data.Core
             }
         }
 
-        public override async Task<System.Collections.Generic.IEnumerable<TEntity>> GetAll()
+        public override async Task<IEnumerable<TEntity>> GetAll()
         {
             var result = await _connection
                 .GetAllWithChildren<TEntity>();

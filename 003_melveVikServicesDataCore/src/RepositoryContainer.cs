@@ -52,7 +52,7 @@ namespace melveVik.Services.Data.Core
             }
         }
 
-        public override async Task<System.Collections.Generic.IEnumerable<TEntity>> GetAll()
+        public override async Task<IEnumerable<TEntity>> GetAll()
         {
             var result = new List<TEntity>();
             foreach (var repository in _repositories)
