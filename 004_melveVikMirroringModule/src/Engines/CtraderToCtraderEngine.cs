@@ -735,7 +735,7 @@ namespace melveVik.MirroringModule.Engines
                     // Example: a slave volume of 30001 with a fraction of 0.5 gives 15000.5, and
                     // Convert.ToInt64 rounds to the even neighbour 15000 before NormalizeVolume
                     // fits it to the slave symbol.
-                    long volume = Convert.ToInt64((decimal)mirrorOrder.SlaveOrder.Volume * closedVolumePercent);
+                    long volume = Convert.ToInt64(mirrorOrder.SlaveOrder.Volume * closedVolumePercent);
                     closeVolume = slaveAccount.NormalizeVolume(volume, slaveSymbol);
                 }
 
@@ -1046,7 +1046,7 @@ namespace melveVik.MirroringModule.Engines
             var request = new ProtoOAClosePositionReq()
             {
                 CtidTraderAccountId = slaveAccount.AccountId,
-                Volume = volume > orderInfo.Volume ? orderInfo.Volume : Convert.ToInt64(volume),
+                Volume = volume > orderInfo.Volume ? orderInfo.Volume : volume,
                 PositionId = orderInfo.PositionId
             };
 

@@ -924,7 +924,7 @@ namespace melveVik.MirroringModule.Engines
             ProtoOAClosePositionReq request = new ProtoOAClosePositionReq
             {
                 CtidTraderAccountId = slaveAccount.AccountId,
-                Volume = volume > order.Volume ? order.Volume : Convert.ToInt64(volume),
+                Volume = volume > order.Volume ? order.Volume : volume,
                 PositionId = order.PositionId,
             };
 

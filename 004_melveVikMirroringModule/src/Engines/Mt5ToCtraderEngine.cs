@@ -651,7 +651,7 @@ namespace melveVik.MirroringModule.Engines
                             if (order.Volume < order.PreviousVolume)
                             {
                                 var volumeChangePercentage = (order.PreviousVolume - order.Volume) / order.PreviousVolume;
-                                var slaveAccountVolumeToClose = slaveAccount.NormalizeVolume(Convert.ToInt64((decimal)mirrorOrder.SlaveOrder.Volume * volumeChangePercentage), slaveSymbol);
+                                var slaveAccountVolumeToClose = slaveAccount.NormalizeVolume(Convert.ToInt64(mirrorOrder.SlaveOrder.Volume * volumeChangePercentage), slaveSymbol);
                                 await ClosePosition(slaveAccount, slaveAccountVolumeToClose, mirrorOrder.SlaveOrder);
                             }
 
@@ -1090,7 +1090,7 @@ namespace melveVik.MirroringModule.Engines
             var message = new ProtoOAClosePositionReq()
             {
                 CtidTraderAccountId = slaveAccount.AccountId,
-                Volume = volume > order.Volume ? order.Volume : Convert.ToInt64(volume),
+                Volume = volume > order.Volume ? order.Volume : volume,
                 PositionId = order.PositionId
             };
 
