@@ -505,9 +505,6 @@ namespace melveVik.MirroringModule.Engines
                 if (!slaveAccount.IsOrderTypeValid(executionEvent.Order) && executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit)
                     continue; // Go to next itteration
 
-                bool copyStop;
-                bool copyTarget;
-
                 switch (executionEvent.Order.OrderType)
                 {
                     case ProtoOAOrderType.StopLossTakeProfit:
@@ -540,9 +537,7 @@ namespace melveVik.MirroringModule.Engines
                         break;
                 }
 
-                var (stop, target) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
-                copyStop = stop;
-                copyTarget = target;
+                var (copyStop, copyTarget) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
 
                 // Get modify order message
                 var modifyMessage = GetModifyOrderMessage(executionEvent, copyStop, copyTarget, slaveAccount.ReverseTrading, copySymbol);
@@ -1402,9 +1397,7 @@ namespace melveVik.MirroringModule.Engines
                 return; // Stop running the function
 
             // Get stop and target settings
-            var (stop, target) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
-            var copyStop = stop;
-            var copyTarget = target;
+            var (copyStop, copyTarget) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
 
             // Get modify order message
             var modifyMessage = GetModifyOrderMessage(masterOrder, copyStop, copyTarget, slaveAccount.ReverseTrading, copySymbol);

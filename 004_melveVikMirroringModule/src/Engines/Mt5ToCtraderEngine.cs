@@ -211,8 +211,7 @@ namespace melveVik.MirroringModule.Engines
             // TryStop only acts while IsRunning is true, so the flag must be set here before the
             // failure path below calls it.
             IsRunning = true;
-            var setSlaveAccounts = await SetSlaveAccounts();
-            if (setSlaveAccounts == false)
+            if (await SetSlaveAccounts() == false)
             {
                 await TryStop();
                 return false;
@@ -341,9 +340,7 @@ namespace melveVik.MirroringModule.Engines
             try
             {
                 await TryStop();
-                var tryStart = await TryStart();
-
-                return tryStart;
+                return await TryStart();
             }
             finally
             {
@@ -357,8 +354,7 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         public async Task OnConnection()
         {
-            var tryStart = await TryStart();
-            if (tryStart == false)
+            if (await TryStart() == false)
             {
                 await TryStop();
                 OnStop?.Invoke(this, $"Couldn't start back the profile {Profile.Name} ({Profile.Type}) after" +
@@ -417,11 +413,10 @@ namespace melveVik.MirroringModule.Engines
                 foreach (var (_, slaveAccount) in _slaveAccounts)
                 {
                     slaveAccount.MirrorOrders.Clear();
-                    var fillMirrorOrders = FillSlaveAccountMirrorOrders(slaveAccount, orders);
 
                     // A failed fill is reported and only that account is skipped; the other slaves
                     // are still processed.
-                    if (await fillMirrorOrders == false)
+                    if (await FillSlaveAccountMirrorOrders(slaveAccount, orders) == false)
                     {
                         OnError?.Invoke(this, $"Couldn't fill the slave account {slaveAccount.AccountNumber} orders of profile {Profile.Name}");
                         continue;
