@@ -94,7 +94,7 @@ namespace melveVik.MirroringModule.Engines
             }
 
             await TryStop();
-            OnStop?.Invoke(this, "Lost the connection with the Master EA"); ;
+            OnStop?.Invoke(this, "Lost the connection with the Master EA");
         }
 
         /// <summary>
