@@ -275,19 +275,19 @@ namespace melveVik.MirroringModule.Engines
                         var maxDeviation = slaveAccount.GetSlippage(copySymbol.Name);
 
                         //  Sending the order open command to the slave EA
-                        string commad = $"{slaveAccount.AccountNumber},create,{slaveSymbol.Name},{orderType},{orderTradeSideString},{volume},{maxDeviation},{mappedStopLossPrice.GetValueOrDefault()},{mappedTakeProfitPrice.GetValueOrDefault()},{executionEvent.Order.GetIntId()},{executionEvent.Order.PositionId}";
+                        string command = $"{slaveAccount.AccountNumber},create,{slaveSymbol.Name},{orderType},{orderTradeSideString},{volume},{maxDeviation},{mappedStopLossPrice.GetValueOrDefault()},{mappedTakeProfitPrice.GetValueOrDefault()},{executionEvent.Order.GetIntId()},{executionEvent.Order.PositionId}";
                         if (executionEvent.Order.IsPending())
                         {
-                            commad += $",{executionEvent.Order.GetPrice()}";
+                            command += $",{executionEvent.Order.GetPrice()}";
                             if (executionEvent.Order.HasExpirationTimestamp)
                             {
                                 var expiryTime = executionEvent.Order.GetExpiryTime();
                                 if (expiryTime != null)
-                                    commad += $",{expiryTime.Value.ToLocalTime():yyyy.MM.dd HH:mm}"; 
+                                    command += $",{expiryTime.Value.ToLocalTime():yyyy.MM.dd HH:mm}"; 
                             }
                         }
 
-                        await SendMessage(client, commad, slaveAccount);
+                        await SendMessage(client, command, slaveAccount);
                     }
                 }
             }
@@ -558,15 +558,15 @@ namespace melveVik.MirroringModule.Engines
                 // Getting maximum deviation in points
                 var maxDeviation = slaveAccount.GetSlippage(copySymbol.Name);
 
-                string commad = $"{slaveAccount.AccountNumber},create,{slaveSymbol.Name},{orderType},{orderTradeSide},{volume},{maxDeviation},{mappedStopLossPrice.GetValueOrDefault()},{mappedTakeProfitPrice.GetValueOrDefault()},{order.GetIntId()},{order.PositionId}";
+                string command = $"{slaveAccount.AccountNumber},create,{slaveSymbol.Name},{orderType},{orderTradeSide},{volume},{maxDeviation},{mappedStopLossPrice.GetValueOrDefault()},{mappedTakeProfitPrice.GetValueOrDefault()},{order.GetIntId()},{order.PositionId}";
                 if (!order.IsPosition)
                 {
-                    commad += $",{order.Price}";
+                    command += $",{order.Price}";
                     if (order.ExpiryTime != null)
-                        commad += $",{order.ExpiryTime.Value.ToLocalTime():yyyy.MM.dd HH:mm}"; 
+                        command += $",{order.ExpiryTime.Value.ToLocalTime():yyyy.MM.dd HH:mm}"; 
                 }
 
-                await SendMessage(client, commad, slaveAccount);
+                await SendMessage(client, command, slaveAccount);
             }
         }
 

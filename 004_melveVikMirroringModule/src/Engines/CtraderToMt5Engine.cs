@@ -521,10 +521,10 @@ namespace melveVik.MirroringModule.Engines
                             continue; // Go to next itteration
 
                         // Get received order from storage
-                        if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var recevedOrder))
+                        if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var receivedOrder))
                             continue; // Go to next itteration
 
-                        if (recevedOrder.Volume != executionEvent.Order.GetVolume())
+                        if (receivedOrder.Volume != executionEvent.Order.GetVolume())
                         {
                             // Close original order
                             await CancelOrder(slaveAccount, executionEvent);
@@ -649,11 +649,11 @@ namespace melveVik.MirroringModule.Engines
             }
 
             // Get order from storage
-            if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var recevedOrder))
+            if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var receivedOrder))
                 return; // Stop running the function
 
             // Remove received order from storage
-            if (executionEvent.Order.GetVolume() == recevedOrder.Volume)
+            if (executionEvent.Order.GetVolume() == receivedOrder.Volume)
                 RemoveMasterOrder(executionEvent.Order.PositionId);
             else
                 AddOrUpdateMasterOrder(executionEvent, copySymbol); // Update master order
