@@ -779,11 +779,11 @@ namespace melveVik.MirroringModule.Engines
                 return;
             }
 
-            var copySymbol = slaveAccount.Model.Symbols.FirstOrDefault(iSymbol => iSymbol.Id == executionEvent.Order.TradeData.SymbolId);
+            var slaveSymbol = slaveAccount.Model.Symbols.FirstOrDefault(iSymbol => iSymbol.Id == executionEvent.Order.TradeData.SymbolId);
 
             // Events for orders with no pair are dropped, so slave orders placed outside this
             // engine never enter the tables.
-            if (copySymbol == null || !slaveAccount.MirrorOrders.TryGetValue(orderLabelModel.Id, out var mirrorOrderModel))
+            if (slaveSymbol == null || !slaveAccount.MirrorOrders.TryGetValue(orderLabelModel.Id, out var mirrorOrderModel))
             {
                 return;
             }
@@ -797,7 +797,7 @@ namespace melveVik.MirroringModule.Engines
                     // The first event creates the slave record with zero volume and the Update
                     // call fills it in; later events update the same record.
                     mirrorOrderModel.SlaveOrder ??= new CtraderOrderModel(executionEvent.Order) { Volume = 0 };
-                    mirrorOrderModel.SlaveOrder.Update(executionEvent, copySymbol);
+                    mirrorOrderModel.SlaveOrder.Update(executionEvent, slaveSymbol);
 
                     // A non-protection order whose volume is no longer positive is gone, for
                     // example a fully closed position, so its pair is dropped. StopLossTakeProfit
@@ -1414,12 +1414,12 @@ namespace melveVik.MirroringModule.Engines
 
                     slaveAccount.IsMinEquityReached = true;
 
-                    foreach ((long orderId, var order) in slaveAccount.MirrorOrders)
+                    foreach ((long orderId, var mirrorOrder) in slaveAccount.MirrorOrders)
                     {
                         // A copy still on its way is waited for, as in the close path.
-                        await WaitForSlaveOrder(order);
+                        await WaitForSlaveOrder(mirrorOrder);
 
-                        if (order.SlaveOrder == null)
+                        if (mirrorOrder.SlaveOrder == null)
                         {
                             continue;
                         }
@@ -1427,14 +1427,14 @@ namespace melveVik.MirroringModule.Engines
                         // Positions, whatever order type they last heard of, and Market and
                         // MarketRange slave orders are closed in full; every other type is a
                         // pending order and is cancelled.
-                        if (order.SlaveOrder.IsPosition || order.SlaveOrder!.Type == ProtoOAOrderType.Market ||
-                            order.SlaveOrder!.Type == ProtoOAOrderType.MarketRange)
+                        if (mirrorOrder.SlaveOrder.IsPosition || mirrorOrder.SlaveOrder!.Type == ProtoOAOrderType.Market ||
+                            mirrorOrder.SlaveOrder!.Type == ProtoOAOrderType.MarketRange)
                         {
-                            await ClosePosition(slaveAccount, order.SlaveOrder.Volume, order.SlaveOrder);
+                            await ClosePosition(slaveAccount, mirrorOrder.SlaveOrder.Volume, mirrorOrder.SlaveOrder);
                         }
                         else
                         {
-                            await CancelOrder(slaveAccount, order.SlaveOrder);
+                            await CancelOrder(slaveAccount, mirrorOrder.SlaveOrder);
                         }
                     }
 

@@ -443,10 +443,10 @@ namespace melveVik.MirroringModule.Engines
             foreach (var slaveAccount in _slaveAccounts)
             {
                 // Get slave account client
-                if (_slaveAccountClients.TryGetValue(slaveAccount.AccountNumber, out var tempClient))
+                if (_slaveAccountClients.TryGetValue(slaveAccount.AccountNumber, out var accountClient))
                 {
                     // Check slave account client is not running anymore
-                    if (tempClient == client || !tempClient.Connected)
+                    if (accountClient == client || !accountClient.Connected)
                     {
                         _slaveAccountClients.TryRemove(slaveAccount.AccountNumber, out _);
 
@@ -894,10 +894,10 @@ namespace melveVik.MirroringModule.Engines
                 await SyncClosedOrders(slaveAccount, receivedOrders);
 
             // Dispose old orders
-            var tempOrders = new ConcurrentDictionary<long, MetaTraderOrderModel>();
+            var currentOrders = new ConcurrentDictionary<long, MetaTraderOrderModel>();
             foreach (var order in receivedOrders)
-                tempOrders.TryAdd(order.Ticket, order);
-            slaveAccount.Orders = tempOrders;
+                currentOrders.TryAdd(order.Ticket, order);
+            slaveAccount.Orders = currentOrders;
         }
 
         /// <summary>
@@ -1316,10 +1316,10 @@ namespace melveVik.MirroringModule.Engines
 
                 // Get order type
                 string orderType;
-                var tempType = order.Type;
+                var slaveOrderType = order.Type;
                 if (!order.IsPosition)
-                    tempType = order.GetPendingOrderType(slaveAccount.ReverseTrading);
-                orderType = tempType switch
+                    slaveOrderType = order.GetPendingOrderType(slaveAccount.ReverseTrading);
+                orderType = slaveOrderType switch
                 {
                     ProtoOAOrderType.Limit => "limit",
                     ProtoOAOrderType.Market => "market",

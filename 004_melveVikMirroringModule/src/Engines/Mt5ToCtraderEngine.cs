@@ -136,12 +136,12 @@ namespace melveVik.MirroringModule.Engines
             // The label id is the master ticket used as the map key. When no entry has that key,
             // the entries are searched for one whose slave position id equals
             // executionEvent.GetId().
-            if ((slaveAccount.MirrorOrders.TryGetValue(labelInfo.Id, out var ctraderOrder) == false))
+            if ((slaveAccount.MirrorOrders.TryGetValue(labelInfo.Id, out var mirrorOrder) == false))
             {
-                ctraderOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder => iOrder.SlaveOrder?.PositionId == executionEvent.GetId());
+                mirrorOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder => iOrder.SlaveOrder?.PositionId == executionEvent.GetId());
             }
 
-            if (ctraderOrder == null)
+            if (mirrorOrder == null)
             {
                 return;
             }
@@ -156,15 +156,15 @@ namespace melveVik.MirroringModule.Engines
                 case ProtoOAExecutionType.OrderPartialFill:
                 case ProtoOAExecutionType.OrderFilled:
                     {
-                        ctraderOrder.SlaveOrder ??= new CtraderOrderModel(executionEvent.Order) { Volume = 0 };
-                        ctraderOrder.SlaveOrder.Update(executionEvent, symbol);
+                        mirrorOrder.SlaveOrder ??= new CtraderOrderModel(executionEvent.Order) { Volume = 0 };
+                        mirrorOrder.SlaveOrder.Update(executionEvent, symbol);
 
                         // Stop-loss/take-profit order events never remove the entry, because the
                         // position they protect still exists. Any other order whose volume is zero
                         // or below after the update is removed from the map.
-                        if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit && ctraderOrder.SlaveOrder.Volume <= 0)
+                        if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit && mirrorOrder.SlaveOrder.Volume <= 0)
                         {
-                            slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out ctraderOrder);
+                            slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out mirrorOrder);
                         }
                     }
                     break;
@@ -174,7 +174,7 @@ namespace melveVik.MirroringModule.Engines
                 case ProtoOAExecutionType.OrderCancelled:
                     if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit)
                     {
-                        slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out ctraderOrder);
+                        slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out mirrorOrder);
                     }
                     break;
             }
@@ -822,8 +822,8 @@ namespace melveVik.MirroringModule.Engines
                     var labelInfo = CtraderOrderLabelModelFactory.GetOrderLabelInfo(mirrorOrder.SlaveOrder.TradeData.Label);
                     if (labelInfo.ProfileName.Equals(Profile.Name, StringComparison.OrdinalIgnoreCase) == true)
                     {
-                        var masterOrder = orders.Any(iOrder => iOrder.Ticket == labelInfo.Id);
-                        if (masterOrder == false)
+                        var hasMasterOrder = orders.Any(iOrder => iOrder.Ticket == labelInfo.Id);
+                        if (hasMasterOrder == false)
                         {
                             if (mirrorOrder.SlaveOrder.IsPosition == true)
                             {
@@ -1048,8 +1048,8 @@ namespace melveVik.MirroringModule.Engines
         {
             return observable.OfType<ProtoOAExecutionEvent>().Subscribe(executionEvent =>
             {
-                var slaveAccount = _profile.RelationalSlaveAccounts.Any(iSlave => iSlave.AccountId == executionEvent.CtidTraderAccountId);
-                if (slaveAccount == false)
+                var isSlaveAccount = _profile.RelationalSlaveAccounts.Any(iSlave => iSlave.AccountId == executionEvent.CtidTraderAccountId);
+                if (isSlaveAccount == false)
                 {
                     return;
                 }
