@@ -443,10 +443,10 @@ namespace melveVik.MirroringModule.Engines
             foreach (var slaveAccount in _slaveAccounts)
             {
                 // Get slave account client
-                if (_slaveAccountClients.TryGetValue(slaveAccount.AccountNumber, out var tempClient))
+                if (_slaveAccountClients.TryGetValue(slaveAccount.AccountNumber, out var accountClient))
                 {
                     // Check slave account client is not running anymore
-                    if (tempClient == client || !tempClient.Connected)
+                    if (accountClient == client || !accountClient.Connected)
                     {
                         _slaveAccountClients.TryRemove(slaveAccount.AccountNumber, out _);
 
@@ -505,9 +505,6 @@ namespace melveVik.MirroringModule.Engines
                 if (!slaveAccount.IsOrderTypeValid(executionEvent.Order) && executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit)
                     continue; // Go to next itteration
 
-                bool copyStop;
-                bool copyTarget;
-
                 switch (executionEvent.Order.OrderType)
                 {
                     case ProtoOAOrderType.StopLossTakeProfit:
@@ -524,10 +521,10 @@ namespace melveVik.MirroringModule.Engines
                             continue; // Go to next itteration
 
                         // Get received order from storage
-                        if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var recevedOrder))
+                        if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var receivedOrder))
                             continue; // Go to next itteration
 
-                        if (recevedOrder.Volume != executionEvent.Order.GetVolume())
+                        if (receivedOrder.Volume != executionEvent.Order.GetVolume())
                         {
                             // Close original order
                             await CancelOrder(slaveAccount, executionEvent);
@@ -540,9 +537,7 @@ namespace melveVik.MirroringModule.Engines
                         break;
                 }
 
-                var (stop, target) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
-                copyStop = stop;
-                copyTarget = target;
+                var (copyStop, copyTarget) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
 
                 // Get modify order message
                 var modifyMessage = GetModifyOrderMessage(executionEvent, copyStop, copyTarget, slaveAccount.ReverseTrading, copySymbol);
@@ -654,11 +649,11 @@ namespace melveVik.MirroringModule.Engines
             }
 
             // Get order from storage
-            if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var recevedOrder))
+            if (!_masterAccount.Orders.TryGetValue(executionEvent.Order.PositionId, out var receivedOrder))
                 return; // Stop running the function
 
             // Remove received order from storage
-            if (executionEvent.Order.GetVolume() == recevedOrder.Volume)
+            if (executionEvent.Order.GetVolume() == receivedOrder.Volume)
                 RemoveMasterOrder(executionEvent.Order.PositionId);
             else
                 AddOrUpdateMasterOrder(executionEvent, copySymbol); // Update master order
@@ -899,10 +894,10 @@ namespace melveVik.MirroringModule.Engines
                 await SyncClosedOrders(slaveAccount, receivedOrders);
 
             // Dispose old orders
-            var tempOrders = new ConcurrentDictionary<long, MetaTraderOrderModel>();
+            var currentOrders = new ConcurrentDictionary<long, MetaTraderOrderModel>();
             foreach (var order in receivedOrders)
-                tempOrders.TryAdd(order.Ticket, order);
-            slaveAccount.Orders = tempOrders;
+                currentOrders.TryAdd(order.Ticket, order);
+            slaveAccount.Orders = currentOrders;
         }
 
         /// <summary>
@@ -1321,10 +1316,10 @@ namespace melveVik.MirroringModule.Engines
 
                 // Get order type
                 string orderType;
-                var tempType = order.Type;
+                var slaveOrderType = order.Type;
                 if (!order.IsPosition)
-                    tempType = order.GetPendingOrderType(slaveAccount.ReverseTrading);
-                orderType = tempType switch
+                    slaveOrderType = order.GetPendingOrderType(slaveAccount.ReverseTrading);
+                orderType = slaveOrderType switch
                 {
                     ProtoOAOrderType.Limit => "limit",
                     ProtoOAOrderType.Market => "market",
@@ -1402,9 +1397,7 @@ namespace melveVik.MirroringModule.Engines
                 return; // Stop running the function
 
             // Get stop and target settings
-            var (stop, target) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
-            var copyStop = stop;
-            var copyTarget = target;
+            var (copyStop, copyTarget) = slaveAccount.GetStopAndTargetSettings(copySymbol.Name);
 
             // Get modify order message
             var modifyMessage = GetModifyOrderMessage(masterOrder, copyStop, copyTarget, slaveAccount.ReverseTrading, copySymbol);

@@ -94,7 +94,7 @@ namespace melveVik.MirroringModule.Engines
             }
 
             await TryStop();
-            OnStop?.Invoke(this, "Lost the connection with the Master EA"); ;
+            OnStop?.Invoke(this, "Lost the connection with the Master EA");
         }
 
         /// <summary>
@@ -136,12 +136,12 @@ namespace melveVik.MirroringModule.Engines
             // The label id is the master ticket used as the map key. When no entry has that key,
             // the entries are searched for one whose slave position id equals
             // executionEvent.GetId().
-            if ((slaveAccount.MirrorOrders.TryGetValue(labelInfo.Id, out var ctraderOrder) == false))
+            if ((slaveAccount.MirrorOrders.TryGetValue(labelInfo.Id, out var mirrorOrder) == false))
             {
-                ctraderOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder => iOrder.SlaveOrder?.PositionId == executionEvent.GetId());
+                mirrorOrder = slaveAccount.MirrorOrders.Values.FirstOrDefault(iOrder => iOrder.SlaveOrder?.PositionId == executionEvent.GetId());
             }
 
-            if (ctraderOrder == null)
+            if (mirrorOrder == null)
             {
                 return;
             }
@@ -156,15 +156,15 @@ namespace melveVik.MirroringModule.Engines
                 case ProtoOAExecutionType.OrderPartialFill:
                 case ProtoOAExecutionType.OrderFilled:
                     {
-                        ctraderOrder.SlaveOrder ??= new CtraderOrderModel(executionEvent.Order) { Volume = 0 };
-                        ctraderOrder.SlaveOrder.Update(executionEvent, symbol);
+                        mirrorOrder.SlaveOrder ??= new CtraderOrderModel(executionEvent.Order) { Volume = 0 };
+                        mirrorOrder.SlaveOrder.Update(executionEvent, symbol);
 
                         // Stop-loss/take-profit order events never remove the entry, because the
                         // position they protect still exists. Any other order whose volume is zero
                         // or below after the update is removed from the map.
-                        if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit && ctraderOrder.SlaveOrder.Volume <= 0)
+                        if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit && mirrorOrder.SlaveOrder.Volume <= 0)
                         {
-                            slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out ctraderOrder);
+                            slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out mirrorOrder);
                         }
                     }
                     break;
@@ -174,7 +174,7 @@ namespace melveVik.MirroringModule.Engines
                 case ProtoOAExecutionType.OrderCancelled:
                     if (executionEvent.Order.OrderType != ProtoOAOrderType.StopLossTakeProfit)
                     {
-                        slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out ctraderOrder);
+                        slaveAccount.MirrorOrders.TryRemove(labelInfo.Id, out mirrorOrder);
                     }
                     break;
             }
@@ -211,8 +211,7 @@ namespace melveVik.MirroringModule.Engines
             // TryStop only acts while IsRunning is true, so the flag must be set here before the
             // failure path below calls it.
             IsRunning = true;
-            var setSlaveAccounts = await SetSlaveAccounts();
-            if (setSlaveAccounts == false)
+            if (await SetSlaveAccounts() == false)
             {
                 await TryStop();
                 return false;
@@ -341,9 +340,7 @@ namespace melveVik.MirroringModule.Engines
             try
             {
                 await TryStop();
-                var tryStart = await TryStart();
-
-                return tryStart;
+                return await TryStart();
             }
             finally
             {
@@ -357,8 +354,7 @@ namespace melveVik.MirroringModule.Engines
         /// </summary>
         public async Task OnConnection()
         {
-            var tryStart = await TryStart();
-            if (tryStart == false)
+            if (await TryStart() == false)
             {
                 await TryStop();
                 OnStop?.Invoke(this, $"Couldn't start back the profile {Profile.Name} ({Profile.Type}) after" +
@@ -417,11 +413,10 @@ namespace melveVik.MirroringModule.Engines
                 foreach (var (_, slaveAccount) in _slaveAccounts)
                 {
                     slaveAccount.MirrorOrders.Clear();
-                    var fillMirrorOrders = FillSlaveAccountMirrorOrders(slaveAccount, orders);
 
                     // A failed fill is reported and only that account is skipped; the other slaves
                     // are still processed.
-                    if (await fillMirrorOrders == false)
+                    if (await FillSlaveAccountMirrorOrders(slaveAccount, orders) == false)
                     {
                         OnError?.Invoke(this, $"Couldn't fill the slave account {slaveAccount.AccountNumber} orders of profile {Profile.Name}");
                         continue;
@@ -651,7 +646,7 @@ namespace melveVik.MirroringModule.Engines
                             if (order.Volume < order.PreviousVolume)
                             {
                                 var volumeChangePercentage = (order.PreviousVolume - order.Volume) / order.PreviousVolume;
-                                var slaveAccountVolumeToClose = slaveAccount.NormalizeVolume(Convert.ToInt64((decimal)mirrorOrder.SlaveOrder.Volume * volumeChangePercentage), slaveSymbol);
+                                var slaveAccountVolumeToClose = slaveAccount.NormalizeVolume(Convert.ToInt64(mirrorOrder.SlaveOrder.Volume * volumeChangePercentage), slaveSymbol);
                                 await ClosePosition(slaveAccount, slaveAccountVolumeToClose, mirrorOrder.SlaveOrder);
                             }
 
@@ -827,8 +822,8 @@ namespace melveVik.MirroringModule.Engines
                     var labelInfo = CtraderOrderLabelModelFactory.GetOrderLabelInfo(mirrorOrder.SlaveOrder.TradeData.Label);
                     if (labelInfo.ProfileName.Equals(Profile.Name, StringComparison.OrdinalIgnoreCase) == true)
                     {
-                        var masterOrder = orders.Any(iOrder => iOrder.Ticket == labelInfo.Id);
-                        if (masterOrder == false)
+                        var hasMasterOrder = orders.Any(iOrder => iOrder.Ticket == labelInfo.Id);
+                        if (hasMasterOrder == false)
                         {
                             if (mirrorOrder.SlaveOrder.IsPosition == true)
                             {
@@ -1053,8 +1048,8 @@ namespace melveVik.MirroringModule.Engines
         {
             return observable.OfType<ProtoOAExecutionEvent>().Subscribe(executionEvent =>
             {
-                var slaveAccount = _profile.RelationalSlaveAccounts.Any(iSlave => iSlave.AccountId == executionEvent.CtidTraderAccountId);
-                if (slaveAccount == false)
+                var isSlaveAccount = _profile.RelationalSlaveAccounts.Any(iSlave => iSlave.AccountId == executionEvent.CtidTraderAccountId);
+                if (isSlaveAccount == false)
                 {
                     return;
                 }
@@ -1090,7 +1085,7 @@ namespace melveVik.MirroringModule.Engines
             var message = new ProtoOAClosePositionReq()
             {
                 CtidTraderAccountId = slaveAccount.AccountId,
-                Volume = volume > order.Volume ? order.Volume : Convert.ToInt64(volume),
+                Volume = volume > order.Volume ? order.Volume : volume,
                 PositionId = order.PositionId
             };
 
