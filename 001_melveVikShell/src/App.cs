@@ -145,7 +145,7 @@ namespace melveVik.Shell
             containerRegistry.RegisterInstance<OpenAPI.ITradingAccountsService>(new OpenAPI.TradingAccountsService(openApiService));
             containerRegistry.RegisterSingleton<CustomDialogCoordinator>();
             containerRegistry.RegisterDialogWindow<DialogWindow>();
-            ReigsterViews(containerRegistry);
+            RegisterViews(containerRegistry);
         }
 
         protected override void ConfigureModuleCatalog(IModuleCatalog moduleCatalog)
@@ -205,7 +205,7 @@ namespace melveVik.Shell
             window.Show();
         }
 
-        private void ReigsterViews(IContainerRegistry containerRegistry)
+        private void RegisterViews(IContainerRegistry containerRegistry)
         {
             RegisterViews(containerRegistry, typeof(App).Assembly);
             RegisterViews(containerRegistry, typeof(melveVik.SharedModule.Module).Assembly);
