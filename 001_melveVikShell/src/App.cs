@@ -201,7 +201,7 @@ namespace melveVik.Shell
 
             // Hooked before the window shows, so every attempt to close goes through the
             // confirmation.
-            @window.Closing+=Window_Closing;
+            window.Closing+=Window_Closing;
             window.Show();
         }
 
