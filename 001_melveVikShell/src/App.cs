@@ -312,7 +312,7 @@ namespace melveVik.Shell
                     Task.Delay(TimeSpan.FromMinutes(1)));
                 await Task.WhenAny(_serviceManager.StopServices(), Task.Delay(TimeSpan.FromMinutes(1)));
                 _dataConnection.Commit();
-                ((IDisposable)_dataConnection).Dispose();
+                _dataConnection.Dispose();
             }
             finally
             {
