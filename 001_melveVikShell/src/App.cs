@@ -365,8 +365,7 @@ namespace melveVik.Shell
 
         private HomeLauncherItemsCollection GetHomeLauncherItemsCollection()
         {
-            HomeLauncherItemsCollection launcherItemsCollection = new HomeLauncherItemsCollection();
-            return launcherItemsCollection;
+            return new HomeLauncherItemsCollection();
         }
 
         /// <summary>
@@ -375,7 +374,7 @@ namespace melveVik.Shell
         /// </summary>
         private SettingsLauncherItemsCollection GetSettingsLauncherItemsCollection()
         {
-            SettingsLauncherItemsCollection launcherItemsCollection = new SettingsLauncherItemsCollection
+            return new SettingsLauncherItemsCollection
             {
                 new NavigationItemModel
                 {
@@ -402,7 +401,6 @@ namespace melveVik.Shell
 
                 }
             };
-            return launcherItemsCollection;
         }
     }
 }
