@@ -80,12 +80,11 @@ public class ExceptionHandlingService : Service
     {
         var result = false;
         var exMessage = string.Empty;
-        // Despite its name, logFilePath carries the exception text itself, which becomes the mail
-        // body; a null userEmail makes the report address the sender too.
-        var  logFilePath = exceptionLog;
+        // exceptionLog carries the exception text itself, which becomes the mail body; a null
+        // userEmail makes the report address the sender too.
         try
         {
-            await EmailSender.Send("Exception", logFilePath, userEmail, _reportEmail.Address, _reportEmail, _infoModel);
+            await EmailSender.Send("Exception", exceptionLog, userEmail, _reportEmail.Address, _reportEmail, _infoModel);
             result = true;
         }
         catch (Exception ex)
