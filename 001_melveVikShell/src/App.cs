@@ -145,7 +145,7 @@ namespace melveVik.Shell
             containerRegistry.RegisterInstance<OpenAPI.ITradingAccountsService>(new OpenAPI.TradingAccountsService(openApiService));
             containerRegistry.RegisterSingleton<CustomDialogCoordinator>();
             containerRegistry.RegisterDialogWindow<DialogWindow>();
-            ReigsterViews(containerRegistry);
+            RegisterViews(containerRegistry);
         }
 
         protected override void ConfigureModuleCatalog(IModuleCatalog moduleCatalog)
@@ -201,11 +201,11 @@ namespace melveVik.Shell
 
             // Hooked before the window shows, so every attempt to close goes through the
             // confirmation.
-            @window.Closing+=Window_Closing;
+            window.Closing+=Window_Closing;
             window.Show();
         }
 
-        private void ReigsterViews(IContainerRegistry containerRegistry)
+        private void RegisterViews(IContainerRegistry containerRegistry)
         {
             RegisterViews(containerRegistry, typeof(App).Assembly);
             RegisterViews(containerRegistry, typeof(melveVik.SharedModule.Module).Assembly);
@@ -312,7 +312,7 @@ namespace melveVik.Shell
                     Task.Delay(TimeSpan.FromMinutes(1)));
                 await Task.WhenAny(_serviceManager.StopServices(), Task.Delay(TimeSpan.FromMinutes(1)));
                 _dataConnection.Commit();
-                ((IDisposable)_dataConnection).Dispose();
+                _dataConnection.Dispose();
             }
             finally
             {
@@ -365,8 +365,7 @@ namespace melveVik.Shell
 
         private HomeLauncherItemsCollection GetHomeLauncherItemsCollection()
         {
-            HomeLauncherItemsCollection launcherItemsCollection = new HomeLauncherItemsCollection();
-            return launcherItemsCollection;
+            return new HomeLauncherItemsCollection();
         }
 
         /// <summary>
@@ -375,7 +374,7 @@ namespace melveVik.Shell
         /// </summary>
         private SettingsLauncherItemsCollection GetSettingsLauncherItemsCollection()
         {
-            SettingsLauncherItemsCollection launcherItemsCollection = new SettingsLauncherItemsCollection
+            return new SettingsLauncherItemsCollection
             {
                 new NavigationItemModel
                 {
@@ -402,7 +401,6 @@ namespace melveVik.Shell
 
                 }
             };
-            return launcherItemsCollection;
         }
     }
 }
