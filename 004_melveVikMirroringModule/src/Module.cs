@@ -184,10 +184,9 @@ public class Module : IModule {
         containerRegistry.RegisterInstance<IEntityRepository<Mt5ToCtraderProfile>>(mt5ToCtraderProfileRepository);
 
         // The combined repository is given the same five instances that were registered above, so
-        // the typed and combined views of a profile type use one repository. The cast fixes the
-        // argument as IEnumerable<IRepository>. A new profile type must be added both here and as
-        // its own registration.
-        var profileRepository = new RepositoryContainer<IProfile>((IEnumerable<IRepository>)new IRepository[] {
+        // the typed and combined views of a profile type use one repository. A new profile type
+        // must be added both here and as its own registration.
+        var profileRepository = new RepositoryContainer<IProfile>(new IRepository[] {
             ctraderToCtraderProfileRepository, ctraderToMt4ProfileRepository, ctraderToMt5ProfileRepository,
             mt4ToCtraderProfileRepository, mt5ToCtraderProfileRepository
         });

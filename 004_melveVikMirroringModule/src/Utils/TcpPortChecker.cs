@@ -9,8 +9,8 @@ namespace melveVik.MirroringModule.Utils
 {
     public static class TcpPortChecker
     {
-        public static bool IsValid(int port, int minimumPort = (int)IPEndPoint.MinPort,
-            int maximumPort = (int)IPEndPoint.MaxPort)
+        public static bool IsValid(int port, int minimumPort = IPEndPoint.MinPort,
+            int maximumPort = IPEndPoint.MaxPort)
         {
             if (port < minimumPort || port > maximumPort)
                 return false;
