@@ -142,7 +142,7 @@ public class MetaTraderAccountListener : IDisposable
 					// Reached when a ticket is new but its CommentTicket names a tracked ticket.
 					// The old entry is swapped for the new ticket and reported as modified,
 					// carrying the old volume in PreviousVolume.
-					_orders.TryRemove(order.CommentTicket.Value, out var value1);
+					_orders.TryRemove(order.CommentTicket.Value, out _);
 					_orders.TryAdd(order.Ticket, order);
 					order.PreviousVolume = prevOrder1.Volume;
 					modifiedOrders.Add(order);
@@ -162,7 +162,7 @@ public class MetaTraderAccountListener : IDisposable
 				if (!orders.Contains(order))
 				{
 					closedOrders.Add(order);
-					_orders.TryRemove(order.Ticket, out var value);
+					_orders.TryRemove(order.Ticket, out _);
 				}
 			}
 

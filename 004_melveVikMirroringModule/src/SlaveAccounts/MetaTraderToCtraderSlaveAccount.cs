@@ -42,8 +42,7 @@ namespace melveVik.MirroringModule.SlaveAccounts
                 Balance = account.Balance;
                 Equity = account.Equity;
 
-                var balanceEquityValue = await mt4AccountClient.GetBalanceEquity();
-                (var accountBalance, var accountEquity) = balanceEquityValue;
+                var (accountBalance, accountEquity) = await mt4AccountClient.GetBalanceEquity();
 
                 accountSize = volumeType switch
                 {

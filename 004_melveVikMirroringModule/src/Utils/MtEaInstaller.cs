@@ -147,8 +147,7 @@ namespace melveVik.MirroringModule.Utils
             // extracting the files.
             if (!Directory.Exists(metaTerminalsPath))
             {
-                var empty = new List<string>();
-                return empty;
+                return new List<string>();
             }
 
             var mtTerminalsAppDataPaths = Directory.GetDirectories(metaTerminalsPath)

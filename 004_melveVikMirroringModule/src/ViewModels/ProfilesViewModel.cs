@@ -482,9 +482,7 @@ namespace melveVik.MirroringModule.ViewModels
                 return true;
             }
 
-            StringComparison comparisonType = StringComparison.OrdinalIgnoreCase;
-
-            return profile.Name.Contains(SearchText, comparisonType);
+            return profile.Name.Contains(SearchText, StringComparison.OrdinalIgnoreCase);
         }
 
         private void ShowColumnsColorSettings()
