@@ -82,7 +82,7 @@ namespace melveVik.MirroringModule.Services
         {
             _eventAggregator.GetEvent<AccountsUpdatedEvent>().Subscribe(AccountsUpdatedEvent_Handler,
                 ThreadOption.BackgroundThread);
-            _eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsRemovedEvent_Hanlder,
+            _eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsRemovedEvent_Handler,
                 ThreadOption.BackgroundThread);
             _eventAggregator.GetEvent<ApiConnectedEvent>().Subscribe(ConnectedEvent_Handler);
             _eventAggregator.GetEvent<ApiDisconnectedEvent>().Subscribe(DisconnectedEvent_Handler);
@@ -107,7 +107,7 @@ namespace melveVik.MirroringModule.Services
             _engines.Clear();
             
             _eventAggregator.GetEvent<AccountsUpdatedEvent>().Unsubscribe(AccountsUpdatedEvent_Handler);
-            _eventAggregator.GetEvent<AccountsRemovedEvent>().Unsubscribe(AccountsRemovedEvent_Hanlder);
+            _eventAggregator.GetEvent<AccountsRemovedEvent>().Unsubscribe(AccountsRemovedEvent_Handler);
             _eventAggregator.GetEvent<ApiConnectedEvent>().Unsubscribe(ConnectedEvent_Handler);
             _eventAggregator.GetEvent<ApiDisconnectedEvent>().Unsubscribe(DisconnectedEvent_Handler);
         }
@@ -131,9 +131,9 @@ namespace melveVik.MirroringModule.Services
                 return false;
             }
             
-            var _profile = profile.Clone();
+            var profileClone = profile.Clone();
             
-            foreach (var account in _profile.SlaveAccounts)
+            foreach (var account in profileClone.SlaveAccounts)
             {
                 account.IsMinEquityReached = false;
             }
@@ -141,24 +141,24 @@ namespace melveVik.MirroringModule.Services
             // Each profile type maps to one engine class. The as cast yields null when the
             // profile's runtime class does not match its Type value. Unknown types throw before
             // any handler is attached.
-            IEngine engine = _profile.Type switch
+            IEngine engine = profileClone.Type switch
             {
-                ProfileType.CtraderToCtrader => new CtraderToCtraderEngine(_profile as CtraderToCtraderProfile, 
+                ProfileType.CtraderToCtrader => new CtraderToCtraderEngine(profileClone as CtraderToCtraderProfile, 
                     _accountsRepository, _profilesRepository, _apiService, _accountsService),
 
-                ProfileType.CtraderToMt4 => new CtraderToMt4Engine(_profile as CtraderToMt4Profile, 
+                ProfileType.CtraderToMt4 => new CtraderToMt4Engine(profileClone as CtraderToMt4Profile, 
                     _accountsRepository, _profilesRepository, _apiService, _accountsService),
                 
-                ProfileType.Mt4ToCtrader => new Mt4ToCtraderEngine(_profile as Mt4ToCtraderProfile,
+                ProfileType.Mt4ToCtrader => new Mt4ToCtraderEngine(profileClone as Mt4ToCtraderProfile,
                     _accountsRepository, _profilesRepository, _apiService, _accountsService),
                 
-                ProfileType.CtraderToMt5 => new CtraderToMt5Engine(_profile as CtraderToMt5Profile, 
+                ProfileType.CtraderToMt5 => new CtraderToMt5Engine(profileClone as CtraderToMt5Profile, 
                     _accountsRepository, _profilesRepository, _apiService, _accountsService),
                 
-                ProfileType.Mt5ToCtrader => new Mt5ToCtraderEngine(_profile as Mt5ToCtraderProfile,
+                ProfileType.Mt5ToCtrader => new Mt5ToCtraderEngine(profileClone as Mt5ToCtraderProfile,
                     _accountsRepository, _profilesRepository, _apiService, _accountsService),
                 
-                _ => throw new ArgumentException($"Not supported profile type: {_profile.Type}")
+                _ => throw new ArgumentException($"Not supported profile type: {profileClone.Type}")
             };
 
             // Handlers are attached before TryStart, so events raised during start already reach
@@ -369,7 +369,7 @@ namespace melveVik.MirroringModule.Services
         /// RemoveSlaveAccount(9) are called on matching engine types, with no check that the
         /// profile holds those ids.
         /// </summary>
-        private async void AccountsRemovedEvent_Hanlder(IEnumerable<AccountModel> accounts)
+        private async void AccountsRemovedEvent_Handler(IEnumerable<AccountModel> accounts)
         {
             var engines = _engines.ToArray();
             var accountsCopy = accounts.ToArray();
@@ -420,7 +420,7 @@ namespace melveVik.MirroringModule.Services
         {
             var engines = _engines.ToArray();
 
-            var stoppedMirroingProfilesNumber = 0;
+            var stoppedMirroringProfilesNumber = 0;
             var restartedProfilesNumber = 0;
             var allProfilesSlaveAccountRemovedNumber = 0;
             
@@ -446,7 +446,7 @@ namespace melveVik.MirroringModule.Services
                         var profileDetails = GetProfilesDetail(engine.Profile);
                         strBuilder.AppendLine(profileDetails);
                         await _notificationService.Send(strBuilder.ToString(), NotificationLevel.Info);
-                        stoppedMirroingProfilesNumber++;
+                        stoppedMirroringProfilesNumber++;
                         // continue skips slave handling and the restart for a profile that was
                         // just stopped.
                         continue;
@@ -514,7 +514,7 @@ namespace melveVik.MirroringModule.Services
                     else
                     {
                         // A failed restart stops the profile, but it is not added to
-                        // stoppedMirroingProfilesNumber, so the warning dialog does not count it.
+                        // stoppedMirroringProfilesNumber, so the warning dialog does not count it.
                         await TryStopProfile(engine.Profile);
                         var strBuilder = new StringBuilder();
                         strBuilder.AppendLine("You have updated some accounts related to a running mirroring profile and melveVik tried to restart the" +
@@ -541,9 +541,9 @@ namespace melveVik.MirroringModule.Services
 
             // The dialogs are shown once per update, after every engine is handled. Each shows a
             // total across all engines, and they are awaited one after another.
-            if (stoppedMirroingProfilesNumber > 0)
+            if (stoppedMirroringProfilesNumber > 0)
             {
-                await _dialogCoordinator.ShowMessageAsync("Warning", $"{stoppedMirroingProfilesNumber} running" +
+                await _dialogCoordinator.ShowMessageAsync("Warning", $"{stoppedMirroringProfilesNumber} running" +
                     $" mirroring profiles have been stopped and disabled due to master account authorization problem, re-add " +
                     $"the master account to enable the disabled mirroring profiles");
             }
@@ -586,8 +586,8 @@ namespace melveVik.MirroringModule.Services
         {
             stringBuilder.AppendLine("In case this error caused some unusual behavior on the mirroring operation, please report the error.");
 
-            var _logText = $"{stringBuilder}\n----------------------------------------------------------------------";
-            _logger.Error(_logText);
+            var logText = $"{stringBuilder}\n----------------------------------------------------------------------";
+            _logger.Error(logText);
         }
 
         /// <summary>
