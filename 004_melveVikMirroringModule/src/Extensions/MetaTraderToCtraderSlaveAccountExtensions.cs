@@ -47,9 +47,9 @@ namespace melveVik.MirroringModule.Extensions
 
             // The orders and positions come from the model the accounts service returns for this
             // account's id, not from the account object itself.
-            var iAccount = await accountsService.GetAccountModelById(account.Model.Id);
-            FillMirrorPendingOrders(account, iAccount.GetOrders(), profile, masterOrders);
-            FillMirrorPositions(account, iAccount.GetPositions(), profile, masterOrders);
+            var accountModel = await accountsService.GetAccountModelById(account.Model.Id);
+            FillMirrorPendingOrders(account, accountModel.GetOrders(), profile, masterOrders);
+            FillMirrorPositions(account, accountModel.GetPositions(), profile, masterOrders);
         }
 
         private static void FillMirrorPendingOrders(this MetaTraderToCtraderSlaveAccount account,

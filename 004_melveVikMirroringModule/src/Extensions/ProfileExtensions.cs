@@ -49,16 +49,16 @@ public static class ProfileExtensions
             // The order's price is rounded to the symbol's digits, for example 1.234567 with 5
             // digits becomes 1.23457. It goes into LimitPrice or StopPrice depending on the mapped
             // type.
-            var length = Math.Round(order.Price, symbol.Digits);
+            var price = Math.Round(order.Price, symbol.Digits);
 
             if (message.OrderType == ProtoOAOrderType.Limit)
             {
-                message.LimitPrice = length;
+                message.LimitPrice = price;
             }
             else
             {
                 // Both Stop and StopLimit requests carry the order price as their StopPrice.
-                message.StopPrice = length;
+                message.StopPrice = price;
 
                 if (message.OrderType == ProtoOAOrderType.StopLimit)
                 {
@@ -216,15 +216,15 @@ public static class ProfileExtensions
                     }
 
                     // The price from GetPrice is rounded to the symbol's digits before use.
-                    var length = Math.Round(executionEvent.Order.GetPrice(), symbol.Digits);
+                    var price = Math.Round(executionEvent.Order.GetPrice(), symbol.Digits);
 
                     if (message.OrderType == ProtoOAOrderType.Limit)
                     {
-                        message.LimitPrice = length;
+                        message.LimitPrice = price;
                     }
                     else
                     {
-                        message.StopPrice = length;
+                        message.StopPrice = price;
                         // Stop and StopLimit copies also take the master's stop trigger method.
                         message.StopTriggerMethod = executionEvent.Order.StopTriggerMethod;
                     }
@@ -313,15 +313,15 @@ public static class ProfileExtensions
                         message.SlippageInPoints = (int)order.SlippageInPoints;
                     }
 
-                    var length = Math.Round(order.Price, symbol.Digits);
+                    var price = Math.Round(order.Price, symbol.Digits);
 
                     if (message.OrderType == ProtoOAOrderType.Limit)
                     {
-                        message.LimitPrice = length;
+                        message.LimitPrice = price;
                     }
                     else
                     {
-                        message.StopPrice = length;
+                        message.StopPrice = price;
                         message.StopTriggerMethod = order.StopTriggerMethod;
                     }
 

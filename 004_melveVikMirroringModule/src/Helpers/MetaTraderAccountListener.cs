@@ -137,14 +137,14 @@ public class MetaTraderAccountListener : IDisposable
 						modifiedOrders.Add(order);
 					}
 				}
-				else if (order.CommentTicket.HasValue && _orders.TryGetValue(order.CommentTicket.Value, out var prevOrder1))
+				else if (order.CommentTicket.HasValue && _orders.TryGetValue(order.CommentTicket.Value, out var replacedOrder))
 				{
 					// Reached when a ticket is new but its CommentTicket names a tracked ticket.
 					// The old entry is swapped for the new ticket and reported as modified,
 					// carrying the old volume in PreviousVolume.
 					_orders.TryRemove(order.CommentTicket.Value, out _);
 					_orders.TryAdd(order.Ticket, order);
-					order.PreviousVolume = prevOrder1.Volume;
+					order.PreviousVolume = replacedOrder.Volume;
 					modifiedOrders.Add(order);
 				}
 				else

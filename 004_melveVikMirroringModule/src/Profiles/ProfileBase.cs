@@ -76,11 +76,11 @@ public abstract class ProfileBase : BindableBase, IProfile, IEquatable<IProfile>
     /// The object casts turn the null tests into reference comparisons; without them the test would
     /// call this operator again and recurse.
     /// </summary>
-    public static bool operator !=(ProfileBase obj1, ProfileBase obj2) =>
-        (object) obj1 == null ? (object) obj2 != null : !obj1.Equals(obj2);
+    public static bool operator !=(ProfileBase left, ProfileBase right) =>
+        (object) left == null ? (object) right != null : !left.Equals(right);
 
-    public static bool operator ==(ProfileBase obj1, ProfileBase obj2) =>
-        (object) obj1 == null ? (object) obj2 == null : obj1.Equals(obj2);
+    public static bool operator ==(ProfileBase left, ProfileBase right) =>
+        (object) left == null ? (object) right == null : left.Equals(right);
 
     public override bool Equals(object? obj)
     {
