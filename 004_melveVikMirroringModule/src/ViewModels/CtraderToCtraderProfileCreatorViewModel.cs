@@ -121,29 +121,29 @@ public class CtraderToCtraderProfileCreatorViewModel : ProfileCreatorViewModel
 
     private void NavigateViews()
     {
-        NavigationParameters SingleAccountSelectionViewNavigationParameters = new()
+        NavigationParameters singleAccountSelectionViewNavigationParameters = new()
         {
             { "SelectedAccountId", _profile.RelationalMasterAccount?.AccountId }
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToCtraderProfileCreatorView.SingleAccountSelectionViewRegion",
-            "SingleAccountSelectionView", SingleAccountSelectionViewNavigationParameters);
+            "SingleAccountSelectionView", singleAccountSelectionViewNavigationParameters);
 
         // The same Symbols object is passed, so later changes made by the selection handler act on
         // the collection the symbol view holds.
-        NavigationParameters SymbolSelectionViewNavigationParameters = new()
+        NavigationParameters symbolSelectionViewNavigationParameters = new()
         {
             { "Symbols", Symbols },
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToCtraderProfileCreatorView.SymbolSelectionViewRegion",
-            "SymbolSelectionView", SymbolSelectionViewNavigationParameters);
+            "SymbolSelectionView", symbolSelectionViewNavigationParameters);
 
-        NavigationParameters SlaveAccountSelectionViewNavigationParameters = new()
+        NavigationParameters slaveAccountSelectionViewNavigationParameters = new()
         {
             { "ProfileMasterAccountId", _profile.RelationalMasterAccount?.AccountId },
             { "ProfileSlaveAccounts", _profile.RelationalSlaveAccounts },
             { "Profile", Profile },
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToCtraderProfileCreatorView.SlaveAccountSelectionViewRegion",
-            "CtraderSlaveAccountSelectionView", SlaveAccountSelectionViewNavigationParameters);
+            "CtraderSlaveAccountSelectionView", slaveAccountSelectionViewNavigationParameters);
     }
 }

@@ -145,29 +145,29 @@ public class CtraderToMt4ProfileCreatorViewModel : ProfileCreatorViewModel
 
     private void NavigateViews()
     {
-        NavigationParameters SingleAccountSelectionViewNavigationParameters = new()
+        NavigationParameters singleAccountSelectionViewNavigationParameters = new()
         {
             { "SelectedAccountId", _profile.RelationalMasterAccount?.AccountId }
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToMt4ProfileCreatorView.SingleAccountSelectionViewRegion",
-            "SingleAccountSelectionView", SingleAccountSelectionViewNavigationParameters);
+            "SingleAccountSelectionView", singleAccountSelectionViewNavigationParameters);
 
-        NavigationParameters SymbolSelectionViewNavigationParameters = new()
+        NavigationParameters symbolSelectionViewNavigationParameters = new()
         {
             { "Symbols", Symbols },
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToMt4ProfileCreatorView.SymbolSelectionViewRegion",
-            "SymbolSelectionView", SymbolSelectionViewNavigationParameters);
+            "SymbolSelectionView", symbolSelectionViewNavigationParameters);
 
         // The MetaTrader slave view is told through SlaveAccountType which slave account class to
         // create for this profile.
-        NavigationParameters SlaveAccountSelectionViewNavigationParameters = new()
+        NavigationParameters slaveAccountSelectionViewNavigationParameters = new()
         {
             { "ProfileSlaveAccounts", _profile.RelationalSlaveAccounts },
             { "Profile", Profile },
             { "SlaveAccountType", typeof(CtraderToMt4SlaveAccount) },
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToMt4ProfileCreatorView.SlaveAccountSelectionViewRegion",
-            "MetaTraderSlaveAccountSelectionView", SlaveAccountSelectionViewNavigationParameters);
+            "MetaTraderSlaveAccountSelectionView", slaveAccountSelectionViewNavigationParameters);
     }
 }

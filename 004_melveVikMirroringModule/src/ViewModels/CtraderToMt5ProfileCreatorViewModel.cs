@@ -144,29 +144,29 @@ public class CtraderToMt5ProfileCreatorViewModel : ProfileCreatorViewModel
 
     private void NavigateViews()
     {
-        NavigationParameters SingleAccountSelectionViewNavigationParameters = new()
+        NavigationParameters singleAccountSelectionViewNavigationParameters = new()
         {
             { "SelectedAccountId", _profile.RelationalMasterAccount?.AccountId }
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToMt5ProfileCreatorView.SingleAccountSelectionViewRegion",
-            "SingleAccountSelectionView", SingleAccountSelectionViewNavigationParameters);
+            "SingleAccountSelectionView", singleAccountSelectionViewNavigationParameters);
 
-        NavigationParameters SymbolSelectionViewNavigationParameters = new()
+        NavigationParameters symbolSelectionViewNavigationParameters = new()
         {
             { "Symbols", Symbols },
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToMt5ProfileCreatorView.SymbolSelectionViewRegion",
-            "SymbolSelectionView", SymbolSelectionViewNavigationParameters);
+            "SymbolSelectionView", symbolSelectionViewNavigationParameters);
 
         // SlaveAccountType tells the shared MetaTrader slave view to work with
         // CtraderToMt5SlaveAccount.
-        NavigationParameters SlaveAccountSelectionViewNavigationParameters = new()
+        NavigationParameters slaveAccountSelectionViewNavigationParameters = new()
         {
             { "ProfileSlaveAccounts", _profile.RelationalSlaveAccounts },
             { "Profile", Profile },
             { "SlaveAccountType", typeof(CtraderToMt5SlaveAccount) },
         };
         _regionManager.RequestNavigate("MirroringModule.CtraderToMt5ProfileCreatorView.SlaveAccountSelectionViewRegion",
-            "MetaTraderSlaveAccountSelectionView", SlaveAccountSelectionViewNavigationParameters);
+            "MetaTraderSlaveAccountSelectionView", slaveAccountSelectionViewNavigationParameters);
     }
 }

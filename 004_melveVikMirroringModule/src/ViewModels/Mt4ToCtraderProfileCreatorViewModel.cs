@@ -74,19 +74,19 @@ namespace melveVik.MirroringModule.ViewModels
         private void NavigateViews()
         {
             // The symbol selection view is given this view model's Symbols collection object.
-            var parameters1 = new NavigationParameters {{"Symbols", Symbols}};
+            var symbolSelectionViewNavigationParameters = new NavigationParameters {{"Symbols", Symbols}};
             RegionManager.RequestNavigate("MirroringModule.Mt4ToCtraderProfileCreatorView.SymbolSelectionViewRegion",
-                "SymbolSelectionView", parameters1);
+                "SymbolSelectionView", symbolSelectionViewNavigationParameters);
             // The follower view receives the relational slave accounts, the three order types
             // without StopLimit (MT4 has none), and the profile.
-            var parameters2 = new NavigationParameters
+            var slaveAccountSelectionViewNavigationParameters = new NavigationParameters
             {
                 {"ProfileSlaveAccounts", _profile.RelationalSlaveAccounts},
                 {"OrderTypes", new[] {OrderType.Market, OrderType.Limit, OrderType.Stop}},
                 {"Profile", Profile}
             };
             RegionManager.RequestNavigate("MirroringModule.Mt4ToCtraderProfileCreatorView.SlaveAccountSelectionViewRegion",
-                "CtraderSlaveAccountSelectionView", parameters2);
+                "CtraderSlaveAccountSelectionView", slaveAccountSelectionViewNavigationParameters);
         }
     }
 }

@@ -70,17 +70,17 @@ namespace melveVik.MirroringModule.ViewModels
 
         private void NavigateViews()
         {
-            var parameters1 = new NavigationParameters {{"Symbols", Symbols}};
+            var symbolSelectionViewNavigationParameters = new NavigationParameters {{"Symbols", Symbols}};
             RegionManager.RequestNavigate("MirroringModule.Mt5ToCtraderProfileCreatorView.SymbolSelectionViewRegion",
-                "SymbolSelectionView", parameters1);
+                "SymbolSelectionView", symbolSelectionViewNavigationParameters);
             // No "OrderTypes" parameter: an MT5 master offers every order type, the receiver's default.
-            var parameters2 = new NavigationParameters
+            var slaveAccountSelectionViewNavigationParameters = new NavigationParameters
             {
                 {"ProfileSlaveAccounts", _profile.RelationalSlaveAccounts},
                 {"Profile", Profile}
             };
             RegionManager.RequestNavigate("MirroringModule.Mt5ToCtraderProfileCreatorView.SlaveAccountSelectionViewRegion",
-                "CtraderSlaveAccountSelectionView", parameters2);
+                "CtraderSlaveAccountSelectionView", slaveAccountSelectionViewNavigationParameters);
         }
     }
 }

@@ -252,7 +252,7 @@ namespace melveVik.MirroringModule.ViewModels
                 return;
             }
 
-            ProgressDialogController dialogControllers = await _dialogCoordinator.ShowProgressAsync(this, "Duplicating", "Please wait...");
+            ProgressDialogController progressDialogController = await _dialogCoordinator.ShowProgressAsync(this, "Duplicating", "Please wait...");
 
             try
             {
@@ -331,7 +331,7 @@ namespace melveVik.MirroringModule.ViewModels
             {
                 // Runs even when a save throws, so the progress dialog is closed before the
                 // exception leaves this async void method.
-                await dialogControllers.CloseSafeAsync();
+                await progressDialogController.CloseSafeAsync();
             }
         }
 

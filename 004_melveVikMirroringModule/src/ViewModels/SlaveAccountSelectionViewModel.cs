@@ -128,7 +128,7 @@ namespace melveVik.MirroringModule.ViewModels
                 throw new ArgumentException("The provided account is not a base slave account");
             }
 
-            OpenFileDialog saveFileDialog = new OpenFileDialog
+            OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 DefaultExt = ".csv",
                 Filter = "Comma Separated Values (.csv)|*.csv",
@@ -137,22 +137,22 @@ namespace melveVik.MirroringModule.ViewModels
                 Title = "Symbol Mapping Sample File"
             };
 
-            bool? result = saveFileDialog.ShowDialog();
+            bool? result = openFileDialog.ShowDialog();
 
             // A cancelled dialog, or a chosen path that no longer exists, leaves the account's
             // mapping path unchanged.
-            if (result == true && File.Exists(saveFileDialog.FileName))
+            if (result == true && File.Exists(openFileDialog.FileName))
             {
                 // The mapping file is read with the type matching the account kind, and the result
                 // is not kept. If the read throws, or the account kind is unsupported, the next
                 // assignment is skipped and the old path remains.
                 if (account is CtraderSlaveAccount)
                 {
-                    SymbolMappingsReaderWriter.GetSymbolMappings<CtraderSymbolMapping>(saveFileDialog.FileName);
+                    SymbolMappingsReaderWriter.GetSymbolMappings<CtraderSymbolMapping>(openFileDialog.FileName);
                 }
                 else if (account is MetaTraderSlaveAccount)
                 {
-                    SymbolMappingsReaderWriter.GetSymbolMappings<MetaTraderSymbolMapping>(saveFileDialog.FileName);
+                    SymbolMappingsReaderWriter.GetSymbolMappings<MetaTraderSymbolMapping>(openFileDialog.FileName);
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace melveVik.MirroringModule.ViewModels
                         $" matches the slave account type {account.GetType()}");
                 }
 
-                slaveAccountBase.SymbolMappingFilePath = saveFileDialog.FileName;
+                slaveAccountBase.SymbolMappingFilePath = openFileDialog.FileName;
             }
         }
         
