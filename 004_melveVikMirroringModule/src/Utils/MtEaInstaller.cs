@@ -126,7 +126,7 @@ namespace melveVik.MirroringModule.Utils
         /// </summary>
         private static string[] GetDirectoryPaths(string directoryName, string terminalType)
         {
-            var mtTerminalsAppDataPaths = GetMt4TerminalsAppDataPaths();
+            var mtTerminalsAppDataPaths = GetMtTerminalsAppDataPaths();
             var destinationPaths = new List<string>();
 
             foreach (var terminalPath in mtTerminalsAppDataPaths)
@@ -139,7 +139,7 @@ namespace melveVik.MirroringModule.Utils
         }
 
         // This gets the app data path for each terminal that's existed in this PC.
-        private static IEnumerable<string> GetMt4TerminalsAppDataPaths()
+        private static IEnumerable<string> GetMtTerminalsAppDataPaths()
         {
             var metaTerminalsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MetaQuotes", "Terminal");
 

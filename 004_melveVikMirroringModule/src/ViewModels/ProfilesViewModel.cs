@@ -101,7 +101,7 @@ namespace melveVik.MirroringModule.ViewModels
             eventAggregator.GetEvent<ProfileStatusChangedEvent>().Subscribe(ProfileStatusChangedEvent_Handler);
             eventAggregator.GetEvent<ColumnColorSettingsChangedEvent>().Subscribe(ColumnColorSettingsChangedEvent_Handler);
             eventAggregator.GetEvent<AccountsUpdatedEvent>().Subscribe(AccountsService_AccountsUpdatedEvent, ThreadOption.UIThread);
-            eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsProfilesExplorerService_NotificationAccountsChangedEvent, ThreadOption.UIThread);
+            eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsService_AccountsRemovedEvent, ThreadOption.UIThread);
         }
 
         /// <summary>
@@ -722,7 +722,7 @@ namespace melveVik.MirroringModule.ViewModels
             await LoadProfiles();
         }
 
-        private async void AccountsProfilesExplorerService_NotificationAccountsChangedEvent(IEnumerable<AccountModel> e)
+        private async void AccountsService_AccountsRemovedEvent(IEnumerable<AccountModel> e)
         {
             await LoadProfiles();
         }
