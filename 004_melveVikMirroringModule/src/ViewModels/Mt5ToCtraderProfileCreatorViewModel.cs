@@ -16,7 +16,7 @@ using melveVik.Services.Data.Core;
 
 namespace melveVik.MirroringModule.ViewModels
 {
-    public partial class Mt5ToCtraderProfileCreatorViewModel : MetaTraderToCtraderProfileCreatorBaseViewModel
+    public class Mt5ToCtraderProfileCreatorViewModel : MetaTraderToCtraderProfileCreatorBaseViewModel
     {
         private Mt5ToCtraderProfile _profile;
 
