@@ -101,7 +101,7 @@ namespace melveVik.MirroringModule.ViewModels
             eventAggregator.GetEvent<ProfileStatusChangedEvent>().Subscribe(ProfileStatusChangedEvent_Handler);
             eventAggregator.GetEvent<ColumnColorSettingsChangedEvent>().Subscribe(ColumnColorSettingsChangedEvent_Handler);
             eventAggregator.GetEvent<AccountsUpdatedEvent>().Subscribe(AccountsService_AccountsUpdatedEvent, ThreadOption.UIThread);
-            eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsProfilesExplorerService_NotificationAccountsChangedEvent, ThreadOption.UIThread);
+            eventAggregator.GetEvent<AccountsRemovedEvent>().Subscribe(AccountsService_AccountsRemovedEvent, ThreadOption.UIThread);
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace melveVik.MirroringModule.ViewModels
                 return;
             }
 
-            ProgressDialogController dialogControllers = await _dialogCoordinator.ShowProgressAsync(this, "Duplicating", "Please wait...");
+            ProgressDialogController progressDialogController = await _dialogCoordinator.ShowProgressAsync(this, "Duplicating", "Please wait...");
 
             try
             {
@@ -331,7 +331,7 @@ namespace melveVik.MirroringModule.ViewModels
             {
                 // Runs even when a save throws, so the progress dialog is closed before the
                 // exception leaves this async void method.
-                await dialogControllers.CloseSafeAsync();
+                await progressDialogController.CloseSafeAsync();
             }
         }
 
@@ -482,9 +482,7 @@ namespace melveVik.MirroringModule.ViewModels
                 return true;
             }
 
-            StringComparison comparisonType = StringComparison.OrdinalIgnoreCase;
-
-            return profile.Name.Contains(SearchText, comparisonType);
+            return profile.Name.Contains(SearchText, StringComparison.OrdinalIgnoreCase);
         }
 
         private void ShowColumnsColorSettings()
@@ -724,7 +722,7 @@ namespace melveVik.MirroringModule.ViewModels
             await LoadProfiles();
         }
 
-        private async void AccountsProfilesExplorerService_NotificationAccountsChangedEvent(IEnumerable<AccountModel> e)
+        private async void AccountsService_AccountsRemovedEvent(IEnumerable<AccountModel> e)
         {
             await LoadProfiles();
         }
