@@ -82,19 +82,19 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       // The property reference never changes, so raising PropertyChanged here is what makes the
       // ObservesProperty commands below re-evaluate CanExecute; subscribers get a ToList copy, not
       // the live collection.
-      this.SelectedAccounts.CollectionChanged += (NotifyCollectionChangedEventHandler)((sender, args) =>
+      this.SelectedAccounts.CollectionChanged += (sender, args) =>
       {
         this.RaisePropertyChanged(nameof(SelectedAccounts));
         this._eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Publish(this.SelectedAccounts.ToList<AccountModel>());
-      });
-      this.RemoveAccountCommand = new DelegateCommand<AccountModel>((Action<AccountModel>)(account => this.RemoveSelectedAccounts(account)));
+      };
+      this.RemoveAccountCommand = new DelegateCommand<AccountModel>(account => this.RemoveSelectedAccounts(account));
       // Passes an array snapshot, so later selection changes do not alter the set being removed.
-      this.RemoveSelectedAccountsCommand = new DelegateCommand(() => this.RemoveSelectedAccounts(this.SelectedAccounts.ToArray<AccountModel>()), this.IsAnyAccountSelected).ObservesProperty<ObservableCollection<AccountModel>>((System.Linq.Expressions.Expression<Func<ObservableCollection<AccountModel>>>)(() => this.SelectedAccounts));
+      this.RemoveSelectedAccountsCommand = new DelegateCommand(() => this.RemoveSelectedAccounts(this.SelectedAccounts.ToArray<AccountModel>()), this.IsAnyAccountSelected).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
       this.SelectAllAccountsCommand = new DelegateCommand(this.SelectAllAccounts);
-      this.ClearAccountsSelectionCommand = new DelegateCommand(this.ClearAccountsSelection, (Func<bool>)(() => this.SelectedAccounts.Count > 0)).ObservesProperty<ObservableCollection<AccountModel>>((System.Linq.Expressions.Expression<Func<ObservableCollection<AccountModel>>>)(() => this.SelectedAccounts));
+      this.ClearAccountsSelectionCommand = new DelegateCommand(this.ClearAccountsSelection, () => this.SelectedAccounts.Count > 0).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
       this.ShowColumnsColorSettingsCommand = new DelegateCommand(new Action(this.ShowColumnsColorSettings));
       // Enabled only when at least one account is selected and all selected accounts are active.
-      this.SyncSelectedAccountsCommand = new DelegateCommand(new Action(this.SyncSelectedAccounts), new Func<bool>(this.SyncSelectedAccountsCanExecute)).ObservesProperty<ObservableCollection<AccountModel>>((System.Linq.Expressions.Expression<Func<ObservableCollection<AccountModel>>>)(() => this.SelectedAccounts));
+      this.SyncSelectedAccountsCommand = new DelegateCommand(new Action(this.SyncSelectedAccounts), new Func<bool>(this.SyncSelectedAccountsCanExecute)).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
       this.OpenAccountCommand = new DelegateCommand<AccountModel>(new Action<AccountModel>(this.OpenAccount));
       this.ReloadAccountsCommand = new DelegateCommand(new Action(this.LoadAccounts));
       this.AddAccountsCommand = new DelegateCommand(new Action(this.AddAccounts));
@@ -149,9 +149,9 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     /// </summary>
     private void CategoryNameChangedEvent_Handler(CategoryModel category)
     {
-      (from account in (IEnumerable<AccountModel>) this.Accounts
+      (from account in this.Accounts
        where account.Categories.Contains<CategoryModel>(category)
-       select account).ToList<AccountModel>().ForEach((Action<AccountModel>) (account => account.ChangeCategoryName(category)));
+       select account).ToList<AccountModel>().ForEach(account => account.ChangeCategoryName(category));
     }
 
     /// <summary>
@@ -162,11 +162,11 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     private async void AccountsUpdatedEvent_Handler(AccountsUpdatedEventArgs args)
     {
       if (args.IsSuccessful)
-        await this._dialogCoordinator.ShowMessageAsync((object) this, $"cID Profile '{(object) args.UserId}' Account(s) Added", $"{(object) args.AuthorizedAccounts.Count<AccountModel>()} New trading account(s) have been added successfully");
+        await this._dialogCoordinator.ShowMessageAsync(this, $"cID Profile '{args.UserId}' Account(s) Added", $"{args.AuthorizedAccounts.Count<AccountModel>()} New trading account(s) have been added successfully");
       else if (args.UserId != 0L)
-        await this._dialogCoordinator.ShowMessageAsync((object) this, $"cID Profile '{(object) args.UserId}' Account(s) Disabled", "Due to unsuccessful account adding attempt all accounts related to abovementioned cID have been disabled on " + this._infoModel.Name + ", " + args.Error);
+        await this._dialogCoordinator.ShowMessageAsync(this, $"cID Profile '{args.UserId}' Account(s) Disabled", "Due to unsuccessful account adding attempt all accounts related to abovementioned cID have been disabled on " + this._infoModel.Name + ", " + args.Error);
       else
-        await this._dialogCoordinator.ShowMessageAsync((object) this, "Error", "Something went wrong during adding account attempt, " + args.Error);
+        await this._dialogCoordinator.ShowMessageAsync(this, "Error", "Something went wrong during adding account attempt, " + args.Error);
       this.LoadAccounts();
     }
 
@@ -196,7 +196,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     {
       // The progress dialog opens before the fetch, and the finally block closes it even if the
       // fetch throws.
-      ProgressDialogController dialogController = await this._dialogCoordinator.ShowProgressAsync((object) this, "Loading Accounts...", "Please wait...");
+      ProgressDialogController dialogController = await this._dialogCoordinator.ShowProgressAsync(this, "Loading Accounts...", "Please wait...");
       try
       {
         IEnumerable<AccountModel> accounts = await this._accountsRepository.GetAll();
@@ -206,12 +206,12 @@ namespace melveVik.CtraderAccountsModule.ViewModels
         this.Accounts.AddRange(accounts);
         // Drops selected items no longer in the list; Contains uses AccountModel equality, so a
         // selection survives only if a reloaded item compares equal to it.
-        this.SelectedAccounts.ToList<AccountModel>().ForEach((Action<AccountModel>) (account =>
+        this.SelectedAccounts.ToList<AccountModel>().ForEach(account =>
         {
           if (this.Accounts.Contains(account))
             return;
           this.SelectedAccounts.Remove(account);
-        }));
+        });
       }
       finally
       {
@@ -228,27 +228,27 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     /// </summary>
     private async void RemoveSelectedAccounts(params AccountModel[] accounts)
     {
-      if (await this._dialogCoordinator.ShowMessageAsync((object) this, "Confirmation", "Are you sure that you want to remove the selected trading account(s)?", MessageDialogStyle.AffirmativeAndNegative) != MessageDialogResult.Affirmative)
+      if (await this._dialogCoordinator.ShowMessageAsync(this, "Confirmation", "Are you sure that you want to remove the selected trading account(s)?", MessageDialogStyle.AffirmativeAndNegative) != MessageDialogResult.Affirmative)
         return;
-      ProgressDialogController dialogController = await this._dialogCoordinator.ShowProgressAsync((object) this, "Removing Account(s)", "Please wait...", true);
+      ProgressDialogController dialogController = await this._dialogCoordinator.ShowProgressAsync(this, "Removing Account(s)", "Please wait...", true);
       CancellationTokenSource tokenSource = new CancellationTokenSource();
       // The first cancel request cancels the token; later clicks only reset the message.
-      dialogController.Canceled += (EventHandler) ((sender, args) =>
+      dialogController.Canceled += (sender, args) =>
       {
         dialogController.SetMessage("Canceling...");
         if (tokenSource.IsCancellationRequested)
           return;
         tokenSource.Cancel();
-      });
+      };
       // Scales a 0–100 percentage to the 0–1 range SetProgress takes, clamping float overshoot;
       // with 3 accounts the steps are 33.33…, 66.66… and about 100.
-      IProgress<double> progress1 = (IProgress<double>) new Progress<double>((Action<double>) (p =>
+      IProgress<double> progress1 = new Progress<double>(p =>
       {
         if (p > 100.0)
           p = 100.0;
         dialogController.SetProgress(p * 0.01);
-      }));
-      double step = 100.0 / (double) accounts.Length;
+      });
+      double step = 100.0 / accounts.Length;
       double progress2 = 0.0;
       List<AccountModel> accountsRemoved = new List<AccountModel>();
       try
@@ -282,7 +282,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       }
       // Publishes only the accounts actually removed, including a partial set after cancelling,
       // and does so after the dialog has closed.
-      this._eventAggregator.GetEvent<AccountsRemovedEvent>().Publish((IEnumerable<AccountModel>) accountsRemoved);
+      this._eventAggregator.GetEvent<AccountsRemovedEvent>().Publish(accountsRemoved);
     }
 
     private bool IsAnyAccountSelected() => this.SelectedAccounts != null && this.SelectedAccounts.Any<AccountModel>();
@@ -290,7 +290,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     private void SelectAllAccounts()
     {
       this.SelectedAccounts.Clear();
-      this.SelectedAccounts.AddRange((IEnumerable<AccountModel>) this.Accounts);
+      this.SelectedAccounts.AddRange(this.Accounts);
     }
 
     private void ClearAccountsSelection() => this.SelectedAccounts.Clear();
@@ -306,7 +306,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
         return true;
       // When BrokerName is null, ?. yields null and the comparison is false rather than throwing;
       // the deposit asset check below works the same way.
-      if (account.Number.ToString().IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0 || account.Type.ToString().IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0 || account.Categories.Any<CategoryModel>((Func<CategoryModel, bool>) (category => category.Name.IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0)) || account.BrokerName?.IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0)
+      if (account.Number.ToString().IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0 || account.Type.ToString().IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0 || account.Categories.Any<CategoryModel>(category => category.Name.IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0) || account.BrokerName?.IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0)
         return true;
       return account.DepositAssetModel?.Name?.IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0 || account.UserId.ToString().IndexOf(this.SearchText, StringComparison.OrdinalIgnoreCase) >= 0;
     }
@@ -315,7 +315,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     /// Only an OK result notifies bindings; any other result leaves the displayed colours as they
     /// were.
     /// </summary>
-    private void ShowColumnsColorSettings() => this._dialogService.ShowColumnColorSettingsDialog((ApplicationSettingsBase) this.ColumnsSettings, "Accounts", new Action<IDialogResult>((dialogResult =>
+    private void ShowColumnsColorSettings() => this._dialogService.ShowColumnColorSettingsDialog(this.ColumnsSettings, "Accounts", new Action<IDialogResult>((dialogResult =>
     {
       if (dialogResult.Result != ButtonResult.OK)
         return;
@@ -326,23 +326,23 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     {
       // Works on a snapshot, so changing the selection during the sync does not affect the loop.
       AccountModel[] accounts = this.SelectedAccounts.ToArray<AccountModel>();
-      ProgressDialogController dialogController = await this._dialogCoordinator.ShowProgressAsync((object) this, "Synchronizing Accounts", "Getting account data...", true);
+      ProgressDialogController dialogController = await this._dialogCoordinator.ShowProgressAsync(this, "Synchronizing Accounts", "Getting account data...", true);
       CancellationTokenSource tokenSource = new CancellationTokenSource();
-      dialogController.Canceled += (EventHandler) ((sender, args) =>
+      dialogController.Canceled += (sender, args) =>
       {
         dialogController.SetMessage("Canceling...");
         if (tokenSource.IsCancellationRequested)
           return;
         tokenSource.Cancel();
-      });
-      IProgress<double> progress1 = (IProgress<double>) new Progress<double>((Action<double>) (p =>
+      };
+      IProgress<double> progress1 = new Progress<double>(p =>
       {
         if (p > 100.0)
           p = 100.0;
         dialogController.SetProgress(p / 100.0);
-      }));
+      });
       // Same percentage scheme as removal: each account adds 100 divided by the number selected.
-      double step = 100.0 / (double) accounts.Count<AccountModel>();
+      double step = 100.0 / accounts.Count<AccountModel>();
       double progress2 = 0.0;
       try
       {
@@ -359,7 +359,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
               // it stored. Symbols are rebuilt with the account's own Id and Assets.
               Account accountModelById = await this._accountsService.GetAccountModelById(account.Id, false, true);
               account.Balance = accountModelById.Balance;
-              account.Symbols = accountModelById.Symbols.Select<Symbol, SymbolModel>((Func<Symbol, SymbolModel>) (symbol => SymbolModel.FromSymbol(symbol, account.Id, account.Assets))).ToList<SymbolModel>();
+              account.Symbols = accountModelById.Symbols.Select<Symbol, SymbolModel>(symbol => SymbolModel.FromSymbol(symbol, account.Id, account.Assets)).ToList<SymbolModel>();
               await this._accountsRepository.Remove(account);
               await this._accountsRepository.Add(account);
               progress2 += step;
@@ -389,7 +389,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     private bool SyncSelectedAccountsCanExecute()
     {
       if (this.SelectedAccounts != null && this.SelectedAccounts.Any<AccountModel>())
-        return this.SelectedAccounts.All<AccountModel>((Func<AccountModel, bool>) (iAccount => iAccount.IsActive));
+        return this.SelectedAccounts.All<AccountModel>(iAccount => iAccount.IsActive);
       return false;
     }
 
@@ -399,12 +399,12 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     /// </summary>
     private void SetAccountCategories(AccountModel[] accounts)
     {
-      foreach (AccountModel account1 in (Collection<AccountModel>) this.Accounts)
+      foreach (AccountModel account1 in this.Accounts)
       {
         AccountModel account = account1;
-        AccountModel accountModel = ((IEnumerable<AccountModel>) accounts).FirstOrDefault<AccountModel>((Func<AccountModel, bool>) (iAccount => iAccount.Id == account.Id));
+        AccountModel accountModel = accounts.FirstOrDefault<AccountModel>(iAccount => iAccount.Id == account.Id);
         if (accountModel != null)
-          accountModel.Categories = new ObservableCollection<CategoryModel>((IEnumerable<CategoryModel>) account.Categories);
+          accountModel.Categories = new ObservableCollection<CategoryModel>(account.Categories);
       }
     }
 
@@ -418,7 +418,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       {
         {
           "Account",
-          (object) account
+          account
         }
       });
     }
