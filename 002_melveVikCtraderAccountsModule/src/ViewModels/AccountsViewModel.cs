@@ -92,17 +92,17 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       this.RemoveSelectedAccountsCommand = new DelegateCommand(() => this.RemoveSelectedAccounts(this.SelectedAccounts.ToArray<AccountModel>()), this.IsAnyAccountSelected).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
       this.SelectAllAccountsCommand = new DelegateCommand(this.SelectAllAccounts);
       this.ClearAccountsSelectionCommand = new DelegateCommand(this.ClearAccountsSelection, () => this.SelectedAccounts.Count > 0).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
-      this.ShowColumnsColorSettingsCommand = new DelegateCommand(new Action(this.ShowColumnsColorSettings));
+      this.ShowColumnsColorSettingsCommand = new DelegateCommand(this.ShowColumnsColorSettings);
       // Enabled only when at least one account is selected and all selected accounts are active.
-      this.SyncSelectedAccountsCommand = new DelegateCommand(new Action(this.SyncSelectedAccounts), new Func<bool>(this.SyncSelectedAccountsCanExecute)).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
-      this.OpenAccountCommand = new DelegateCommand<AccountModel>(new Action<AccountModel>(this.OpenAccount));
-      this.ReloadAccountsCommand = new DelegateCommand(new Action(this.LoadAccounts));
-      this.AddAccountsCommand = new DelegateCommand(new Action(this.AddAccounts));
-      _eventAggregator.GetEvent<CategoryNameChangedEvent>().Subscribe(new Action<CategoryModel>(this.CategoryNameChangedEvent_Handler));
+      this.SyncSelectedAccountsCommand = new DelegateCommand(this.SyncSelectedAccounts, this.SyncSelectedAccountsCanExecute).ObservesProperty<ObservableCollection<AccountModel>>(() => this.SelectedAccounts);
+      this.OpenAccountCommand = new DelegateCommand<AccountModel>(this.OpenAccount);
+      this.ReloadAccountsCommand = new DelegateCommand(this.LoadAccounts);
+      this.AddAccountsCommand = new DelegateCommand(this.AddAccounts);
+      _eventAggregator.GetEvent<CategoryNameChangedEvent>().Subscribe(this.CategoryNameChangedEvent_Handler);
       // Delivered on the UI thread because the handler shows a dialog and then replaces the
       // contents of Accounts.
-      _eventAggregator.GetEvent<AccountsUpdatedEvent>().Subscribe(new Action<AccountsUpdatedEventArgs>(this.AccountsUpdatedEvent_Handler), ThreadOption.UIThread);
-      this._eventAggregator.GetEvent<ColumnColorSettingsChangedEvent>().Subscribe(new Action<Type>(this.ColumnColorSettingsChangedEvent_Handler));
+      _eventAggregator.GetEvent<AccountsUpdatedEvent>().Subscribe(this.AccountsUpdatedEvent_Handler, ThreadOption.UIThread);
+      this._eventAggregator.GetEvent<ColumnColorSettingsChangedEvent>().Subscribe(this.ColumnColorSettingsChangedEvent_Handler);
     }
 
     public DelegateCommand<AccountModel> RemoveAccountCommand { get; }
@@ -315,12 +315,12 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     /// Only an OK result notifies bindings; any other result leaves the displayed colours as they
     /// were.
     /// </summary>
-    private void ShowColumnsColorSettings() => this._dialogService.ShowColumnColorSettingsDialog(this.ColumnsSettings, "Accounts", new Action<IDialogResult>((dialogResult =>
+    private void ShowColumnsColorSettings() => this._dialogService.ShowColumnColorSettingsDialog(this.ColumnsSettings, "Accounts", dialogResult =>
     {
       if (dialogResult.Result != ButtonResult.OK)
         return;
       this.RaisePropertyChanged(nameof (ColumnsSettings));
-    })));
+    });
 
     private async void SyncSelectedAccounts()
     {

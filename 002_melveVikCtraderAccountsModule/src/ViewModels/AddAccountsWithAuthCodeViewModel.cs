@@ -41,10 +41,10 @@ namespace melveVik.CtraderAccountsModule.ViewModels
             // ObservesProperty makes Prism re-run each predicate whenever AuthCode or
             // AuthenticationUrl raises a change, so adding stays disabled until a code is present,
             // and the open and copy commands stay disabled until Loaded builds the address.
-            AddAccountsCommand = new DelegateCommand(new Action(AddAccounts), () => !string.IsNullOrEmpty(AuthCode)).ObservesProperty(() => AuthCode);
-            CopyAuthenticationUrlCommand = new DelegateCommand(new Action(CopyAuthenticationUrl), () => !string.IsNullOrWhiteSpace(AuthenticationUrl)).ObservesProperty(() => AuthenticationUrl);
-            OpenAuthenticationUrlCommand = new DelegateCommand(new Action(OpenAuthenticationUrl), () => !string.IsNullOrWhiteSpace(AuthenticationUrl)).ObservesProperty(() => AuthenticationUrl);
-            PasteAuthCodeCommand = new DelegateCommand(new Action(PasteAuthCode));
+            AddAccountsCommand = new DelegateCommand(AddAccounts, () => !string.IsNullOrEmpty(AuthCode)).ObservesProperty(() => AuthCode);
+            CopyAuthenticationUrlCommand = new DelegateCommand(CopyAuthenticationUrl, () => !string.IsNullOrWhiteSpace(AuthenticationUrl)).ObservesProperty(() => AuthenticationUrl);
+            OpenAuthenticationUrlCommand = new DelegateCommand(OpenAuthenticationUrl, () => !string.IsNullOrWhiteSpace(AuthenticationUrl)).ObservesProperty(() => AuthenticationUrl);
+            PasteAuthCodeCommand = new DelegateCommand(PasteAuthCode);
         }
 
         public string AuthenticationUrl
