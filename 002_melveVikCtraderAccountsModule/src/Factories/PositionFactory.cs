@@ -13,7 +13,7 @@ namespace melveVik.CtraderAccountsModule.Factories
         {
             // A stop-loss or take-profit of zero or less maps to null. VolumeInLots divides
             // TradeData.Volume by the symbol's lot size through VolumeConverter.
-            PositionModel position = new()
+            return new PositionModel
             {
                 GuaranteedStopLoss = order.GuaranteedStopLoss,
                 Id = order.Id,
@@ -32,8 +32,6 @@ namespace melveVik.CtraderAccountsModule.Factories
                 Commission = order.Commission,
                 VolumeInLots = Helpers.VolumeConverter.UnitsMonetaryToLots(order.TradeData.Volume, symbol.LotSizeInCents),
             };
-
-            return position;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace melveVik.CtraderAccountsModule.Factories
         {
             // The balance history id and the account id are the two values TransactionModel
             // compares for equality. A null or empty external note becomes an empty string.
-            var model = new TransactionModel()
+            return new TransactionModel()
             {
                 Id = depositWithdraw.BalanceHistoryId,
                 AccountId = account.Id,
@@ -26,8 +26,6 @@ namespace melveVik.CtraderAccountsModule.Factories
                 Time = DateTimeOffset.FromUnixTimeMilliseconds(depositWithdraw.ChangeBalanceTimestamp).ToLocalTime(),
                 Note = string.IsNullOrEmpty(depositWithdraw.ExternalNote) ? string.Empty : depositWithdraw.ExternalNote,
             };
-
-            return model;
         }
     }
 }

@@ -126,7 +126,7 @@ namespace melveVik.CtraderAccountsModule.Models
             // The stop-loss, take-profit and guaranteed stop-loss distances are cast to int, and
             // MaxExposure to long. Interval keys follow the pattern start_end_symbol_account, e.g.
             // "0_3600_7_42".
-            var model = new SymbolModel
+            return new SymbolModel
             {
                 DatabaseId = $"{accountId}_{symbol.Data.SymbolId}",
                 Id = symbol.Data.SymbolId,
@@ -175,8 +175,6 @@ namespace melveVik.CtraderAccountsModule.Models
                 QuoteAsset = assets.First(asset => asset.Id == symbol.QuoteAsset.AssetId),
                 QuoteAssetDatabaseId = assets.First(asset => asset.Id == symbol.QuoteAsset.AssetId).DatabaseId,
             };
-
-            return model;
         }
     }
 }

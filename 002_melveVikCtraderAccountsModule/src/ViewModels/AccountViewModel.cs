@@ -63,8 +63,7 @@ public class AccountViewModel : ViewModelBase
 
         // The child views are navigated only after this fetch completes, so they always receive
         // the fetched account.
-        var account = await _accountsService.GetAccountModelById(_accountModel.Id);
-        _account = account;
+        _account = await _accountsService.GetAccountModelById(_accountModel.Id);
         NavigateChildViews();
     }
 

@@ -399,9 +399,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
     /// </summary>
     private void SetAccountCategories(AccountModel[] accounts)
     {
-      foreach (AccountModel account1 in this.Accounts)
+      foreach (AccountModel account in this.Accounts)
       {
-        AccountModel account = account1;
         AccountModel accountModel = accounts.FirstOrDefault<AccountModel>(iAccount => iAccount.Id == account.Id);
         if (accountModel != null)
           accountModel.Categories = new ObservableCollection<CategoryModel>(account.Categories);

@@ -123,13 +123,12 @@ public abstract class AddAccountsBaseViewModel : ViewModelBase
 
         // The dialog starts non-cancellable and becomes cancellable only while accounts are
         // fetched.
-        var progressDialogController = await _dialogCoordinator.ShowProgressAsync(this, "Adding Trading Accounts", "Getting accounts data...", false, new MetroDialogSettings
+        _progressDialogController = await _dialogCoordinator.ShowProgressAsync(this, "Adding Trading Accounts", "Getting accounts data...", false, new MetroDialogSettings
         {
             AnimateShow = false,
             AnimateHide = false
         });
 
-        _progressDialogController = progressDialogController;
         _progressDialogController.Canceled += ProgressDialogController_Canceled;
 
         // Spot subscriptions stay off during the import and are restored in the finally block,
@@ -240,7 +239,7 @@ public abstract class AddAccountsBaseViewModel : ViewModelBase
     {
         var profile = await _apiService.GetProfile(token.AccessToken);
 
-        var result = new ProfileModel
+        return new ProfileModel
         {
             Token = new TokenModel
             {
@@ -251,8 +250,6 @@ public abstract class AddAccountsBaseViewModel : ViewModelBase
             },
             UserId = profile.UserId
         };
-
-        return result;
     }
 
     protected async Task StopAdding(string message)
