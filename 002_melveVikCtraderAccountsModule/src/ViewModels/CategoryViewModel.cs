@@ -152,7 +152,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
                 SetSelectedCategoryNames();
             }
             else
-                _eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Subscribe(AccountsSelectionChangedEvent_Hanlder);
+                _eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Subscribe(AccountsSelectionChangedEvent_Handler);
 
             SetCategorySelectionStatus();
             SetSelectedCategoryNames();
@@ -162,7 +162,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
         {
             // Unsubscribing on unload stops a view that is no longer shown from reacting to
             // selection changes.
-            _eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Unsubscribe(AccountsSelectionChangedEvent_Hanlder);
+            _eventAggregator.GetEvent<AccountsSelectionChangedEvent>().Unsubscribe(AccountsSelectionChangedEvent_Handler);
         }
 
         private async void CategorySelectionChanged_Handler(CategoryModel category)
@@ -223,7 +223,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
             SetSelectedCategoryNames();
         }
 
-        private void AccountsSelectionChangedEvent_Hanlder(List<AccountModel> selectedAccounts)
+        private void AccountsSelectionChangedEvent_Handler(List<AccountModel> selectedAccounts)
         {
             // ToList copies the event's list, so later changes to the publisher's list do not
             // alter Accounts. The new reference also re-checks ClearAccountCategoriesCommand.

@@ -224,13 +224,13 @@ public class SymbolSelectionViewModel : ViewModelBase
 
         // Matches a case-insensitive substring in Name, Description or Code. Example: the text
         // "usd" keeps a symbol named "EURUSD".
-        var lFiltredSymbols = lSymbols.Where(iSymbol =>
+        var lFilteredSymbols = lSymbols.Where(iSymbol =>
             iSymbol.Name.IndexOf(text, comparison) >= 0 ||
             iSymbol.Description.IndexOf(text, comparison) >= 0 ||
             iSymbol.Code.IndexOf(text, comparison) >= 0)
             .ToList();
 
-        Symbols.AddRange(lFiltredSymbols);
+        Symbols.AddRange(lFilteredSymbols);
     }
     #endregion
 }
