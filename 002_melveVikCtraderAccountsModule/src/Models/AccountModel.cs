@@ -195,8 +195,8 @@ namespace melveVik.CtraderAccountsModule.Models
             // Matches by CategoryModel equality, that is by nonzero Id, so the passed object may
             // be a separate copy; First throws InvalidOperationException when nothing matches,
             // including for Id 0.
-            var iCategory = Categories.First(iCategory => iCategory == category);
-            iCategory.Name = category.Name;
+            var accountCategory = Categories.First(iCategory => iCategory == category);
+            accountCategory.Name = category.Name;
             // This notice is for Categories; CategoriesString is rebuilt only by
             // SetCategoriesString or a collection change.
             RaisePropertyChanged(nameof(Categories));

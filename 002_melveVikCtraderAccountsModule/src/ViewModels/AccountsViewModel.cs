@@ -242,14 +242,14 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       };
       // Scales a 0–100 percentage to the 0–1 range SetProgress takes, clamping float overshoot;
       // with 3 accounts the steps are 33.33…, 66.66… and about 100.
-      IProgress<double> progress1 = new Progress<double>(p =>
+      IProgress<double> progress = new Progress<double>(p =>
       {
         if (p > 100.0)
           p = 100.0;
         dialogController.SetProgress(p * 0.01);
       });
       double step = 100.0 / accounts.Length;
-      double progress2 = 0.0;
+      double percentDone = 0.0;
       List<AccountModel> accountsRemoved = new List<AccountModel>();
       try
       {
@@ -264,8 +264,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
             this.Accounts.Remove(account);
             this._accountsService.UnsubscribeFromSpot(account.Id);
             accountsRemoved.Add(account);
-            progress2 += step;
-            progress1.Report(progress2);
+            percentDone += step;
+            progress.Report(percentDone);
             if (!dialogController.IsCanceled)
             {
               if (!tokenSource.Token.IsCancellationRequested)
@@ -335,7 +335,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
           return;
         tokenSource.Cancel();
       };
-      IProgress<double> progress1 = new Progress<double>(p =>
+      IProgress<double> progress = new Progress<double>(p =>
       {
         if (p > 100.0)
           p = 100.0;
@@ -343,7 +343,7 @@ namespace melveVik.CtraderAccountsModule.ViewModels
       });
       // Same percentage scheme as removal: each account adds 100 divided by the number selected.
       double step = 100.0 / accounts.Count<AccountModel>();
-      double progress2 = 0.0;
+      double percentDone = 0.0;
       try
       {
         foreach (AccountModel account in accounts)
@@ -362,8 +362,8 @@ namespace melveVik.CtraderAccountsModule.ViewModels
               account.Symbols = accountModelById.Symbols.Select<Symbol, SymbolModel>(symbol => SymbolModel.FromSymbol(symbol, account.Id, account.Assets)).ToList<SymbolModel>();
               await this._accountsRepository.Remove(account);
               await this._accountsRepository.Add(account);
-              progress2 += step;
-              progress1.Report(progress2);
+              percentDone += step;
+              progress.Report(percentDone);
               continue;
             }
           }

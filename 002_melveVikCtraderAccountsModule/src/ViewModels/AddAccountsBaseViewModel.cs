@@ -99,10 +99,10 @@ public abstract class AddAccountsBaseViewModel : ViewModelBase
 
         Reset();
 
-        string configDir = _appData.GetPath(ApiSettings.CredentialsFileName);
+        string credentialsPath = _appData.GetPath(ApiSettings.CredentialsFileName);
 
         // The App built next takes the client id, secret and redirect URI from these credentials.
-        _apiCredentials = ApiCredentialsFactory.GetApiCredentials(configDir);
+        _apiCredentials = ApiCredentialsFactory.GetApiCredentials(credentialsPath);
 
         App = new App(_apiCredentials.ClientId, _apiCredentials.Secret, _apiCredentials.RedirectUri);
     }
